@@ -1,0 +1,10 @@
+namespace MimeLin.Client.Session
+{
+    public enum MatchConnectionState
+    {
+        Idle,
+        Connecting,
+        Connected,
+        Disconnected
+    }
+}

@@ -1,0 +1,8 @@
+namespace MimeLin.Core
+{
+    public enum ArenaSpawnSide
+    {
+        West = 0,
+        East = 1,
+    }
+}

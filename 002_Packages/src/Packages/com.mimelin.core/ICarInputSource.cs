@@ -1,0 +1,7 @@
+namespace MimeLin.Core
+{
+    public interface ICarInputSource
+    {
+        CarInput ReadInput();
+    }
+}

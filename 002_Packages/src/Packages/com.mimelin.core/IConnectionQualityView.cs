@@ -1,0 +1,8 @@
+namespace MimeLin.Core
+{
+    public interface IConnectionQualityView
+    {
+        void ShowPing(double roundTripMilliseconds);
+        void ShowOffline();
+    }
+}

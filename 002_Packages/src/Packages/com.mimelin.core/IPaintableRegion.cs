@@ -1,0 +1,7 @@
+namespace MimeLin.Core
+{
+    public interface IPaintableRegion
+    {
+        bool IsPaintable(float worldX, float worldZ);
+    }
+}

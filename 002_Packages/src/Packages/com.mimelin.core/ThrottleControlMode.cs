@@ -1,0 +1,8 @@
+namespace MimeLin.Core
+{
+    public enum ThrottleControlMode
+    {
+        Simple = 0,
+        Analog = 1,
+    }
+}

@@ -1,0 +1,175 @@
+namespace MimeLin.Networking.Protocol
+{
+
+    /// <summary>
+    /// Sub-types of reliable events.
+    /// </summary>
+    public enum ReliableEventType : byte
+    {
+        None = 0,
+        PlayerSpawn = 1,
+        PlayerDespawn = 2,
+        SeatChanged = 3,
+        MatchStart = 4,
+        MatchEnd = 5,
+        AreaGranted = 6,
+        Teleport = 7,
+        EnterVehicle = 8,
+        ExitVehicle = 9,
+        TileReady = 10,
+    }
+
+    /// <summary>
+    /// The reliable event framing: an application event type in front of its
+    /// payload. Unknown type bytes decode to `None`.
+    /// </summary>
+    public static class ReliableEvent
+    {
+        public static void WriteHeader(ref PacketWriter writer, ReliableEventType type)
+        {
+            writer.WriteByte((byte)type);
+        }
+
+        public static ReliableEventType ReadHeader(ref PacketReader reader)
+        {
+            byte raw = reader.ReadByte();
+            return raw <= (byte)ReliableEventType.TileReady ? (ReliableEventType)raw : ReliableEventType.None;
+        }
+    }
+
+    /// <summary>
+    /// Modular sequence arithmetic: sequence numbers wrap, so ordering must use
+    /// the shortest signed distance rather than a naive comparison.
+    /// </summary>
+    public static class SequenceNumber
+    {
+        /// <summary>Signed shortest distance from `from` to `to` (positive when `to` follows `from`).</summary>
+        public static int Distance(uint from, uint to)
+        {
+            return unchecked((int)(to - from));
+        }
+
+        public static bool IsNewer(uint candidate, uint reference)
+        {
+            return Distance(reference, candidate) > 0;
+        }
+    }
+
+    /// <summary>
+    /// Acknowledgement tracking for the reliable layer: every reliable packet
+    /// carries a sequence, the receiver tracks the newest sequence plus a
+    /// 32-packet bitfield of which older ones arrived, and the peer's acks
+    /// report which of our sequences were covered.
+    /// </summary>
+    public sealed class AckTracker
+    {
+        public const int AckHistoryLength = 32;
+
+        uint _nextOutgoingSequence;
+        uint _newestReceived;
+        uint _receivedBits;
+        bool _hasReceivedAnything;
+
+        uint _newestAckedByPeer;
+        bool _hasBeenAcked;
+
+        public uint NextOutgoingSequence => _nextOutgoingSequence;
+        public uint NewestReceivedSequence => _newestReceived;
+        public uint ReceivedBits => _receivedBits;
+        public bool HasReceivedAnything => _hasReceivedAnything;
+        public uint NewestAckedByPeer => _newestAckedByPeer;
+        public bool HasBeenAcked => _hasBeenAcked;
+
+        public uint TakeNextSequence()
+        {
+            uint sequence = _nextOutgoingSequence;
+            _nextOutgoingSequence++;
+            return sequence;
+        }
+
+        /// <summary>
+        /// Records a reliable packet arriving. Returns false for duplicates.
+        /// </summary>
+        public bool RecordReceived(uint sequence)
+        {
+            if (!_hasReceivedAnything)
+            {
+                _hasReceivedAnything = true;
+                _newestReceived = sequence;
+                _receivedBits = 0u;
+                return true;
+            }
+
+            int distance = SequenceNumber.Distance(_newestReceived, sequence);
+            if (distance > 0)
+            {
+                _receivedBits = distance >= AckHistoryLength
+                    ? 0u
+                    : (_receivedBits << distance) | (1u << (distance - 1));
+                _newestReceived = sequence;
+                return true;
+            }
+
+            if (distance == 0)
+                return false;
+
+            int behind = -distance;
+            if (behind > AckHistoryLength)
+                return false;
+
+            uint bit = 1u << (behind - 1);
+            if ((_receivedBits & bit) != 0u)
+                return false;
+
+            _receivedBits |= bit;
+            return true;
+        }
+
+        /// <summary>
+        /// Records the peer's acknowledgement of our packets, invoking
+        /// `onAcked` once per newly covered sequence.
+        /// </summary>
+        public void RecordPeerAck(uint ack, uint ackBits, System.Action<uint> onAcked = null)
+        {
+            uint previousNewest = _newestAckedByPeer;
+            bool hadPrevious = _hasBeenAcked;
+
+            for (int i = AckHistoryLength - 1; i >= 0; i--)
+            {
+                if ((ackBits & (1u << i)) == 0)
+                    continue;
+
+                uint sequence = ack - (uint)(i + 1);
+                if (hadPrevious && !SequenceNumber.IsNewer(sequence, previousNewest))
+                    continue;
+
+                onAcked?.Invoke(sequence);
+            }
+
+            if (!hadPrevious || SequenceNumber.IsNewer(ack, previousNewest))
+                onAcked?.Invoke(ack);
+
+            if (!hadPrevious || SequenceNumber.IsNewer(ack, _newestAckedByPeer))
+            {
+                _newestAckedByPeer = ack;
+                _hasBeenAcked = true;
+            }
+        }
+
+        /// <summary>
+        /// `(ack, ackBits)` fields acknowledging everything received so far.
+        /// </summary>
+        public uint OutgoingAck => _hasReceivedAnything ? _newestReceived : 0u;
+        public uint OutgoingAckBits => _hasReceivedAnything ? _receivedBits : 0u;
+
+        public void Reset()
+        {
+            _nextOutgoingSequence = 0u;
+            _newestReceived = 0u;
+            _receivedBits = 0u;
+            _hasReceivedAnything = false;
+            _newestAckedByPeer = 0u;
+            _hasBeenAcked = false;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace MimeLin.Shared
+{
+    public enum TrackCompatibility
+    {
+        Compatible,
+        UnknownTrack,
+        UnknownLayout,
+        TrackRevisionMismatch,
+        TrackBakeHashMismatch,
+        TrackBakeLoadFailed
+    }
+}
