@@ -128,8 +128,8 @@ namespace MimeLin.Core
             if (state.Multiplier < 0.999f)
             {
                 activeLimit = lateralUse > 0.25f && settings.CorneringSensitivity > 0f
-                    ? ThrottleLimitSource.CorneringAllowance
-                    : ThrottleLimitSource.SlipAllowance;
+                    ? ThrottleLimitSource.Cornering
+                    : ThrottleLimitSource.Slip;
             }
 
             return new ThrottleDecision(resolved, input, state.Multiplier, lateralUse, slipTarget, activeLimit);

@@ -70,7 +70,7 @@ namespace MimeLin.Core
             }
 
             var desired = (right ? 1f : 0f) - (left ? 1f : 0f);
-            var isTap = mode == SteeringControlMode.DigitalTap;
+            var isTap = mode == SteeringControlMode.Digital;
 
             if (isTap)
             {

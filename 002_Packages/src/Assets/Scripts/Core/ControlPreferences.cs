@@ -1,0 +1,225 @@
+using System;
+using UnityEngine;
+
+namespace MimeLin.Core
+{
+    /// <summary>
+    /// The player's control model, kept per device: how the steering and the
+    /// throttle are read, and the steering and traction assists. The controls
+    /// screen and the pause diagnostics edit it; the input reader and the driver
+    /// aids read it. The values survive an app restart under one PlayerPrefs key.
+    ///
+    /// The defaults are digital steering, the simple all-or-nothing throttle,
+    /// <see cref="SteeringAssist.Settings.Default"/> (the assist off) and
+    /// traction control off.
+    /// </summary>
+    public static class ControlPreferences
+    {
+        private const string PreferencesKey = "mimelin.controls";
+
+        private static bool _loaded;
+        private static SteeringControlMode _steeringMode = SteeringControlMode.Digital;
+
+        // The enum's first value: the simple pedal, pressed is everything.
+        private static ThrottleControlMode _throttleMode;
+        private static SteeringAssist.Settings _steering = SteeringAssist.Settings.Default;
+        private static TractionControlLevel _traction = TractionControlLevel.Off;
+
+        /// <summary>Raised whenever a preference changes through this class.</summary>
+        public static event Action Changed;
+
+        /// <summary>How the steering input is read: taps that add up, or the pad's deflection.</summary>
+        public static SteeringControlMode SteeringMode
+        {
+            get
+            {
+                Load();
+                return _steeringMode;
+            }
+            set
+            {
+                Load();
+                if (_steeringMode == value)
+                {
+                    return;
+                }
+
+                _steeringMode = value;
+                Commit();
+            }
+        }
+
+        /// <summary>How the throttle input is read: all or nothing, or analog.</summary>
+        public static ThrottleControlMode ThrottleMode
+        {
+            get
+            {
+                Load();
+                return _throttleMode;
+            }
+            set
+            {
+                Load();
+                if (_throttleMode == value)
+                {
+                    return;
+                }
+
+                _throttleMode = value;
+                Commit();
+            }
+        }
+
+        /// <summary>The steering assist and the shaping of the steer axis.</summary>
+        public static SteeringAssist.Settings Steering
+        {
+            get
+            {
+                Load();
+                return _steering;
+            }
+            set
+            {
+                Load();
+                if (Same(in _steering, in value))
+                {
+                    return;
+                }
+
+                _steering = value;
+                Commit();
+            }
+        }
+
+        /// <summary>The traction control level.</summary>
+        public static TractionControlLevel Traction
+        {
+            get
+            {
+                Load();
+                return _traction;
+            }
+            set
+            {
+                Load();
+                if (_traction == value)
+                {
+                    return;
+                }
+
+                _traction = value;
+                Commit();
+            }
+        }
+
+        private static bool Same(in SteeringAssist.Settings a, in SteeringAssist.Settings b)
+        {
+            return a.Level == b.Level
+                   && a.Gamma == b.Gamma
+                   && a.SteerSpeed == b.SteerSpeed
+                   && a.SpeedSensitivity == b.SpeedSensitivity
+                   && a.TargetSlipAngle == b.TargetSlipAngle
+                   && a.CountersteerResponse == b.CountersteerResponse
+                   && a.Composition == b.Composition
+                   && a.PlayerAuthority == b.PlayerAuthority;
+        }
+
+        /// <summary>Saves the preferences and tells the readers.</summary>
+        private static void Commit()
+        {
+            Saved saved = new Saved
+            {
+                SteeringMode = (int)_steeringMode,
+                ThrottleMode = (int)_throttleMode,
+                Traction = (int)_traction,
+                AssistLevel = (int)_steering.Level,
+                Gamma = _steering.Gamma,
+                SteerSpeed = _steering.SteerSpeed,
+                SpeedSensitivity = _steering.SpeedSensitivity,
+                TargetSlipAngle = _steering.TargetSlipAngle,
+                CountersteerResponse = _steering.CountersteerResponse,
+                Composition = (int)_steering.Composition,
+                PlayerAuthority = _steering.PlayerAuthority
+            };
+            PlayerPrefs.SetString(PreferencesKey, JsonUtility.ToJson(saved));
+            PlayerPrefs.Save();
+            Changed?.Invoke();
+        }
+
+        /// <summary>
+        /// Reads the saved preferences once, on first use. A missing or corrupt
+        /// record leaves the defaults, and a value an enum no longer declares
+        /// leaves that one preference at its default.
+        /// </summary>
+        private static void Load()
+        {
+            if (_loaded)
+            {
+                return;
+            }
+
+            _loaded = true;
+            string json = PlayerPrefs.GetString(PreferencesKey, string.Empty);
+            if (string.IsNullOrEmpty(json))
+            {
+                return;
+            }
+
+            Saved saved;
+            try
+            {
+                saved = JsonUtility.FromJson<Saved>(json);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            if (saved == null)
+            {
+                return;
+            }
+
+            if (Enum.IsDefined(typeof(SteeringControlMode), saved.SteeringMode))
+            {
+                _steeringMode = (SteeringControlMode)saved.SteeringMode;
+            }
+
+            if (Enum.IsDefined(typeof(ThrottleControlMode), saved.ThrottleMode))
+            {
+                _throttleMode = (ThrottleControlMode)saved.ThrottleMode;
+            }
+
+            if (Enum.IsDefined(typeof(TractionControlLevel), saved.Traction))
+            {
+                _traction = (TractionControlLevel)saved.Traction;
+            }
+
+            if (Enum.IsDefined(typeof(SteeringAssistLevel), saved.AssistLevel)
+                && Enum.IsDefined(typeof(SteeringComposition), saved.Composition))
+            {
+                _steering = new SteeringAssist.Settings(
+                    (SteeringAssistLevel)saved.AssistLevel, saved.Gamma, saved.SteerSpeed,
+                    saved.SpeedSensitivity, saved.TargetSlipAngle, saved.CountersteerResponse,
+                    (SteeringComposition)saved.Composition, saved.PlayerAuthority);
+            }
+        }
+
+        /// <summary>The record kept under <see cref="PreferencesKey"/>.</summary>
+        [Serializable]
+        private sealed class Saved
+        {
+            public int SteeringMode;
+            public int ThrottleMode;
+            public int Traction;
+            public int AssistLevel;
+            public float Gamma;
+            public float SteerSpeed;
+            public float SpeedSensitivity;
+            public float TargetSlipAngle;
+            public float CountersteerResponse;
+            public int Composition;
+            public float PlayerAuthority;
+        }
+    }
+}

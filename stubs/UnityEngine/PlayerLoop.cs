@@ -1,0 +1,156 @@
+// Stands in for the Unity player's frame loop (not a Unity API): the host (stubs/UnityPlayer) and the tests
+// call it to run frames. It sends Awake, OnEnable, Start, FixedUpdate (fixed step accumulated), Update,
+// Invoke'd methods, LateUpdate, OnDisable and OnDestroy as Unity does.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static class PlayerLoop
+    {
+        sealed class State { public bool Awoken, Enabled, Started; }
+        sealed class Pending { public MonoBehaviour Target; public string Method; public float Due; }
+
+        static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        static readonly Dictionary<MonoBehaviour, State> States = new Dictionary<MonoBehaviour, State>();
+        static readonly List<Pending> Invokes = new List<Pending>();
+        static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
+
+        public static bool QuitRequested { get; private set; }
+        public static int ExitCode { get; private set; }
+
+        internal static void Quit(int exitCode)
+        {
+            QuitRequested = true;
+            ExitCode = exitCode;
+        }
+
+        /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods of an assembly that have the given load type.</summary>
+        public static void RunInitializeMethods(Assembly assembly, RuntimeInitializeLoadType loadType)
+        {
+            foreach (Type type in assembly.GetTypes())
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } attribute && attribute.LoadType == loadType)
+                        Call(method, null);
+        }
+
+        /// <summary>Runs one frame of deltaTime seconds.</summary>
+        public static void RunFrame(float deltaTime)
+        {
+            Time.BeginFrame(deltaTime);
+            InputSystem.InputSystem.Update();
+            StartPending();
+            while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)
+            {
+                Time.BeginFixedStep();
+                foreach (MonoBehaviour mb in Live()) Send(mb, "FixedUpdate");
+                Time.EndFixedStep();
+                StartPending();
+            }
+            foreach (MonoBehaviour mb in Live()) Send(mb, "Update");
+            foreach (Pending due in Invokes.Where(p => p.Due <= Time.time).ToArray())
+            {
+                Invokes.Remove(due);
+                if (due.Target != null) Send(due.Target, due.Method);
+            }
+            foreach (MonoBehaviour mb in Live()) Send(mb, "LateUpdate");
+        }
+
+        /// <summary>Destroys every object and forgets the quit request (a new scene, or a test's clean start).</summary>
+        public static void Reset()
+        {
+            foreach (GameObject go in GameObject.All.ToArray())
+                if (go.transform.parent == null) Object.DestroyImmediate(go);
+            Invokes.Clear();
+            QuitRequested = false;
+            ExitCode = 0;
+            Time.Reset();
+        }
+
+        static IEnumerable<MonoBehaviour> Live()
+        {
+            foreach (MonoBehaviour mb in Behaviours.ToArray())
+                if (States.TryGetValue(mb, out State s) && s.Started && s.Enabled) yield return mb;
+        }
+
+        static void StartPending()
+        {
+            foreach (MonoBehaviour mb in Behaviours.ToArray())
+                if (States.TryGetValue(mb, out State s) && s.Enabled && !s.Started)
+                {
+                    s.Started = true;
+                    Send(mb, "Start");
+                }
+        }
+
+        internal static void Register(MonoBehaviour mb)
+        {
+            Behaviours.Add(mb);
+            States[mb] = new State();
+            Refresh(mb);
+        }
+
+        internal static void ActiveChanged(GameObject go)
+        {
+            foreach (Component c in go.Components.ToArray())
+                if (c is MonoBehaviour mb) Refresh(mb);
+        }
+
+        internal static void EnabledChanged(MonoBehaviour mb) => Refresh(mb);
+
+        static void Refresh(MonoBehaviour mb)
+        {
+            if (!States.TryGetValue(mb, out State s)) return;
+            bool active = mb.gameObject.activeInHierarchy;
+            if (active && !s.Awoken)
+            {
+                s.Awoken = true;
+                Send(mb, "Awake");
+                if (mb._destroyed) return;
+            }
+            bool shouldEnable = active && mb.enabled;
+            if (shouldEnable == s.Enabled) return;
+            s.Enabled = shouldEnable;
+            Send(mb, shouldEnable ? "OnEnable" : "OnDisable");
+        }
+
+        internal static void Destroying(Behaviour b)
+        {
+            if (!(b is MonoBehaviour mb) || !States.TryGetValue(mb, out State s)) return;
+            States.Remove(mb);
+            Behaviours.Remove(mb);
+            if (s.Enabled) Send(mb, "OnDisable");
+            if (s.Awoken) Send(mb, "OnDestroy");
+        }
+
+        internal static void Schedule(MonoBehaviour target, string method, float delay) =>
+            Invokes.Add(new Pending { Target = target, Method = method, Due = Time.time + Mathf.Max(0f, delay) });
+
+        internal static void CancelInvoke(MonoBehaviour target, string method) =>
+            Invokes.RemoveAll(p => ReferenceEquals(p.Target, target) && (method == null || p.Method == method));
+
+        internal static bool IsInvoking(MonoBehaviour target, string method) =>
+            Invokes.Any(p => ReferenceEquals(p.Target, target) && p.Method == method);
+
+        /// <summary>Sends a message (a parameterless method of any visibility) to an object, as Unity does.</summary>
+        public static void Send(object target, string message)
+        {
+            Type type = target.GetType();
+            if (!Methods.TryGetValue((type, message), out MethodInfo method))
+            {
+                for (Type t = type; t != null && method == null; t = t.BaseType)
+                    method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                Methods[(type, message)] = method;
+            }
+            if (method != null) Call(method, target);
+        }
+
+        static void Call(MethodInfo method, object target)
+        {
+            try { method.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
+    }
+}

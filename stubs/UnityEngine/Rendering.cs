@@ -1,0 +1,272 @@
+// Stands in for Unity's rendering types (UnityEngine: Shader, Material, Mesh, MeshFilter, Renderer, textures,
+// Camera, Light, Gizmos, Graphics; UnityEngine.Rendering: CommandBuffer): plain, they keep what is set and
+// draw nothing. Shader.Find finds no shader, as a build without the project's shaders would.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+        public static Shader Find(string name) => null;
+
+        public static int PropertyToID(string name)
+        {
+            if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1;
+            return id;
+        }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+        readonly HashSet<string> _keywords = new HashSet<string>();
+
+        public Material(Shader shader) { this.shader = shader; }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            foreach (var pair in source._values) _values[pair.Key] = pair.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public bool enableInstancing { get; set; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+
+        public bool HasProperty(string name) => _values.ContainsKey(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => _values.ContainsKey(id);
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public void SetColor(int id, Color value) => _values[id] = value;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Color GetColor(int id) => _values.TryGetValue(id, out object v) && v is Color c ? c : Color.white;
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public void SetFloat(int id, float value) => _values[id] = value;
+        public float GetFloat(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
+        public void SetInt(string name, int value) => SetFloat(name, value);
+        public void SetInt(int id, int value) => SetFloat(id, value);
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public void SetTexture(int id, Texture value) => _values[id] = value;
+        public Texture GetTexture(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
+        public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
+        public void SetVector(int id, Vector4 value) => _values[id] = value;
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center;
+        public Vector3 size;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 extents => size * 0.5f;
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+    }
+
+    public class Mesh : Object
+    {
+        readonly List<Vector3> _vertices = new List<Vector3>();
+        readonly List<Vector3> _normals = new List<Vector3>();
+        readonly List<Vector2> _uv = new List<Vector2>();
+        readonly List<Color32> _colors = new List<Color32>();
+        readonly List<int> _triangles = new List<int>();
+
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Bounds bounds { get; set; }
+        public Vector3[] vertices { get => _vertices.ToArray(); set { _vertices.Clear(); _vertices.AddRange(value); } }
+        public Vector3[] normals { get => _normals.ToArray(); set { _normals.Clear(); _normals.AddRange(value); } }
+        public Vector2[] uv { get => _uv.ToArray(); set { _uv.Clear(); _uv.AddRange(value); } }
+        public int[] triangles { get => _triangles.ToArray(); set { _triangles.Clear(); _triangles.AddRange(value); } }
+        public int vertexCount => _vertices.Count;
+        public int subMeshCount { get; set; } = 1;
+
+        public void Clear() { _vertices.Clear(); _normals.Clear(); _uv.Clear(); _colors.Clear(); _triangles.Clear(); }
+        public void MarkDynamic() { }
+        public void SetVertices(List<Vector3> vertices) { _vertices.Clear(); _vertices.AddRange(vertices); }
+        public void SetNormals(List<Vector3> normals) { _normals.Clear(); _normals.AddRange(normals); }
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) { _uv.Clear(); _uv.AddRange(uvs); } }
+        public void SetColors(List<Color32> colors) { _colors.Clear(); _colors.AddRange(colors); }
+        public void SetColors(List<Color> colors) { _colors.Clear(); foreach (Color c in colors) _colors.Add(c); }
+        public void SetTriangles(List<int> triangles, int submesh) { _triangles.Clear(); _triangles.AddRange(triangles); }
+        public void SetTriangles(int[] triangles, int submesh) { _triangles.Clear(); _triangles.AddRange(triangles); }
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { if (submesh == 0) _triangles.Clear(); _triangles.AddRange(triangles); }
+        public void RecalculateNormals() { }
+        public void RecalculateTangents() { }
+
+        public void RecalculateBounds()
+        {
+            if (_vertices.Count == 0) { bounds = default; return; }
+            Vector3 min = _vertices[0], max = _vertices[0];
+            foreach (Vector3 v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
+            bounds = new Bounds((min + max) * 0.5f, max - min);
+        }
+
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public class Renderer : Component
+    {
+        Material[] _materials = new Material[0];
+        public bool enabled { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        Color32[] _pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width;
+            this.height = height;
+            _pixels = new Color32[width * height];
+        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
+
+        public void SetPixels32(Color32[] colors) => colors.CopyTo(_pixels, 0);
+        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+        public Color GetPixel(int x, int y) => _pixels[y * width + x];
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; }
+        public bool Create() => true;
+        public void Release() { }
+        public bool IsCreated() => true;
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => FindFirstObjectByType<Camera>();
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public int cullingMask { get; set; } = -1;
+        public RenderTexture targetTexture { get; set; }
+        public float depth { get; set; }
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public float aspect => (float)Screen.width / Screen.height;
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public static class Gizmos
+    {
+        public static Color color { get; set; }
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+    }
+
+    public static class Graphics
+    {
+        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
+    }
+
+    public struct Keyframe
+    {
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha, time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
+        public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+
+    public class CommandBuffer
+    {
+        public string name { get; set; }
+        public void Clear() { }
+        public void SetRenderTarget(RenderTexture target) { }
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
+        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 projection) { }
+        public void Release() { }
+    }
+}

@@ -1,0 +1,158 @@
+// Stands in for Unity's Transform (UnityEngine): a parent/child hierarchy with local poses and world poses
+// derived from them.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal readonly List<Transform> Children = new List<Transform>();
+        Transform _parent;
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform root => _parent == null ? this : _parent.root;
+        public int childCount => Children.Count;
+        public Transform GetChild(int index) => Children[index];
+        public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            if (ReferenceEquals(_parent, newParent)) return;
+            Vector3 position = this.position;
+            Quaternion rotation = this.rotation;
+            Vector3 scale = lossyScale;
+            bool wasActive = gameObject.activeInHierarchy;
+            _parent?.Children.Remove(this);
+            _parent = newParent;
+            _parent?.Children.Add(this);
+            if (worldPositionStays)
+            {
+                this.rotation = rotation;
+                this.position = position;
+                Vector3 parentScale = _parent == null ? Vector3.one : _parent.lossyScale;
+                localScale = new Vector3(Divide(scale.x, parentScale.x), Divide(scale.y, parentScale.y), Divide(scale.z, parentScale.z));
+            }
+            if (wasActive != gameObject.activeInHierarchy) HierarchyActiveChanged();
+        }
+
+        static float Divide(float a, float b) => b == 0f ? a : a / b;
+
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null) return;
+            _parent.Children.Remove(this);
+            _parent.Children.Insert(Mathf.Clamp(index, 0, _parent.Children.Count), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
+
+        public Transform Find(string path)
+        {
+            Transform current = this;
+            foreach (string part in path.Split('/'))
+            {
+                Transform next = null;
+                foreach (Transform child in current.Children)
+                    if (child.name == part) { next = child; break; }
+                if (next == null) return null;
+                current = next;
+            }
+            return current;
+        }
+
+        public bool IsChildOf(Transform other)
+        {
+            for (Transform t = this; t != null; t = t._parent)
+                if (t == other) return true;
+            return false;
+        }
+
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => _parent == null ? localRotation : _parent.rotation * localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        }
+
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.rotation = rotation;
+            this.position = position;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            localPosition = position;
+            localRotation = rotation;
+        }
+
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
+            Vector3 scale = lossyScale;
+            return new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
+        }
+
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
+
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        {
+            Quaternion turn = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = localRotation * turn;
+            else rotation = turn * rotation;
+        }
+
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Translate(Vector3 translation) => localPosition += translation;
+
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            Vector3 direction = worldPosition - position;
+            if (direction.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(direction, worldUp);
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position);
+
+        internal void HierarchyActiveChanged()
+        {
+            var stack = new List<Transform> { this };
+            var order = new List<GameObject>();
+            while (stack.Count > 0)
+            {
+                Transform t = stack[stack.Count - 1];
+                stack.RemoveAt(stack.Count - 1);
+                order.Add(t.gameObject);
+                for (int i = t.Children.Count - 1; i >= 0; i--) stack.Add(t.Children[i]);
+            }
+            foreach (GameObject go in order) PlayerLoop.ActiveChanged(go);
+        }
+    }
+}

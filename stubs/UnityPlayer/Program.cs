@@ -1,0 +1,71 @@
+// Stands in for the Unity player (the host): runs the [RuntimeInitializeOnLoadMethod] methods, "loads" a scene by
+// creating what it would hold (scenes are not written), then runs frames in real time until Application.Quit,
+// passing its exit code on. The input script (--input FILE) has one step a line: `<seconds> key <keyName> down|up`,
+// `<seconds> quit`.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+static class Program
+{
+    static readonly Dictionary<string, Action<string[]>> Scenes = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
+    {
+        // An empty scene: nothing but the [RuntimeInitializeOnLoadMethod] methods.
+        ["empty"] = args => { },
+    };
+
+    static int Main(string[] args)
+    {
+        string scene = args.Length > 0 && !args[0].StartsWith("-") ? args[0] : "empty";
+        int inputAt = Array.IndexOf(args, "--input");
+        var steps = new Queue<(double at, string[] words)>();
+        if (inputAt >= 0)
+            foreach (string line in File.ReadAllLines(args[inputAt + 1]))
+            {
+                string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length >= 2 && !line.TrimStart().StartsWith("#"))
+                    steps.Enqueue((double.Parse(words[0], CultureInfo.InvariantCulture), words));
+            }
+        if (!Scenes.TryGetValue(scene, out Action<string[]> load))
+        {
+            Console.Error.WriteLine($"unknown scene '{scene}'; scenes: {string.Join(", ", Scenes.Keys)}");
+            return 2;
+        }
+
+        var game = typeof(MimeLin.Core.MobileFrameBudget).Assembly;
+        PlayerLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
+        load(args);
+        PlayerLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.AfterSceneLoad);
+
+        var clock = Stopwatch.StartNew();
+        double last = 0;
+        while (!PlayerLoop.QuitRequested)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            while (steps.Count > 0 && steps.Peek().at <= now) Run(steps.Dequeue().words);
+            if (PlayerLoop.QuitRequested) break;
+            PlayerLoop.RunFrame((float)(now - last));
+            last = now;
+            int rate = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+            double wait = last + 1.0 / rate - clock.Elapsed.TotalSeconds;
+            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+        }
+        PlayerPrefs.Save();
+        return PlayerLoop.ExitCode;
+    }
+
+    static void Run(string[] words)
+    {
+        switch (words[1])
+        {
+            case "key": Keyboard.current.SetKey(words[2], words[3] == "down"); break;
+            case "quit": Application.Quit(); break;
+            default: Console.Error.WriteLine($"input script: unknown step '{string.Join(" ", words)}'"); break;
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using MimeLin.Core;
+using MimeLin.Simulation;
+using MimeLin.Vehicle.Config;
+using MimeLin.Vehicle.Simulation.Contact;
+using MimeLin.Vehicle.Tuning;
+using UnityEngine;
+using Xunit;
+
+namespace MimeLin.Tests
+{
+    public class VehicleTests
+    {
+        // A flat floor at y = 0, as the arena's ground is.
+        private sealed class Floor : IGroundProbe
+        {
+            public bool Probe(Vector3 origin, Vector3 direction, float maxDistance, out GroundHit hit)
+            {
+                hit = GroundHit.None;
+                if (direction.y >= 0f || origin.y < 0f) return false;
+                float distance = origin.y / -direction.y;
+                if (distance > maxDistance) return false;
+                hit = new GroundHit { HasContact = true, Point = origin + direction * distance, Normal = Vector3.up, Distance = distance, GripMultiplier = 1f };
+                return true;
+            }
+        }
+
+        private static CarState Drive(VehicleDefinition car, CarInput input, float seconds)
+        {
+            var context = SimulationContext.Standard(car, new Floor());
+            CarState state = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
+            for (float t = 0f; t < seconds; t += context.DeltaTime)
+                state = CarSimulation.Step(in state, in input, in context);
+            return state;
+        }
+
+        [Fact]
+        public void CarFromRestGainsSpeedUnderThrottleAndTurnsUnderSteer()
+        {
+            VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.Japan);
+
+            CarState straight = Drive(car, new CarInput(0f, 1f, 0f, 0f), 3f);
+            Assert.True(straight.ForwardSpeed > 5f, $"speed {straight.ForwardSpeed}");
+            Assert.True(straight.Position.z > 3f, $"position {straight.Position}");
+
+            CarState turning = Drive(car, new CarInput(1f, 0.6f, 0f, 0f), 3f);
+            Assert.True(turning.Rotation.eulerAngles.y > 10f && turning.Rotation.eulerAngles.y < 350f, $"heading {turning.Rotation.eulerAngles.y}");
+            Assert.True(turning.Position.x > 0.5f, $"a right steer turns right: {turning.Position}");
+        }
+
+        [Fact]
+        public void EveryPresetBuildsAValidDefinition()
+        {
+            foreach (string id in VehiclePresets.OrderedIds)
+            {
+                VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.ById(id));
+                Assert.True(string.IsNullOrEmpty(car.Validate()), $"{id}: {car.Validate()}");
+            }
+        }
+
+        [Fact]
+        public void DriverAidChainShapesRawInput()
+        {
+            VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.Japan);
+            CarState rest = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
+            SteeringAssist.Settings steering = SteeringAssist.Settings.Default;
+            var raw = new CarInput(0.5f, 1f, 0f, 0f);
+            float dt = SimulationTickClock.FixedDeltaTime;
+
+            // The steer axis is shaped by the assist's curve (gamma above 1 softens the centre).
+            var state = new DriverAidChain.State();
+            CarInput shaped = DriverAidChain.Apply(in raw, in rest, car, in steering, TractionControlLevel.Off, ref state, dt);
+            Assert.InRange(shaped.Steer, 0.2f, 0.45f);
+
+            // With the published aids the virtual pedal travels: a stamped throttle gets to full over steps.
+            DriverAidFlags.ApplyPublished();
+            try
+            {
+                state = new DriverAidChain.State();
+                CarInput first = DriverAidChain.Apply(in raw, in rest, car, in steering, TractionControlLevel.Off, ref state, dt);
+                CarInput later = first;
+                for (int i = 0; i < 60; i++)
+                    later = DriverAidChain.Apply(in raw, in rest, car, in steering, TractionControlLevel.Off, ref state, dt);
+                Assert.True(first.Throttle < 0.5f, $"first {first.Throttle}");
+                Assert.True(later.Throttle > 0.9f, $"later {later.Throttle}");
+            }
+            finally
+            {
+                DriverAidFlags.Reset();
+            }
+        }
+
+        [Fact]
+        public void TunedSetupComesBackAfterPlayerPrefsReload()
+        {
+            TestSetup.FreshDataPath();
+            VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.Japan);
+            CarTuningProfile profile = CarTuningProfile.FromDefaults(car);
+            profile.FinalDrive = 4.4f;
+            profile.SetUpgrade(AngleKitUpgrade.UpgradeId, true);
+            var store = new PlayerPrefsCarTuningStore();
+            store.Save(profile);
+            store.SelectedCarId = profile.CarId;
+
+            PlayerPrefs.Reload();
+            var reopened = new PlayerPrefsCarTuningStore();
+            Assert.True(reopened.TryLoad(profile.CarId, out CarTuningProfile loaded));
+            Assert.Equal(4.4f, loaded.FinalDrive);
+            Assert.True(loaded.HasUpgrade(AngleKitUpgrade.UpgradeId));
+            Assert.Equal(profile.CarId, reopened.SelectedCarId);
+
+            reopened.Clear(profile.CarId);
+            PlayerPrefs.Reload();
+            Assert.False(new PlayerPrefsCarTuningStore().TryLoad(profile.CarId, out _));
+        }
+    }
+}
