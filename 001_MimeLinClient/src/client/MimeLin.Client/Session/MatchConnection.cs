@@ -436,8 +436,8 @@ namespace MimeLin.Client.Session
             Track = new TrackSessionDescriptor(
                 accepted.TrackId, accepted.LayoutId, accepted.TrackRevision, accepted.TrackBakeHash);
             TrackSessionDescriptor descriptor = Track;
-            TrackCompatibility trackVerdict = TrackSessionResolver.Validate(ref descriptor);
-            if (trackVerdict != TrackCompatibility.Ok)
+            TrackCompatibility trackVerdict = TrackSessionResolver.Validate(in descriptor);
+            if (trackVerdict != TrackCompatibility.Compatible)
             {
                 TrackRefused?.Invoke(trackVerdict);
                 Leave();

@@ -188,7 +188,7 @@ namespace MimeLin.Core.Tracks
         public static void Frame(in TrackGrid grid, byte[] cells, float thicknessMetres)
         {
             int cells_ = Mathf.Max(1, Mathf.CeilToInt(thicknessMetres / grid.CellSizeMetres));
-            byte nothing = (byte)SurfaceKind.Nothing;
+            byte nothing = (byte)SurfaceKind.OutOfBounds;
             int last = grid.CellsPerSide - 1;
 
             for (int row = 0; row < grid.CellsPerSide; row++)
