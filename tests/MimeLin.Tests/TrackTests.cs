@@ -36,6 +36,16 @@ namespace MimeLin.Tests
             Assert.False(TrackGeometryValidator.CanBake(TrackGeometryValidator.Validate(read)));
         }
 
+        [Fact]
+        public void CatalogOffersTheArenaAndTheShippedTrack()
+        {
+            Assert.Equal(TrackCatalog.ArenaId, TrackCatalog.At(0).Id);
+            TrackDefinition oval = TrackCatalog.At(TrackCatalog.IndexOf("mimelin_oval"));
+            Assert.Equal("mimelin_oval", oval.Geometry.TrackId);
+            Assert.Equal(SurfaceKind.Asphalt, oval.SurfaceMap.SurfaceAt(oval.SurfaceMap.SpawnPosition.x, oval.SurfaceMap.SpawnPosition.z));
+            Assert.Equal(oval.Geometry.Layout("full").StartPosition.x, oval.SurfaceMap.SpawnPosition.x, 2);
+        }
+
         private static List<Vector2> Square(float from, float to)
         {
             return new List<Vector2> { new Vector2(from, from), new Vector2(to, from), new Vector2(to, to), new Vector2(from, to) };
