@@ -12,7 +12,7 @@ public static class DriveabilitySweep
     public const float Dt = 1f / 60f;
 
     /// <summary>The composition under measurement.</summary>
-    public static SteeringComposition Composition = SteeringComposition.Intent;
+    public static SteeringComposition Composition = SteeringComposition.Blend;
 
     /// <summary>The player authority passed to the steering-assist settings under measurement.</summary>
     public static float PlayerAuthority = 0.75f;
@@ -21,7 +21,7 @@ public static class DriveabilitySweep
 
     public const float DefaultTargetDegrees = 40f;
 
-    public const SteeringAssistLevel DefaultAssist = SteeringAssistLevel.Normal;
+    public const SteeringAssistLevel DefaultAssist = SteeringAssistLevel.Weak;
 
     public const TractionControlLevel DefaultTraction = TractionControlLevel.Off;
 
@@ -31,7 +31,7 @@ public static class DriveabilitySweep
     public static DriveabilityMeasurement Measure(VehicleDefinition car, DriverSkill skill,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
         float targetDegrees = DefaultTargetDegrees, VirtualPedal.Settings pedalTravel = default,
-        DriveStateModel model = DriveStateModel.EventCoupled,
+        DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default,
         float dt = Dt)
     {
@@ -51,7 +51,7 @@ public static class DriveabilitySweep
     /// coordinates, not integrated from speed, so small speed errors cannot alter the answer.</summary>
     public static LaunchMetrics MeasureLaunch(VehicleDefinition car,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
-        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.EventCoupled,
+        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt)
     {
         SimulationContext context = Context(car, dt);
@@ -69,7 +69,7 @@ public static class DriveabilitySweep
         int steps = Mathf.RoundToInt(5f / dt);
         for (int i = 0; i < steps; i++)
         {
-            var neutral = new CarInput(0, 1f);
+            var neutral = new CarInput(0, 1f, 0f, 0f);
             CarInput afterPedal = VirtualPedalInput.Apply(ref neutral, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref afterPedal, in car0, car, model, ref throttle, dt);
             afterPedal = SteeringAssistInput.Apply(ref afterPedal, in car0, car, ref controls, ref state, dt);
@@ -103,7 +103,7 @@ public static class DriveabilitySweep
     /// delivery.</summary>
     public static CornerExitMetrics MeasureCornerExit(VehicleDefinition car,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
-        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.EventCoupled,
+        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt)
     {
         SimulationContext context = Context(car, dt);
@@ -117,7 +117,7 @@ public static class DriveabilitySweep
         int steps = Mathf.RoundToInt(4f / dt);
         for (int i = 0; i < rampSteps; i++)
         {
-            var setup = new CarInput(0.5f, 0.35f);
+            var setup = new CarInput(0.5f, 0.35f, 0f, 0f);
             CarInput setupPedal = VirtualPedalInput.Apply(ref setup, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref setupPedal, in car0, car, model, ref throttle, dt);
             setupPedal = SteeringAssistInput.Apply(ref setupPedal, in car0, car, ref controls, ref state, dt);
@@ -136,7 +136,7 @@ public static class DriveabilitySweep
         const float throttleResponseSpan = 0.65f;
         for (int i = 0; i < steps; i++)
         {
-            var held = new CarInput(0.5f, 1f);
+            var held = new CarInput(0.5f, 1f, 0f, 0f);
             CarInput heldPedal = VirtualPedalInput.Apply(ref held, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref heldPedal, in car0, car, model, ref throttle, dt);
             heldPedal = SteeringAssistInput.Apply(ref heldPedal, in car0, car, ref controls, ref state, dt);
@@ -175,7 +175,7 @@ public static class DriveabilitySweep
     public static DriftEntryMetrics MeasurePowerOverEntry(VehicleDefinition car,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
         float targetDegrees = DefaultTargetDegrees, VirtualPedal.Settings pedalTravel = default,
-        DriveStateModel model = DriveStateModel.EventCoupled,
+        DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt, EntryStyle style = EntryStyle.Gesture)
     {
         return Enter(car, assist, traction, targetDegrees, handbrakeSeconds: 0f,
@@ -185,7 +185,7 @@ public static class DriveabilitySweep
     public static HydroEntryMetrics MeasureHydroEntry(VehicleDefinition car,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
         float targetDegrees = DefaultTargetDegrees, float handbrakeSeconds = DefaultHandbrakeSeconds,
-        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.EventCoupled,
+        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt)
     {
         DriftEntryMetrics entry = Enter(car, assist, traction, targetDegrees, handbrakeSeconds,
@@ -197,7 +197,7 @@ public static class DriveabilitySweep
     /// <summary>Back-compatible name for the complete handbrake-entry result.</summary>
     public static DriftEntryMetrics MeasureEntry(VehicleDefinition car, SteeringAssistLevel assist,
         TractionControlLevel traction, float targetDegrees, float handbrakeSeconds,
-        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.EventCoupled,
+        VirtualPedal.Settings pedalTravel = default, DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt) =>
         Enter(car, assist, traction, targetDegrees, handbrakeSeconds, pedalTravel, model,
             controller, dt, out _);
@@ -219,7 +219,7 @@ public static class DriveabilitySweep
         int setupSteps = Mathf.RoundToInt(1f / dt);
         for (int i = 0; i < setupSteps; i++)
         {
-            var setup = new CarInput(0, DefaultHandbrakeSeconds);
+            var setup = new CarInput(0, DefaultHandbrakeSeconds, 0f, 0f);
             car0 = CarSimulation.Step(ref car0, in setup, context);
         }
         int steps = Mathf.RoundToInt(6f / dt),
@@ -305,7 +305,7 @@ public static class DriveabilitySweep
     public static DriftHoldMetrics MeasureDriftHold(VehicleDefinition car, DriverSkill skill,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
         float targetDegrees = DefaultTargetDegrees, VirtualPedal.Settings pedalTravel = default,
-        DriveStateModel model = DriveStateModel.EventCoupled,
+        DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt,
         System.Action<DriftHoldSample> trace = null)
     {
@@ -391,7 +391,7 @@ public static class DriveabilitySweep
     public static DriftExitMetrics MeasureDriftExit(VehicleDefinition car,
         SteeringAssistLevel assist = DefaultAssist, TractionControlLevel traction = DefaultTraction,
         float targetDegrees = DefaultTargetDegrees, VirtualPedal.Settings pedalTravel = default,
-        DriveStateModel model = DriveStateModel.EventCoupled,
+        DriveStateModel model = DriveStateModel.Three,
         StateThrottleController.Settings controller = default, float dt = Dt)
     {
         SimulationContext context = Context(car, dt);

@@ -334,7 +334,7 @@ namespace MimeLin.Simulation.Paint
         /// </summary>
         public ushort SharePermille(CellOwner owner)
         {
-            long painted = (long)_cellsOwnedBy[(int)CellOwner.A] + _cellsOwnedBy[(int)CellOwner.B];
+            long painted = (long)_cellsOwnedBy[(int)CellOwner.Blue] + _cellsOwnedBy[(int)CellOwner.Red];
             return painted == 0 ? (ushort)0 : (ushort)(_cellsOwnedBy[(int)owner] * 1000L / painted);
         }
 

@@ -122,7 +122,7 @@ namespace MimeLin.Simulation.Driver
         /// Qual superfície conta de asfalto: <see cref="SurfaceKind.Track"/> e <see cref="SurfaceKind.Apron"/>.
         /// </summary>
         public static bool IsRacingSurface(SurfaceKind surface)
-            => surface == SurfaceKind.Track || surface == SurfaceKind.Apron;
+            => surface == SurfaceKind.Asphalt || surface == SurfaceKind.RunoffAsphalt;
 
         /// <summary>
         /// Superfície marcada responde pela própria marca; chão com contato e sem marca conta como

@@ -75,8 +75,8 @@ namespace MimeLin.Simulation.Sweep
             Json.Value genome = root["genome"];
             if (genome.Object == null) throw new InvalidDataException("o ficheiro nao tem bloco \"genome\"");
 
-            var fractions = new float[DriverGenome.AxisCount];
-            for (int i = 0; i < DriverGenome.AxisCount; i++)
+            var fractions = new float[DriverGenome.Length];
+            for (int i = 0; i < DriverGenome.Length; i++)
             {
                 string name = DriverGenome.Axes[i].Name;
                 if (!genome.Object.TryGetValue(name, out Json.Value axis) || axis.IsNull)

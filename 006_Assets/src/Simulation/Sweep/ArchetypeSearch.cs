@@ -25,13 +25,13 @@ namespace MimeLin.Simulation.Sweep
         {
             var genomes = new DriverGenome[Mathf.Max(1, count)];
             var random = new Xorshift32(seed);
-            var fractions = new float[DriverGenome.AxisCount];
+            var fractions = new float[DriverGenome.Length];
 
             // O genoma publicado fica sempre no primeiro lugar.
             genomes[0] = DriverGenome.Published;
             for (int i = 1; i < genomes.Length; i++)
             {
-                for (int a = 0; a < DriverGenome.AxisCount; a++) fractions[a] = random.NextFraction();
+                for (int a = 0; a < DriverGenome.Length; a++) fractions[a] = random.NextFraction();
                 genomes[i] = DriverGenome.FromFractions(fractions);
             }
 
@@ -64,7 +64,7 @@ namespace MimeLin.Simulation.Sweep
         private static void Expand(in DriverGenome elite, float[] scales, List<DriverGenome> candidates, HashSet<string> seen)
         {
             float[] fractions = elite.ToFractions();
-            for (int axis = 0; axis < DriverGenome.AxisCount; axis++)
+            for (int axis = 0; axis < DriverGenome.Length; axis++)
             {
                 for (int scale = 0; scale < scales.Length; scale++)
                 {

@@ -21,7 +21,7 @@ namespace MimeLin.Simulation
             if (compatibility != TrackCompatibility.Compatible)
                 throw new TrackSessionException(compatibility, $"cannot run a session on {descriptor}: {compatibility}");
 
-            TrackCatalogEntry entry = TrackCatalog.At(TrackCatalog.IndexOf(descriptor.TrackId));
+            TrackDefinition entry = TrackCatalog.At(TrackCatalog.IndexOf(descriptor.TrackId));
             return new TrackGroundProbe(entry.SurfaceMap, 0f);
         }
 

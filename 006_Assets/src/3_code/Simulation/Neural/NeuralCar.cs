@@ -91,7 +91,7 @@ namespace MimeLin.Simulation.Neural
             LastInput = TractionControlInput.Apply(LastInput, in State, car, Traction,
                 ref _tractionState, context.DeltaTime);
 
-            State = CarSimulation.Step(in State, in LastInput, in context, ref LastStep);
+            State = CarSimulation.Step(in State, in LastInput, in context, out LastStep);
             Progress.Advance(State.Position);
 
             bool off = ArchetypeTrial.IsOffTrack(in State, car, map);

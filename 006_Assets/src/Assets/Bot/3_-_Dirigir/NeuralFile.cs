@@ -3,7 +3,9 @@ using System.IO;
 using UnityEngine;
 using MimeLin.Core;
 using MimeLin.Core.Tracks;
+using MimeLin.Simulation.Course;
 using MimeLin.Vehicle.Config;
+using MimeLin.Vehicle.Tuning;
 
 namespace MimeLin.Simulation.Neural
 {
@@ -189,10 +191,9 @@ namespace MimeLin.Simulation.Neural
     {
         public static VehicleDefinition CarOf(in NeuralRecord record)
         {
-            CarPreset preset = VehiclePresets.ById(record.CarId);
-            VehicleDefinition definition = VehicleTuningStore.Read(
-                VehiclePresets.CreateInstance(ref preset),
-                MimeLin.Core.Profile.CarTuningSource.Named);
+            VehiclePresets.Preset preset = VehiclePresets.ById(record.CarId);
+            VehicleDefinition definition = CarTuning.Materialise(null,
+                VehiclePresets.CreateInstance(ref preset));
             if (record.Powerband > 0f) definition.SetPowerband(record.Powerband);
             return definition;
         }
@@ -202,7 +203,7 @@ namespace MimeLin.Simulation.Neural
             if (!record.Assist.HasValue) return null;
             return new SteeringAssist.Settings(record.Assist.Value,
                 1.4f, 1f, 0.75f,
-                0.95f, 0.4f, SteeringComposition.Balanced, 0.75f);
+                0.95f, 0.4f, SteeringComposition.Blend, 0.75f);
         }
 
         /// <summary>

@@ -56,8 +56,8 @@ namespace MimeLin.Simulation
                     : 1f,
                 HasSurface = _runOffGrip,
                 Surface = _runOffGrip && ArenaLayout.EscapeDepth(point.x, point.z) > 0f
-                    ? SurfaceKind.RunOff
-                    : SurfaceKind.Tarmac
+                    ? SurfaceKind.RunoffAsphalt
+                    : SurfaceKind.Asphalt
             };
             return true;
         }

@@ -40,7 +40,7 @@ namespace MimeLin.Simulation
             }
 
             // Average spin magnitude of the driven axle's two wheels.
-            bool frontDriven = definition.Drivetrain == Drivetrain.Fwd;
+            bool frontDriven = definition.Drivetrain == Drivetrain.FrontWheelDrive;
             float wheelSpin = 0.5f * (Mathf.Abs(state.WheelAngularVelocity[frontDriven ? 0 : 2])
                                     + Mathf.Abs(state.WheelAngularVelocity[frontDriven ? 1 : 3]));
 

@@ -42,7 +42,7 @@ namespace MimeLin.Simulation
 
             // The surface descriptor comes from TrackSurfaceMap.SurfaceAt; without a map the
             // ground reads as tarmac.
-            var surface = _map != null ? _map.SurfaceAt(point.x, point.z) : SurfaceKind.Tarmac;
+            var surface = _map != null ? _map.SurfaceAt(point.x, point.z) : SurfaceKind.Asphalt;
             var profile = SurfaceProfile.Of(surface);
             hit = new GroundHit
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using MimeLin.Core;
-using MimeLin.Core.SteeringAssist;
+using static MimeLin.Core.SteeringAssist;
 using MimeLin.Core.Tracks;
 using MimeLin.Shared;
 using MimeLin.Simulation.Course;

@@ -3,8 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using MimeLin.Core;
-using MimeLin.Core.Chassis;
-using MimeLin.Core.SteeringAssist;
+using static MimeLin.Core.SteeringAssist;
 using MimeLin.Simulation.Course;
 using MimeLin.Simulation.Driver;
 using MimeLin.Vehicle.Config;
@@ -180,7 +179,7 @@ namespace MimeLin.Simulation.Neural
             CarStepTelemetry carStep = default;
 
             CarInput idle = CarInput.Neutral;
-            CarSimulation.Step(ref vehicle, ref idle, ref settle, ref carStep);
+            CarSimulation.Step(ref vehicle, ref idle, ref settle, out carStep);
             driver.LastStep = carStep;
             int shown = 0;
             float legalSeconds = 0f;

@@ -240,7 +240,7 @@ namespace MimeLin.Simulation.Dyno
         {
             return EngineModel.TorqueFraction(rpm, _definition.IdleRpm,
                 _definition.PeakTorqueRpm, _definition.RedlineRpm,
-                1.1f, Induction.NaturallyAspirated);
+                1.1f, Induction.Atmospheric);
         }
 
         /// <summary>

@@ -15,9 +15,9 @@ namespace MimeLin.Simulation.Sweep
 
         public const float DefaultTargetDegrees = 40f;
 
-        public const SteeringAssistLevel DefaultAssist = SteeringAssistLevel.Medium;
+        public const SteeringAssistLevel DefaultAssist = SteeringAssistLevel.Weak;
 
-        public const TractionControlLevel DefaultTraction = TractionControlLevel.None;
+        public const TractionControlLevel DefaultTraction = TractionControlLevel.Off;
 
         public static SweepMeasurement Measure(
             VehicleDefinition car,
@@ -51,7 +51,7 @@ namespace MimeLin.Simulation.Sweep
                 0.75f,
                 0.95f,
                 0.4f,
-                SteeringComposition.FastestWins,
+                SteeringComposition.Blend,
                 0.75f);
 
             var state = new SteeringAssist.State();
@@ -263,7 +263,7 @@ namespace MimeLin.Simulation.Sweep
             for (int t = 0; t < 480; t++)
             {
                 var input = new CarInput(0.5f, throttle, 0f, 0f);
-                state = CarSimulation.Step(ref state, ref input, ref context, ref telemetry);
+                state = CarSimulation.Step(ref state, ref input, ref context, out telemetry);
                 float slip = DriverPerception.BodySlipDegrees(state);
                 peakDegrees = Mathf.Max(peakDegrees, Mathf.Abs(slip));
                 if (Mathf.Abs(slip) > 90f)

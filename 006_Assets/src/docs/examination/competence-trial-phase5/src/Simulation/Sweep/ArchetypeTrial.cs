@@ -80,8 +80,8 @@ namespace MimeLin.Simulation.Sweep
         // the graded loss for a reason the component breakdown cannot show.
         public static TractionControlLevel AidTraction = TractionControlLevel.Off;
         public static SteeringAssist.Settings AidSteering = new SteeringAssist.Settings(
-            SteeringAssistLevel.High, 1.4f, 1f, 0.75f,
-            0.95f, 0.4f, SteeringComposition.GripAndYawReference, 0.75f);
+            SteeringAssistLevel.Strong, 1.4f, 1f, 0.75f,
+            0.95f, 0.4f, SteeringComposition.Reference, 0.75f);
 
         // Off by default so Run drives without assists and the existing
         // suite's numbers cannot move.
@@ -106,8 +106,8 @@ namespace MimeLin.Simulation.Sweep
             // Genome-driven parameters reach the driver through its full
             // constructor.
             var driver = new CourseDriver(car, route, skill, dt,
-                minSpeed: 22f, courseState: null,
-                intent: genome.Intent(dt),
+                maximumMetersPerSecond: 22f, sense: null,
+                drift: genome.Intent(dt),
                 lookaheadSeconds: genome.LookaheadSeconds,
                 lateralMargin: genome.LateralMargin,
                 reachMeters: genome.ReachMeters,
