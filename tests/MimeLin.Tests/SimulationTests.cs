@@ -1,6 +1,7 @@
 using MimeLin.Core;
 using MimeLin.Simulation;
 using MimeLin.Simulation.Conformance;
+using MimeLin.Simulation.Driver;
 using MimeLin.Simulation.Dyno;
 using MimeLin.Simulation.Paint;
 using MimeLin.Vehicle.Config;
@@ -29,6 +30,24 @@ namespace MimeLin.Tests
             Assert.True(match.GetState(0).Position.z > 3f, $"position {match.GetState(0).Position}");
             Assert.True(first > 0 && paint.Grid.CellsOwnedBy(CellOwner.Blue) > first, $"{first} then {paint.Grid.CellsOwnedBy(CellOwner.Blue)}");
             Assert.Equal(0, paint.Grid.CellsOwnedBy(CellOwner.Red));
+        }
+
+        [Fact]
+        public void SurfaceCorridorDriverMovesAPresetCarInTheArena()
+        {
+            VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.Japan);
+            var ground = new FlatGroundProbe();
+            var context = SimulationContext.Standard(car, ground);
+            var driver = new SurfaceCorridorDriver(car, DriverSkill.Default, context.DeltaTime);
+            CarState state = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
+            for (int i = 0; i < 300; i++)
+            {
+                CarInput input = driver.Drive(in state, ground);
+                state = CarSimulation.Step(in state, in input, in context);
+            }
+
+            Assert.True(driver.LastReading.HasCorridor && driver.LastTargetMetersPerSecond > 0f, driver.LastReading.ToString());
+            Assert.True(state.Position.magnitude > 10f, $"position {state.Position}");
         }
 
         [Fact]
