@@ -122,6 +122,12 @@ namespace UnityEngine
                 if (GetComponent(required.Type) == null) AddComponent(required.Type);
             var component = (Component)Activator.CreateInstance(type, true);
             component._gameObject = this;
+            if (component is Transform replacement && Components.Count > 0)
+            {
+                transform.HandOver(replacement);
+                Components[0] = replacement;
+                return replacement;
+            }
             Components.Add(component);
             if (component is MonoBehaviour mb) PlayerLoop.Register(mb);
             return component;

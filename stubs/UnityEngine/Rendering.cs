@@ -195,6 +195,8 @@ namespace UnityEngine
         public float depth { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public float aspect => (float)Screen.width / Screen.height;
+        public void Render() { }
+        public void SubmitRenderRequest<RequestData>(RequestData renderRequest) { }
     }
 
     public class Light : Behaviour

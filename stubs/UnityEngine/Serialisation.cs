@@ -1,6 +1,6 @@
 // Stands in for Unity's PlayerPrefs, JsonUtility, TextAsset and Resources (UnityEngine). PlayerPrefs persist
 // to a JSON file under Application.persistentDataPath; JsonUtility hands on to Newtonsoft.Json with Unity's
-// field rules; Resources reads the project's Resources folders from disk.
+// field rules; Resources reads the project's Resources folders from disk (AudioClips from .wav files).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -173,10 +173,40 @@ namespace UnityEngine
                 asset.name = Path.GetFileName(path);
                 return asset;
             }
+            if (type == typeof(AudioClip))
+            {
+                string file = Find(path, ".wav");
+                return file == null ? null : ReadWave(File.ReadAllBytes(file), Path.GetFileName(path));
+            }
             return null;
         }
 
-        public static T GetBuiltinResource<T>(string path) where T : Object => null;
+        // A RIFF WAVE file of 16-bit PCM samples.
+        static AudioClip ReadWave(byte[] bytes, string name)
+        {
+            int channels = 1, frequency = 44100;
+            for (int at = 12; at + 8 <= bytes.Length; at += 8 + BitConverter.ToInt32(bytes, at + 4))
+            {
+                string id = System.Text.Encoding.ASCII.GetString(bytes, at, 4);
+                if (id == "fmt ")
+                {
+                    channels = BitConverter.ToInt16(bytes, at + 10);
+                    frequency = BitConverter.ToInt32(bytes, at + 12);
+                }
+                else if (id == "data")
+                {
+                    var data = new float[Math.Min(BitConverter.ToInt32(bytes, at + 4), bytes.Length - at - 8) / 2];
+                    for (int i = 0; i < data.Length; i++) data[i] = BitConverter.ToInt16(bytes, at + 8 + 2 * i) / 32768f;
+                    AudioClip clip = AudioClip.Create(name, data.Length / channels, channels, frequency, false);
+                    clip.SetData(data, 0);
+                    return clip;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>A built-in Font (Unity's LegacyRuntime.ttf) by its name; no other built-in resource.</summary>
+        public static T GetBuiltinResource<T>(string path) where T : Object => typeof(T) == typeof(Font) ? (T)(Object)new Font(path) : null;
         public static void UnloadAsset(Object asset) { }
     }
 }

@@ -45,6 +45,21 @@ namespace UnityEngine
 
         static float Divide(float a, float b) => b == 0f ? a : a / b;
 
+        /// <summary>Puts another transform in this one's place (AddComponent of a RectTransform replaces the Transform).</summary>
+        internal void HandOver(Transform to)
+        {
+            to.localPosition = localPosition;
+            to.localRotation = localRotation;
+            to.localScale = localScale;
+            to._parent = _parent;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(this)] = to;
+            foreach (Transform child in Children) child._parent = to;
+            to.Children.AddRange(Children);
+            Children.Clear();
+            _parent = null;
+            _destroyed = true;
+        }
+
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;

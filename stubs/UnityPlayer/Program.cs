@@ -1,15 +1,19 @@
 // Stands in for the Unity player (the host): runs the [RuntimeInitializeOnLoadMethod] methods, "loads" a scene by
 // creating what it would hold (scenes are not written), then runs frames in real time until Application.Quit,
 // passing its exit code on. The input script (--input FILE) has one step a line: `<seconds> key <keyName> down|up`,
-// `<seconds> quit`.
+// `<seconds> click <button caption or name>`, `<seconds> screen` (prints the active UI), `<seconds> quit`.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 static class Program
 {
@@ -37,6 +41,7 @@ static class Program
             return 2;
         }
 
+        SceneManager.ActiveName = scene;
         var game = typeof(MimeLin.Core.MobileFrameBudget).Assembly;
         PlayerLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
         load(args);
@@ -64,8 +69,39 @@ static class Program
         switch (words[1])
         {
             case "key": Keyboard.current.SetKey(words[2], words[3] == "down"); break;
+            case "click": Click(string.Join(" ", words.Skip(2))); break;
+            case "screen":
+                foreach (Canvas canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None))
+                    if (canvas.transform.parent?.GetComponentInParent<Canvas>() == null) Print(canvas.transform, 0);
+                break;
             case "quit": Application.Quit(); break;
             default: Console.Error.WriteLine($"input script: unknown step '{string.Join(" ", words)}'"); break;
         }
+    }
+
+    static string Caption(Button button) => button.GetComponentInChildren<Text>()?.text ?? button.name;
+
+    /// <summary>Clicks the first active, interactable button showing the caption, or named so.</summary>
+    static void Click(string caption)
+    {
+        Button button = Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+            .FirstOrDefault(b => b.interactable && (b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text == caption) || b.name == caption));
+        if (button == null) Console.Error.WriteLine($"input script: no active button '{caption}'");
+        else button.onClick.Invoke();
+    }
+
+    /// <summary>Prints the active UI under a canvas: texts, button captions, slider values and field texts, by depth.</summary>
+    static void Print(Transform node, int depth)
+    {
+        if (!node.gameObject.activeInHierarchy) return;
+        string pad = new string(' ', 2 * depth), line = null;
+        if (node.GetComponent<Canvas>() is Canvas canvas && canvas.enabled) line = $"canvas {node.name}";
+        else if (node.GetComponent<Button>() is Button button && button.enabled) line = $"[{Caption(button)}]" + (button.interactable ? "" : " (off)");
+        else if (node.GetComponent<Slider>() is Slider slider && slider.enabled) line = $"{node.name} = {slider.value.ToString(CultureInfo.InvariantCulture)}";
+        else if (node.GetComponent<InputField>() is InputField field && field.enabled) line = $"{node.name}: \"{field.text}\"";
+        else if (node.GetComponent<Text>() is Text text && text.enabled && text.text.Length > 0) line = text.text.Replace("\n", " | ");
+        if (line != null) Console.WriteLine(pad + line);
+        if (node.GetComponent<Button>() != null || node.GetComponent<InputField>() != null) return;
+        for (int i = 0; i < node.childCount; i++) Print(node.GetChild(i), depth + 1);
     }
 }

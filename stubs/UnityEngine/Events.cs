@@ -1,0 +1,44 @@
+// Stands in for Unity's events (UnityEngine.Events: UnityEvent, UnityEvent<T>, UnityAction): runtime listeners
+// only, called in the order they were added.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public abstract class UnityEventBase
+    {
+        readonly List<Delegate> _listeners = new List<Delegate>();
+
+        protected void Add(Delegate listener) => _listeners.Add(listener);
+        protected void Remove(Delegate listener) => _listeners.Remove(listener);
+        protected Delegate[] Listeners => _listeners.ToArray();
+        public void RemoveAllListeners() => _listeners.Clear();
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => Add(call);
+        public void RemoveListener(UnityAction call) => Remove(call);
+
+        public void Invoke()
+        {
+            foreach (Delegate listener in Listeners) ((UnityAction)listener)();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => Add(call);
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (Delegate listener in Listeners) ((UnityAction<T0>)listener)(arg0);
+        }
+    }
+}
