@@ -345,7 +345,7 @@ namespace MimeLin.Client.Presentation
                 ? _session.Connection.Slot
                 : -1);
 
-            if (room.Phase == RoomPhase.Starting)
+            if (room.Phase == RoomPhase.Countdown)
             {
                 _countdownSeconds = room.CountdownMilliseconds / 1000f;
                 _countdown.Show(_countdownSeconds);

@@ -205,7 +205,7 @@ namespace MimeLin.Client.Session
             Territory.Clear();
             Territory.AdoptRevision(0);
             NeedsTerritoryRecovery = Territory.Checksum() != state.TerritoryChecksum;
-            RecoveryReason = state.Reason == FullStateReason.None ? FullStateReason.Unspecified : state.Reason;
+            RecoveryReason = state.Reason == FullStateReason.Unspecified ? FullStateReason.Unspecified : state.Reason;
             _seenEvents.Clear();
             _seenEventOrder.Clear();
             LastFullState = state;

@@ -205,7 +205,7 @@ namespace MimeLin.Client.Presentation
 
             switch (_connection.Room.Phase)
             {
-                case RoomPhase.Setup:
+                case RoomPhase.AcceptingPlayers:
                     return MatchReadiness.WaitingForPlayers;
                 case RoomPhase.Countdown:
                     return MatchReadiness.Starting;
@@ -515,8 +515,8 @@ namespace MimeLin.Client.Presentation
             switch (reason)
             {
                 case StartRefusedReason.NotHost: return "só o anfitrião começa";
-                case StartRefusedReason.TeamsNotReady: return "ainda faltam jogadores";
-                case StartRefusedReason.NotLoaded: return "alguém ainda está carregando";
+                case StartRefusedReason.NotEnoughPlayers: return "ainda faltam jogadores";
+                case StartRefusedReason.NotReady: return "alguém ainda está carregando";
                 case StartRefusedReason.WrongPhase: return "a partida já começou";
                 default: return "o servidor recusou";
             }
@@ -526,11 +526,11 @@ namespace MimeLin.Client.Presentation
         {
             switch (reason)
             {
-                case TeamRefusedReason.Full:
+                case TeamRefusedReason.TeamFull:
                     return "Esse time está cheio.";
                 case TeamRefusedReason.WrongPhase:
                     return "O time só muda antes da partida começar.";
-                case TeamRefusedReason.SameTeam:
+                case TeamRefusedReason.AlreadyOnTeam:
                     return "Você já está nesse time.";
                 default:
                     return "O servidor recusou a troca de time.";

@@ -122,7 +122,7 @@ namespace MimeLin.Client.Session
             }
 
             RefreshNeighbours(nowSeconds);
-            _car.SetHeldOnGrid(_connection.Room.Phase == RoomPhase.Grid);
+            _car.SetHeldOnGrid(_connection.Room.Phase == RoomPhase.Countdown);
 
             _accumulatorSeconds += deltaSeconds;
 

@@ -349,7 +349,7 @@ namespace MimeLin.Client.Session
                     break;
 
                 case PacketType.Disconnect:
-                case PacketType.Kick:
+                case PacketType.ServerShutdown:
                     Fail(DisconnectPayload.Read(ref reader).Reason);
                     break;
             }

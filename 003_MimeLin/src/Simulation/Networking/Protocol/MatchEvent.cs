@@ -13,6 +13,11 @@ namespace MimeLin.Networking.Protocol
         Good = 3,
         ContinueAsked = 4,
         Reset = 5,
+        /// <summary>The match state changed; Value is the new state.</summary>
+        LifecycleChanged = 6,
+        Join = 7,
+        Reconnect = 8,
+        Disconnect = 9,
     }
 
     public readonly struct MatchEvent
@@ -43,7 +48,7 @@ namespace MimeLin.Networking.Protocol
         public static MatchEvent Read(ref PacketReader reader)
         {
             byte rawType = reader.ReadByte();
-            var type = rawType <= (byte)MatchEventType.ContinueAsked ? (MatchEventType)rawType : MatchEventType.None;
+            var type = rawType <= (byte)MatchEventType.Disconnect ? (MatchEventType)rawType : MatchEventType.None;
             return new MatchEvent(type, reader.ReadByte(), reader.ReadByte(), reader.ReadUInt());
         }
     }

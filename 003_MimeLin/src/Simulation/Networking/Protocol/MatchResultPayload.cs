@@ -81,7 +81,7 @@ namespace MimeLin.Networking.Protocol
             byte winner = reader.ReadByte();
             uint blueCells = reader.ReadUInt();
             uint redCells = reader.ReadUInt();
-            int count = Math.Min(reader.ReadByte(), MaxPlayers);
+            int count = Math.Min((int)reader.ReadByte(), MaxPlayers);
             var players = new PlayerAreaEntry[count];
             for (int i = 0; i < count; i++)
                 players[i] = new PlayerAreaEntry(reader.ReadByte(), reader.ReadByte(), reader.ReadUInt());

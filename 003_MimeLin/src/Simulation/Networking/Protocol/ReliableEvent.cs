@@ -17,6 +17,16 @@ namespace MimeLin.Networking.Protocol
         EnterVehicle = 8,
         ExitVehicle = 9,
         TileReady = 10,
+        RoomState = 11,
+        SeatCars = 12,
+        TeamRefused = 13,
+        StartRefused = 14,
+        MatchResult = 15,
+        TeamRequest = 16,
+        StartRequest = 17,
+        BotRequest = 18,
+        Ready = 19,
+        RecoveryRequest = 20,
     }
 
     /// <summary>
@@ -33,7 +43,7 @@ namespace MimeLin.Networking.Protocol
         public static ReliableEventType ReadHeader(ref PacketReader reader)
         {
             byte raw = reader.ReadByte();
-            return raw <= (byte)ReliableEventType.TileReady ? (ReliableEventType)raw : ReliableEventType.None;
+            return raw <= (byte)ReliableEventType.RecoveryRequest ? (ReliableEventType)raw : ReliableEventType.None;
         }
     }
 

@@ -457,7 +457,7 @@ namespace MimeLin.Server
             var eventType = ReliableEvent.ReadHeader(ref reader);
             if (!peer.IsAuthenticated) return;
 
-            if (eventType == ReliableEventType.FullStateRequest)
+            if (eventType == ReliableEventType.RecoveryRequest)
             {
                 // The requested reason rides in the packet so the log says why the peer
                 // asked; an absent or unknown value falls back to an explicit request.
@@ -473,11 +473,11 @@ namespace MimeLin.Server
                     ("player_id", peer.PlayerId), ("reason", FullStateReasons.NameOf(reason)));
                 SendFullState(peer, reason);
             }
-            else if (eventType == ReliableEventType.TeamChoice)
+            else if (eventType == ReliableEventType.TeamRequest)
             {
                 HandleTeamChoice(peer, ref reader);
             }
-            else if (eventType == ReliableEventType.AddBot)
+            else if (eventType == ReliableEventType.BotRequest)
             {
                 var refusal = _match.RequestBot(peer.PlayerId, _nowSeconds);
                 if (refusal == MatchServer.BotRefusal.Granted)
@@ -486,7 +486,7 @@ namespace MimeLin.Server
                     BroadcastRoomState(force: true);
                 }
             }
-            else if (eventType == ReliableEventType.ReadyState)
+            else if (eventType == ReliableEventType.Ready)
             {
                 var ready = reader.Remaining >= 1 && reader.ReadByte() != 0;
                 if (_match.ReportReady(peer.PlayerId, ready, _nowSeconds))
@@ -494,7 +494,7 @@ namespace MimeLin.Server
                     BroadcastRoomState(force: true);
                 }
             }
-            else if (eventType == ReliableEventType.StartMatch)
+            else if (eventType == ReliableEventType.StartRequest)
             {
                 var refusal = _match.RequestStart(peer.PlayerId, _nowSeconds);
                 if (refusal == MatchServer.StartRefusal.Granted)
@@ -743,7 +743,7 @@ namespace MimeLin.Server
             foreach (var peer in _peers.Values)
             {
                 if (!peer.IsAuthenticated || peer.IsClosing) continue;
-                Send(peer, PacketType.Snapshot, DeliveryChannel.UnreliableSequenced,
+                Send(peer, PacketType.WorldSnapshot, DeliveryChannel.UnreliableSequenced,
                     (ref PacketWriter writer) => _snapshot.Write(ref writer));
             }
 

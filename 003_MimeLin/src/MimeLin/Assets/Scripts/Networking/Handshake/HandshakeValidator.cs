@@ -26,7 +26,7 @@ namespace MimeLin.Networking.Handshake
         }
 
         public static HandshakeChallengeResult Challenged(string playerId, ConnectChallengePayload challenge) =>
-            new HandshakeChallengeResult(HandshakeOutcome.SendChallenge, challenge, DisconnectReason.Unknown, playerId);
+            new HandshakeChallengeResult(HandshakeOutcome.SendChallenge, challenge, DisconnectReason.None, playerId);
 
         public static HandshakeChallengeResult Rejected(string playerId, DisconnectReason reason) =>
             new HandshakeChallengeResult(HandshakeOutcome.Reject, default, reason, playerId);
@@ -50,7 +50,7 @@ namespace MimeLin.Networking.Handshake
         }
 
         public static HandshakeAuthenticationResult Accepted(string playerId) =>
-            new HandshakeAuthenticationResult(HandshakeOutcome.Accept, DisconnectReason.Unknown, playerId);
+            new HandshakeAuthenticationResult(HandshakeOutcome.Accept, DisconnectReason.None, playerId);
 
         public static HandshakeAuthenticationResult Rejected(string playerId, DisconnectReason reason) =>
             new HandshakeAuthenticationResult(HandshakeOutcome.Reject, reason, playerId);

@@ -252,7 +252,7 @@ namespace MimeLin.Networking.Transport
                     return;
                 }
 
-                bool reliable = channel == DeliveryChannel.ReliableSequenced;
+                bool reliable = channel == DeliveryChannel.ReliableOrdered;
                 _link._sentCount++;
 
                 // Unreliable traffic is subject to loss; reliable traffic never is.

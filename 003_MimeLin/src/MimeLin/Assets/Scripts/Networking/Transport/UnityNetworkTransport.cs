@@ -165,7 +165,7 @@ namespace MimeLin.Networking.Transport
                 return;
             }
 
-            NetworkPipeline pipeline = channel == DeliveryChannel.ReliableSequenced
+            NetworkPipeline pipeline = channel == DeliveryChannel.ReliableOrdered
                 ? _reliablePipeline
                 : _unreliablePipeline;
 

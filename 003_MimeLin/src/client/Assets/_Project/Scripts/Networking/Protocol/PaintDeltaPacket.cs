@@ -1,4 +1,5 @@
 using MimeLin.Simulation;
+using MimeLin.Simulation.Paint;
 namespace MimeLin.Networking.Protocol
 {
     /// <summary>Run-length encoding of per-cell owners. Runs are capped at 65535 cells.</summary>
@@ -55,7 +56,7 @@ namespace MimeLin.Networking.Protocol
             {
                 int length = reader.ReadUShort();
                 byte owner = reader.ReadByte();
-                if (owner > (byte)PaintTeam.Blue)
+                if (owner > (byte)CellOwner.Red)
                 {
                     throw new MalformedPacketException($"Cell owner {owner} is not a team.");
                 }
@@ -80,7 +81,7 @@ namespace MimeLin.Networking.Protocol
                 byte owner = reader.ReadByte();
 
                 // Check before writing: a hostile stream must never overrun the block.
-                if (owner > (byte)PaintTeam.Blue)
+                if (owner > (byte)CellOwner.Red)
                 {
                     throw new MalformedPacketException($"Cell owner {owner} is not a team.");
                 }
