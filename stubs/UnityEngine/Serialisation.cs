@@ -1,6 +1,7 @@
 // Stands in for Unity's PlayerPrefs, JsonUtility, TextAsset and Resources (UnityEngine). PlayerPrefs persist
 // to a JSON file under Application.persistentDataPath; JsonUtility hands on to Newtonsoft.Json with Unity's
-// field rules; Resources reads the project's Resources folders from disk (AudioClips from .wav files).
+// field rules; Resources reads the project's Resources folders from disk (AudioClips from .wav files; an asset's
+// reference to another asset is written as its Resources path).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,17 +74,43 @@ namespace UnityEngine
             JsonConvert.PopulateObject(json, objectToOverwrite, Settings);
         }
 
+        // A Resources asset: a field holding another Unity object is written as that object's Resources path
+        // (the plain stand-in of the GUID by which Unity's asset files reference other assets).
+        static readonly JsonSerializerSettings AssetSettings = new JsonSerializerSettings
+        {
+            ContractResolver = new UnityContractResolver { AssetPaths = true },
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
+        };
+
+        internal static object FromAsset(string json, Type type)
+        {
+            object obj = ScriptableObject.CreateInstance(type);
+            JsonConvert.PopulateObject(json, obj, AssetSettings);
+            return obj;
+        }
+
+        sealed class AssetPath : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) => true;
+            public override bool CanWrite => false;
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
+                reader.Value is string path ? Resources.Load(path, objectType) : null;
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();
+        }
+
         // Unity serialises public fields and [SerializeField] private fields, never properties, nor [NonSerialized]
         // fields, nor references to other Unity objects.
         sealed class UnityContractResolver : DefaultContractResolver
         {
+            public bool AssetPaths;
+
             protected override List<MemberInfo> GetSerializableMembers(Type objectType)
             {
                 var members = new List<MemberInfo>();
                 for (Type t = objectType; t != null && t != typeof(object) && t != typeof(Object); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly
-                            && !typeof(Object).IsAssignableFrom(f.FieldType) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                            && (AssetPaths || !typeof(Object).IsAssignableFrom(f.FieldType)) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
                             members.Add(f);
                 return members;
             }
@@ -92,6 +119,7 @@ namespace UnityEngine
             {
                 JsonProperty property = base.CreateProperty(member, memberSerialization);
                 property.Readable = property.Writable = true;
+                if (AssetPaths && typeof(Object).IsAssignableFrom(property.PropertyType)) property.Converter = new AssetPath();
                 return property;
             }
 
@@ -169,7 +197,7 @@ namespace UnityEngine
             {
                 string file = Find(path, ".asset.json", ".json");
                 if (file == null) return null;
-                var asset = (Object)JsonUtility.FromJson(File.ReadAllText(file), type);
+                var asset = (Object)JsonUtility.FromAsset(File.ReadAllText(file), type);
                 asset.name = Path.GetFileName(path);
                 return asset;
             }

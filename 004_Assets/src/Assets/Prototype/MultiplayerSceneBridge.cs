@@ -77,12 +77,12 @@ namespace MimeLin.Prototype
                 float rpm01 = Rpm01(rpm);
                 var state = new VehicleAudioState(
                     rpm, rpm01,
-                    rearDriveLoad01: load, rearBrakeLoad01: load,
-                    gear: 0, kph: 0f,
-                    frontSlipWatts: frontSlipWatts, rearSlipWatts: rearSlipWatts,
+                    throttle: load, strain: load,
+                    gear: 0, speed: 0f,
+                    frontSlipPower: frontSlipWatts, rearSlipPower: rearSlipWatts,
                     frontLateralRatio: frontLateralRatio, rearLateralRatio: rearLateralRatio,
-                    throttle: 1f, surface01: 1f,
-                    flat: false);
+                    frontGrip: 1f, rearGrip: 1f,
+                    airborne: false);
                 Voice.PushState(ref state, Time.deltaTime);
             }
             float Rpm01(float rpm)
@@ -230,7 +230,7 @@ namespace MimeLin.Prototype
                 car.Voice = car.Instance.Root.AddComponent<VehicleAudioSynth>();
                 car.Voice.Bind(car.Instance.Controller,
                     car.Instance.Definition != null ? car.Instance.Definition.Id : null,
-                    intensity: isLocalPlayer ? 0.200f : 0.850f);
+                    spatialBlend: isLocalPlayer ? 0.200f : 0.850f);
             }
             // The body is driven by snapshots, so its own controller stays off.
             if (car.Instance?.Controller != null)
