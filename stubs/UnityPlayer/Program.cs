@@ -21,6 +21,8 @@ static class Program
     {
         // An empty scene: nothing but the [RuntimeInitializeOnLoadMethod] methods.
         ["empty"] = args => { },
+        // The dedicated server's scene: one object holding DedicatedServerBootstrap (AC_MODE picks server or benchmark).
+        ["server"] = args => new GameObject("DedicatedServer").AddComponent<MimeLin.Server.DedicatedServerBootstrap>(),
     };
 
     static int Main(string[] args)

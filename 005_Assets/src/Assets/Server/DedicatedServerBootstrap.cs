@@ -56,7 +56,7 @@ namespace MimeLin.Server
 
             _vehicle = VehiclePresets.CreateInstance(VehiclePresets.Japan);
             _match = new MatchServer(_configuration, _vehicle, _log);
-            if (!_match.Start())
+            if (!_match.Start(_nowSeconds))
             {
                 return false;
             }

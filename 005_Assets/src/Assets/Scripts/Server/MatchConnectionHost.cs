@@ -444,9 +444,9 @@ namespace MimeLin.Server
             var pong = new PongPayload(
                 ping.ClientSendTimestampMilliseconds,
                 serverReceiveTimestampMilliseconds: _nowMilliseconds,
-                serverTransmitTimestampMilliseconds: _nowMilliseconds,
+                serverSendTimestampMilliseconds: _nowMilliseconds,
                 serverTick: _match.Simulation.CurrentTick.Value,
-                acknowledgedClientSequence: ping.ClientSequence);
+                echoedClientSequence: ping.ClientSequence);
 
             Send(peer, PacketType.Pong, DeliveryChannel.UnreliableSequenced,
                 (ref PacketWriter writer) => pong.Write(ref writer));
@@ -695,17 +695,17 @@ namespace MimeLin.Server
             return new RoomStatePayload(
                 joinCode: _match.Configuration.JoinCode,
                 hostSlot: hostSession != null ? (byte)hostSession.Slot : (byte)255,
-                blueSeatMask: _match.Teams.SeatMaskOf(TeamId.Blue),
-                redSeatMask: _match.Teams.SeatMaskOf(TeamId.Red),
-                readySeatMask: _match.ReadySeatMask(),
-                botSeatMask: _match.BotSeatMask(),
+                blueSeats: _match.Teams.SeatMaskOf(TeamId.Blue),
+                redSeats: _match.Teams.SeatMaskOf(TeamId.Red),
+                readySeats: _match.ReadySeatMask(),
+                botSeats: _match.BotSeatMask(),
                 minimumPlayers: (byte)_match.Configuration.MinimumPlayers,
-                capacity: (byte)_match.Capacity,
-                lifecycle: (byte)_match.Lifecycle.State,
-                countdownRemainingMilliseconds: (ushort)Math.Clamp(
+                maximumPlayers: (byte)_match.Capacity,
+                lifecycleState: (byte)_match.Lifecycle.State,
+                countdownMilliseconds: (ushort)Math.Clamp(
                     _match.CountdownRemainingSeconds * 1000d, 0d, ushort.MaxValue),
-                youAreHost: _match.IsHost(peer.PlayerId),
-                canStart: _match.CanStartNow);
+                recipientIsHost: _match.IsHost(peer.PlayerId),
+                canStartNow: _match.CanStartNow);
         }
 
         void HandleDisconnect(PeerConnection peer, ref PacketReader reader)

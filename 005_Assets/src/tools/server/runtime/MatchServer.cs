@@ -554,7 +554,7 @@ namespace MimeLin.Server
         }
 
         public bool IsReady =>
-            Lifecycle.State != MatchState.NotStarted &&
+            Lifecycle.State != MatchState.Allocating &&
             Lifecycle.State != MatchState.Starting &&
             Lifecycle.State != MatchState.StartFailed &&
             Configuration.IsValid &&
@@ -1161,7 +1161,7 @@ namespace MimeLin.Server
             Math.Max(0, Teams.IndexWithinTeam(slot)) * 2 + (team == TeamId.Red ? 1 : 0);
 
         private static ArenaSpawnSide SideOf(TeamId team) =>
-            team == TeamId.Red ? ArenaSpawnSide.Far : ArenaSpawnSide.Near;
+            team == TeamId.Red ? ArenaSpawnSide.East : ArenaSpawnSide.West;
 
         /// <summary>
         /// The pad a team's cars stand on — the arena's own, in world metres.

@@ -89,7 +89,7 @@ namespace MimeLin.Server
             _profiler.End();
 
             foreach (MatchServer room in _rooms)
-                PaintedCells += room.Paint.Grid.CellsOwnedBy(CellOwner.Home) + room.Paint.Grid.CellsOwnedBy(CellOwner.Away);
+                PaintedCells += room.Paint.Grid.CellsOwnedBy(CellOwner.Blue) + room.Paint.Grid.CellsOwnedBy(CellOwner.Red);
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace MimeLin.Server
 
                 for (int b = 0; b < bots.Length; b++)
                 {
-                    Input input = bots[b].Sample(room.ElapsedMatchSeconds);
+                    CarInput input = bots[b].Sample(room.ElapsedMatchSeconds);
                     room.SubmitInput("bot-" + r + "-" + b, room.Simulation.CurrentTick.Next, input, now);
                 }
                 if (measure)
