@@ -58,6 +58,12 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in Live()) Send(mb, "LateUpdate");
         }
 
+        /// <summary>Sends OnApplicationQuit to the behaviours, as the player does before it closes.</summary>
+        public static void Quitting()
+        {
+            foreach (MonoBehaviour mb in Behaviours.ToArray()) Send(mb, "OnApplicationQuit");
+        }
+
         /// <summary>Destroys every object and forgets the quit request (a new scene, or a test's clean start).</summary>
         public static void Reset()
         {

@@ -62,6 +62,7 @@ static class Program
             double wait = last + 1.0 / rate - clock.Elapsed.TotalSeconds;
             if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
         }
+        PlayerLoop.Quitting();
         PlayerPrefs.Save();
         return PlayerLoop.ExitCode;
     }
