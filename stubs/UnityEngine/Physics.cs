@@ -67,5 +67,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
     }
 }

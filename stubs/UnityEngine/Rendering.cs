@@ -1,6 +1,6 @@
 // Stands in for Unity's rendering types (UnityEngine: Shader, Material, Mesh, MeshFilter, Renderer, textures,
-// Camera, Light, Gizmos, Graphics; UnityEngine.Rendering: CommandBuffer): plain, they keep what is set and
-// draw nothing. Shader.Find finds no shader, as a build without the project's shaders would.
+// Camera, Light, RenderSettings, GL, Gizmos, Graphics; UnityEngine.Rendering: CommandBuffer): plain, they keep what is
+// set and draw nothing (a camera's render only clears its target to its background). Shader.Find finds no shader, as a build without the project's shaders would.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -13,12 +13,14 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
+    public enum LightmapBakeType { Mixed = 1, Baked = 2, Realtime = 4 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
         public static Shader Find(string name) => null;
+        public bool isSupported => false;
 
         public static int PropertyToID(string name)
         {
@@ -45,6 +47,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public bool enableInstancing { get; set; }
+        public int passCount => 0;
+        public bool SetPass(int pass) => false;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
@@ -132,6 +136,7 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public bool isVisible => false;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
@@ -161,6 +166,18 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
 
         public void SetPixels32(Color32[] colors) => colors.CopyTo(_pixels, 0);
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        {
+            for (int row = 0; row < blockHeight; row++)
+                System.Array.Copy(colors, row * blockWidth, _pixels, (y + row) * width + x, blockWidth);
+        }
+
+        /// <summary>Reads the active render texture, which holds only the colour its camera cleared it to.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            Color32 fill = RenderTexture.active != null ? RenderTexture.active.Cleared : default(Color32);
+            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = fill;
+        }
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => _pixels[y * width + x];
@@ -173,8 +190,14 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format) => new RenderTexture(width, height, depth, format);
+        public static void ReleaseTemporary(RenderTexture temporary) { }
+        internal Color32 Cleared;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public Experimental.Rendering.GraphicsFormat graphicsFormat => Experimental.Rendering.GraphicsFormat.R8G8B8A8_UNorm;
         public bool Create() => true;
         public void Release() { }
         public bool IsCreated() => true;
@@ -195,7 +218,10 @@ namespace UnityEngine
         public float depth { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public float aspect => (float)Screen.width / Screen.height;
-        public void Render() { }
+        public void Render()
+        {
+            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) targetTexture.Cleared = backgroundColor;
+        }
         public void SubmitRenderRequest<RequestData>(RequestData renderRequest) { }
     }
 
@@ -206,6 +232,37 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public float shadowBias { get; set; } = 0.05f;
+        public float shadowNormalBias { get; set; } = 0.4f;
+        public LightBakingOutput bakingOutput { get; set; }
+    }
+
+    public struct LightBakingOutput
+    {
+        public LightmapBakeType lightmapBakeType;
+        public bool isBaked;
+    }
+
+    public static class RenderSettings
+    {
+        public static Rendering.AmbientMode ambientMode { get; set; }
+        public static Color ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; }
+        public static Color ambientGroundColor { get; set; }
+        public static float ambientIntensity { get; set; } = 1f;
+        public static bool fog { get; set; }
+    }
+
+    public static class GL
+    {
+        public const int LINES = 1;
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
+        public static void Begin(int mode) { }
+        public static void End() { }
+        public static void Color(Color c) { }
+        public static void Vertex(Vector3 v) { }
     }
 
     public static class Gizmos
@@ -258,6 +315,9 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
 
     public class CommandBuffer
@@ -271,4 +331,9 @@ namespace UnityEngine.Rendering
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 projection) { }
         public void Release() { }
     }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8 }
 }

@@ -1,5 +1,5 @@
 // Stands in for Unity's runtime services (UnityEngine.Time, Application, Debug, Screen, SystemInfo,
-// QualitySettings): plain values a headless player would report; Debug writes to standard output.
+// QualitySettings, FrameTimingManager): plain values a headless player would report; Debug writes to standard output.
 using System;
 using System.IO;
 
@@ -107,6 +107,19 @@ namespace UnityEngine
         public static string[] names { get; } = { "Low", "Medium", "High" };
         public static int GetQualityLevel() => _level;
         public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => _level = index;
+    }
+
+    public struct FrameTiming
+    {
+        public double cpuFrameTime;
+        public double gpuFrameTime;
+    }
+
+    /// <summary>No device timings are captured: GetLatestTimings reports none, as an unsupported device does.</summary>
+    public static class FrameTimingManager
+    {
+        public static void CaptureFrameTimings() { }
+        public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
     }
 }
 

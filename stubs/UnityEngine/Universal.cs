@@ -13,7 +13,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public class UniversalRenderPipelineAsset : RenderPipelineAsset { }
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        public float renderScale { get; set; } = 1f;
+    }
 
     public static class UniversalRenderPipeline
     {

@@ -21,6 +21,9 @@ static class Program
     {
         // An empty scene: nothing but the [RuntimeInitializeOnLoadMethod] methods.
         ["empty"] = args => { },
+        // The game's scene: the prototype scene built in code with the preset cars; its objects start themselves.
+        ["main"] = args => MimeLin.Prototype.PrototypeSceneBuilder.BuildOrRepair(SceneManager.GetActiveScene(),
+            MimeLin.Vehicle.Config.VehiclePresets.All.Select(p => MimeLin.Vehicle.Config.VehiclePresets.CreateInstance(p)).ToList()),
     };
 
     static int Main(string[] args)

@@ -221,7 +221,7 @@ namespace MimeLin.Prototype
             {
                 Definition = definition,
                 Instance = PrototypeVehicleFactory.Build(
-                    definition, Vector3.zero, Quaternion.identity, transform, groundProbe: null, style: _visualStyle),
+                    definition, Vector3.zero, Quaternion.identity, transform, groundProbe: null, visualStyle: _visualStyle),
             };
             if (car.Instance?.Root != null)
             {

@@ -36,7 +36,7 @@ namespace MimeLin.Prototype
         [SerializeField] private int _initialVehicleIndex;
 
         [Tooltip("Which renderers stand in for the car. Presentation only.")]
-        [SerializeField] private VehicleVisualStyle _visualStyle = VehicleVisualStyle.Stylised;
+        [SerializeField] private VehicleVisualStyle _visualStyle = VehicleVisualStyle.Prototype;
 
         private PrototypeVehicleFactory.VehicleInstance _vehicle;
         private float _lastThrottle;
@@ -134,9 +134,9 @@ namespace MimeLin.Prototype
 
         public void ToggleVisualStyle()
         {
-            VisualStyle = _visualStyle == VehicleVisualStyle.Stylised
-                ? VehicleVisualStyle.Detailed
-                : VehicleVisualStyle.Stylised;
+            VisualStyle = _visualStyle == VehicleVisualStyle.Prototype
+                ? VehicleVisualStyle.Japan
+                : VehicleVisualStyle.Prototype;
         }
 
         public PaintApplicationResult LastPaintResult
@@ -209,7 +209,7 @@ namespace MimeLin.Prototype
         {
             TrackSurfaceMap map = track.SurfaceMap;
             if (map != null) return new TrackGroundProbe(map);
-            return new ArenaGroundProbe(null, track.Id == "arena");
+            return new FlatGroundProbe(runOffGrip: track.Id == "arena");
         }
 
         private const string TrackSurfaceName = "TrackSurface";
@@ -323,7 +323,7 @@ namespace MimeLin.Prototype
             _spawnPoint = spawnPoint;
             _arenaSizeMeters = arenaSizeMeters;
             _tileSizeMeters = tileSizeMeters;
-            if (_initialised) BindDependencies();
+            if (_initialised) { _initialised = false; EnsureInitialised(); }
         }
 
         private static VehicleVisualStyle VisualStyleFromCommandLine(VehicleVisualStyle fallback)
@@ -359,7 +359,7 @@ namespace MimeLin.Prototype
             if (_visualPaint != null && _teamController != null)
             {
                 Renderer surfaceRenderer = _visualPaint.GetComponent<Renderer>();
-                _visualPaint.Configure(surfaceRenderer, _teamController.Palette);
+                _visualPaint.Configure(surfaceRenderer, _teamController.Palette, _arenaSizeMeters);
                 _paintApplicator?.SetVisualSurface(_visualPaint);
             }
             if (_input != null)
@@ -591,7 +591,7 @@ namespace MimeLin.Prototype
                 ? TrackBarriers.Contain(trackMap, ref position, ref velocity, footprint,
                     state.Rotation.eulerAngles.y)
                 : ArenaLayout.Contain(ref position, ref velocity, footprint,
-                    state.Rotation.eulerAngles.y, ActiveTrack.HalfExtentMeters);
+                    state.Rotation.eulerAngles.y, wallHalfExtentMeters: ActiveTrack.HalfExtentMeters);
             if (!contained) return;
 
             state.Position = position;
@@ -605,7 +605,7 @@ namespace MimeLin.Prototype
         /// </summary>
         private void ResolveSpawn(out Vector3 position, out Quaternion rotation)
         {
-            int side = _teamController != null && _teamController.ActiveTeam == MimeLin.Paint.Ownership.PaintOwner.Second ? 1 : 0;
+            int side = _teamController != null && _teamController.ActiveTeam == MimeLin.Paint.Ownership.PaintOwner.TeamB ? 1 : 0;
             ArenaSpawnSide spawn = ArenaSpawn.SideOf(side);
             TrackSurfaceMap map = ActiveTrack.SurfaceMap;
             if (map != null)

@@ -54,7 +54,7 @@ namespace MimeLin.Prototype
         /// <summary>Which renderers the showroom car is built with. Must match the scene's.</summary>
         [Tooltip("Which renderers the showroom car is built with. Must match the scene's.")]
         [SerializeField]
-        private VehicleVisualStyle _visualStyle = VehicleVisualStyle.GameParts;
+        private VehicleVisualStyle _visualStyle = VehicleVisualStyle.Prototype;
 
         private Camera _camera;
         private Transform _stage;

@@ -119,7 +119,7 @@ namespace MimeLin.Prototype
             if (controls == null) return;
 
             controls.SteerAxis = Mathf.Sin(_elapsed * WeaveRadiansPerSecond);
-            controls.Set(VirtualControlAxis.Accelerate, 1f);
+            controls.Set(VirtualControlAxis.Throttle, 1f);
             controls.Set(VirtualControlAxis.Brake, 0f);
             controls.Set(VirtualControlAxis.Handbrake, 0f);
         }

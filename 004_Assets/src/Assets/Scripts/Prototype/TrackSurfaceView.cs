@@ -93,9 +93,9 @@ namespace MimeLin.Prototype
         {
             switch (surface)
             {
-                case SurfaceKind.Racing: return new Color32(58, 58, 62, 255);   // tarmac
-                case SurfaceKind.Red:    return new Color32(198, 62, 52, 255);  // kerb
-                case SurfaceKind.Chicane: return new Color32(74, 118, 60, 255);
+                case SurfaceKind.Asphalt: return new Color32(58, 58, 62, 255);   // tarmac
+                case SurfaceKind.Kerb:   return new Color32(198, 62, 52, 255);  // kerb
+                case SurfaceKind.Grass: return new Color32(74, 118, 60, 255);
                 default:                 return new Color32(38, 38, 42, 255);   // everything else
             }
         }
@@ -119,8 +119,8 @@ namespace MimeLin.Prototype
             _meshes.transform.SetParent(transform.parent, false);
 
             foreach (SurfaceKind surface in new[] {
-                SurfaceKind.Tarmac, SurfaceKind.Chicane, SurfaceKind.Gravel,
-                SurfaceKind.Grass, SurfaceKind.Sand, SurfaceKind.Racing })
+                SurfaceKind.RunoffAsphalt, SurfaceKind.PitLane, SurfaceKind.Dirt,
+                SurfaceKind.Grass, SurfaceKind.Asphalt })
             {
                 Mesh mesh = TrackMeshBuilder.BuildSurface(geometry, surface, $"SM_Track_{surface}");
                 if (mesh != null) Attach($"Surface_{surface}", mesh, set != null ? set.For(surface) : null);
@@ -133,7 +133,7 @@ namespace MimeLin.Prototype
             for (int i = 0; i < geometry.Kerbs.Count; i++)
             {
                 Mesh mesh = TrackMeshBuilder.BuildKerb(geometry.Kerbs[i], $"SM_Kerb_{i}");
-                if (mesh != null) Attach($"Kerb_{i}", mesh, set != null ? set.For(SurfaceKind.Red) : null);
+                if (mesh != null) Attach($"Kerb_{i}", mesh, set != null ? set.For(SurfaceKind.Kerb) : null);
             }
             for (int i = 0; i < geometry.Markers.Count; i++)
             {

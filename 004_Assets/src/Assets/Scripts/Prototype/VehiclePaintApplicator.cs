@@ -74,7 +74,7 @@ namespace MimeLin.Prototype
             PaintVisualStroke(owner, current, length, width);
 
             var previous = default(FootprintPose);
-            if (!_sampler.TryAdvance(current, deltaTime, length, width, ref previous))
+            if (!_sampler.TryAdvance(current, deltaTime, length, width, out previous))
                 return PaintApplicationResult.Empty;
 
             var paths = SweptFootprintBuilder.BuildMergedSweep(

@@ -20,7 +20,7 @@ namespace MimeLin.UI
         public const float TravelPixels = 220f;
 
         VirtualControlState _state;
-        VirtualControlAxis _axis = VirtualControlAxis.Accelerate;
+        VirtualControlAxis _axis = VirtualControlAxis.Throttle;
         Image _fill;
         RectTransform _fillRect;
 

@@ -2,7 +2,6 @@ using System.Text;
 using MimeLin.Prototype;
 using MimeLin.Simulation.Driver;
 using MimeLin.Simulation.Neural;
-using MimeLin.UiKit;
 using MimeLin.Vehicle.Unity;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -1,6 +1,5 @@
 using System.Text;
 using MimeLin.Core;
-using MimeLin.UiKit;
 using UnityEngine;
 using UnityEngine.UI;
 

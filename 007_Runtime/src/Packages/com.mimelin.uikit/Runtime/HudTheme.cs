@@ -1,0 +1,40 @@
+using UnityEngine;
+
+namespace MimeLin.UI
+{
+    /// <summary>
+    /// The colours the HUD and the developer panels share.
+    /// </summary>
+    public static class HudTheme
+    {
+        /// <summary>A panel's background: dark, see-through.</summary>
+        public static readonly Color Surface = new Color(0.08f, 0.09f, 0.11f, 0.78f);
+
+        /// <summary>A panel that must stay readable over a busy scene.</summary>
+        public static readonly Color SurfaceStrong = new Color(0.08f, 0.09f, 0.11f, 0.94f);
+
+        public static readonly Color TextPrimary = new Color(0.95f, 0.96f, 0.98f, 1f);
+        public static readonly Color TextSecondary = new Color(0.66f, 0.70f, 0.76f, 1f);
+        public static readonly Color TextWarning = new Color(1f, 0.78f, 0.30f, 1f);
+
+        private static readonly Color Blue = new Color(0.22f, 0.52f, 0.96f, 1f);
+        private static readonly Color Red = new Color(0.92f, 0.26f, 0.24f, 1f);
+
+        /// <summary>True when the built-in UI font loads, so a label has something to draw with.</summary>
+        public static bool CanDrawText
+        {
+            get { return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf") != null; }
+        }
+
+        /// <summary>Team 1 is blue, team 2 red; anything else is a neutral grey.</summary>
+        public static Color TeamColour(int team)
+        {
+            switch (team)
+            {
+                case 1: return Blue;
+                case 2: return Red;
+                default: return TextSecondary;
+            }
+        }
+    }
+}
