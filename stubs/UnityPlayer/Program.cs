@@ -23,6 +23,9 @@ static class Program
         ["empty"] = args => { },
         // The dedicated server's scene: one object holding DedicatedServerBootstrap (AC_MODE picks server or benchmark).
         ["server"] = args => new GameObject("DedicatedServer").AddComponent<MimeLin.Server.DedicatedServerBootstrap>(),
+        // The game's scene: the prototype scene built in code with the preset cars; its objects start themselves.
+        ["main"] = args => MimeLin.Prototype.PrototypeSceneBuilder.BuildOrRepair(SceneManager.GetActiveScene(),
+            MimeLin.Vehicle.Config.VehiclePresets.All.Select(p => MimeLin.Vehicle.Config.VehiclePresets.CreateInstance(p)).ToList()),
     };
 
     static int Main(string[] args)
