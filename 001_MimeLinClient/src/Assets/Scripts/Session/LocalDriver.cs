@@ -198,7 +198,7 @@ namespace MimeLin.Client.Session
                     // would have PRODUCED; this decides what the screen shows about it.
                     CarState before = _car.State;
 
-                    ReconcileResult outcome = _car.Reconcile(latest.ServerTick, absolute);
+                    ReconciliationResult outcome = _car.Reconcile(latest.ServerTick, absolute);
                     if (outcome.RolledBack)
                     {
                         CarState after = _car.State;

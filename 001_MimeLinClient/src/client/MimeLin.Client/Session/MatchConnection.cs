@@ -154,13 +154,13 @@ namespace MimeLin.Client.Session
             {
                 ConnectRequestPayload request = _handshake.BuildRequest();
                 Send(PacketType.ConnectRequest, DeliveryChannel.ReliableOrdered,
-                     writer => request.Write(ref writer));
+                     (ref PacketWriter writer) => request.Write(ref writer));
             }
             else if (action == HandshakeAction.SendResponse)
             {
                 ConnectResponsePayload response = _handshake.BuildResponse();
                 Send(PacketType.ConnectResponse, DeliveryChannel.ReliableOrdered,
-                     writer => response.Write(ref writer));
+                     (ref PacketWriter writer) => response.Write(ref writer));
             }
 
             if (_handshake.State == HandshakeState.Rejected)
@@ -196,7 +196,7 @@ namespace MimeLin.Client.Session
 
             var local = bundle;
             Send(PacketType.InputBundle, DeliveryChannel.UnreliableSequenced,
-                 writer => local.Write(ref writer));
+                 (ref PacketWriter writer) => local.Write(ref writer));
         }
 
         /// <summary>Send one tick's single input as a one-slot bundle.</summary>
@@ -227,7 +227,7 @@ namespace MimeLin.Client.Session
 
             var payload = new DisconnectPayload(DisconnectReason.ClientRequested, null);
             Send(PacketType.Disconnect, DeliveryChannel.ReliableOrdered,
-                 writer => payload.Write(ref writer));
+                 (ref PacketWriter writer) => payload.Write(ref writer));
             _transport.Disconnect(_connection);
             Fail(DisconnectReason.ClientRequested);
         }
@@ -493,7 +493,7 @@ namespace MimeLin.Client.Session
             {
                 return false;
             }
-            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, writer =>
+            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, (ref PacketWriter writer) =>
             {
                 ReliableEvent.WriteHeader(ref writer, ReliableEventType.TeamRequest);
                 writer.WriteByte(team);
@@ -510,7 +510,7 @@ namespace MimeLin.Client.Session
             {
                 return false;
             }
-            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, writer =>
+            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, (ref PacketWriter writer) =>
                 ReliableEvent.WriteHeader(ref writer, ReliableEventType.StartRequest));
             return true;
         }
@@ -524,7 +524,7 @@ namespace MimeLin.Client.Session
             {
                 return false;
             }
-            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, writer =>
+            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, (ref PacketWriter writer) =>
                 ReliableEvent.WriteHeader(ref writer, ReliableEventType.BotRequest));
             return true;
         }
@@ -535,7 +535,7 @@ namespace MimeLin.Client.Session
             {
                 return false;
             }
-            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, writer =>
+            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, (ref PacketWriter writer) =>
             {
                 ReliableEvent.WriteHeader(ref writer, ReliableEventType.Ready);
                 writer.WriteByte(ready ? (byte)1 : (byte)0);
@@ -567,7 +567,7 @@ namespace MimeLin.Client.Session
             RecoveryRequests++;
             FullStateReason reason = _world.RecoveryReason;
 
-            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, writer =>
+            Send(PacketType.ReliableEvent, DeliveryChannel.ReliableOrdered, (ref PacketWriter writer) =>
             {
                 ReliableEvent.WriteHeader(ref writer, ReliableEventType.RecoveryRequest);
                 writer.WriteByte((byte)reason);
@@ -586,7 +586,7 @@ namespace MimeLin.Client.Session
             _quality.RecordPingSent();
 
             Send(PacketType.Ping, DeliveryChannel.UnreliableSequenced,
-                 writer => ping.Write(ref writer));
+                 (ref PacketWriter writer) => ping.Write(ref writer));
         }
 
         private delegate void PayloadWriter(ref PacketWriter writer);

@@ -519,7 +519,7 @@ namespace MimeLin.Client.Bots
             pattern = Enum.TryParse(Read("AC_BOT_PATTERN", "Roaming"), true, out pattern) ? pattern : BotPattern.Roaming;
 
             // A preset vehicle class rather than a debugging shape.
-            _vehicle = VehiclePresets.CreateInstance(ref VehiclePresets.Japan);
+            _vehicle = VehiclePresets.CreateInstance(VehiclePresets.Japan);
 
             // AC_BOT_CARS lets one shell drive a mixed fleet: the ids are the presets', cycled across
             // the bots, so "24 bots" becomes "two of every tune" by setting one variable.
