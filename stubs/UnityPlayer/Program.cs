@@ -23,6 +23,8 @@ static class Program
         ["empty"] = args => { },
         // The dedicated server's scene: one object holding DedicatedServerBootstrap (AC_MODE picks server or benchmark).
         ["server"] = args => new GameObject("DedicatedServer").AddComponent<MimeLin.Server.DedicatedServerBootstrap>(),
+        // The bots' scene: one object holding NetworkBotBootstrap (AC_BOT_* settings pick host, port, count, seconds…).
+        ["bots"] = args => new GameObject("NetworkBots").AddComponent<MimeLin.Client.Bots.NetworkBotBootstrap>(),
     };
 
     static int Main(string[] args)

@@ -290,7 +290,7 @@ namespace MimeLin.Client.Bots
             // Any one bot's request starts the match; the host is just the first.
             if (_bots.Count > 0)
             {
-                _bots[0].RequestStart();
+                (_bots.Find(b => b.Connection.IsHost) ?? _bots[0]).RequestStart();
             }
         }
 
