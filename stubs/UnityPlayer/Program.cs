@@ -26,6 +26,8 @@ static class Program
         // The game's scene: the prototype scene built in code with the preset cars; its objects start themselves.
         ["main"] = args => MimeLin.Prototype.PrototypeSceneBuilder.BuildOrRepair(SceneManager.GetActiveScene(),
             MimeLin.Vehicle.Config.VehiclePresets.All.Select(p => MimeLin.Vehicle.Config.VehiclePresets.CreateInstance(p)).ToList()),
+        // The bots' scene: one object holding NetworkBotBootstrap (AC_BOT_* settings pick host, port, count, seconds…).
+        ["bots"] = args => new GameObject("NetworkBots").AddComponent<MimeLin.Client.Bots.NetworkBotBootstrap>(),
     };
 
     static int Main(string[] args)

@@ -290,7 +290,7 @@ namespace MimeLin.Client.Bots
             // Any one bot's request starts the match; the host is just the first.
             if (_bots.Count > 0)
             {
-                _bots[0].RequestStart();
+                (_bots.Find(b => b.Connection.IsHost) ?? _bots[0]).RequestStart();
             }
         }
 
@@ -519,7 +519,7 @@ namespace MimeLin.Client.Bots
             pattern = Enum.TryParse(Read("AC_BOT_PATTERN", "Roaming"), true, out pattern) ? pattern : BotPattern.Roaming;
 
             // A preset vehicle class rather than a debugging shape.
-            _vehicle = VehiclePresets.CreateInstance(ref VehiclePresets.Japan);
+            _vehicle = VehiclePresets.CreateInstance(VehiclePresets.Japan);
 
             // AC_BOT_CARS lets one shell drive a mixed fleet: the ids are the presets', cycled across
             // the bots, so "24 bots" becomes "two of every tune" by setting one variable.
