@@ -1,7 +1,6 @@
 using MimeLin.Core;
 using MimeLin.Simulation;
 using MimeLin.Vehicle.Config;
-using MimeLin.Vehicle.Simulation.Contact;
 using MimeLin.Vehicle.Tuning;
 using UnityEngine;
 using Xunit;
@@ -10,23 +9,9 @@ namespace MimeLin.Tests
 {
     public class VehicleTests
     {
-        // A flat floor at y = 0, as the arena's ground is.
-        private sealed class Floor : IGroundProbe
-        {
-            public bool Probe(Vector3 origin, Vector3 direction, float maxDistance, out GroundHit hit)
-            {
-                hit = GroundHit.None;
-                if (direction.y >= 0f || origin.y < 0f) return false;
-                float distance = origin.y / -direction.y;
-                if (distance > maxDistance) return false;
-                hit = new GroundHit { HasContact = true, Point = origin + direction * distance, Normal = Vector3.up, Distance = distance, GripMultiplier = 1f };
-                return true;
-            }
-        }
-
         private static CarState Drive(VehicleDefinition car, CarInput input, float seconds)
         {
-            var context = SimulationContext.Standard(car, new Floor());
+            var context = SimulationContext.Standard(car, new FlatGroundProbe());
             CarState state = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
             for (float t = 0f; t < seconds; t += context.DeltaTime)
                 state = CarSimulation.Step(in state, in input, in context);
