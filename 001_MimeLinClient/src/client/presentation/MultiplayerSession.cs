@@ -267,8 +267,8 @@ namespace MimeLin.Client.Presentation
 
             float claimable = territory.ClaimableAreaSquareMeters;
             view.ShowMatch(
-                territory.AreaOf(CellOwner.Team1),
-                territory.AreaOf(CellOwner.Team2),
+                territory.AreaOf(CellOwner.Blue),
+                territory.AreaOf(CellOwner.Red),
                 claimable > 0f ? claimable : ScoringAreaSquareMetres,
                 (int)summary.ElapsedSeconds,
                 (int)summary.RemainingSeconds);

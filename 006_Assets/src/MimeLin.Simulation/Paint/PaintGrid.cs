@@ -99,6 +99,16 @@ namespace MimeLin.Simulation.Paint
         }
 
         /// <summary>
+        /// The wider of two grids, which contains both; the first on a tie.
+        /// </summary>
+        public static PaintGrid Encompassing(PaintGrid a, PaintGrid b)
+        {
+            float spanA = Mathf.Max(a.Columns, a.Rows) * a.CellSizeMeters;
+            float spanB = Mathf.Max(b.Columns, b.Rows) * b.CellSizeMeters;
+            return spanB > spanA ? b : a;
+        }
+
+        /// <summary>
         /// Builds the arena grid over a paintable region, centred on the origin.
         /// </summary>
         public PaintGrid(IPaintableRegion paintable)

@@ -46,6 +46,19 @@ namespace MimeLin.Simulation
         }
 
         /// <summary>
+        /// O quadriculado que o treino pinta nessa pista: a pegada inteira dela, centrada no mapa, com pelo menos
+        /// <paramref name="floor"/> metros do centro à borda.
+        /// </summary>
+        public static PaintGrid PracticePaintGridFor(in TrackSessionDescriptor descriptor, float floor)
+        {
+            TrackDefinition track = TrackCatalog.At(TrackCatalog.IndexOf(descriptor.TrackId));
+            TrackSurfaceMap map = MapFor(descriptor);
+            float half = UnityEngine.Mathf.Max(track.HalfExtentMeters, floor);
+            return PaintGrid.Covering(PaintableRegionFor(descriptor), half * 2f,
+                map != null ? map.CentreMeters : UnityEngine.Vector2.zero);
+        }
+
+        /// <summary>
         /// A região pintável de uma sessão: o mapa da pista, ou a da arena quando não há mapa.
         /// </summary>
         public static IPaintableRegion PaintableRegionFor(in TrackSessionDescriptor descriptor)

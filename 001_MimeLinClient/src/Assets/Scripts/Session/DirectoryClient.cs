@@ -55,6 +55,9 @@ namespace MimeLin.Client.Session
             MatchId = matchId;
             Token = token;
         }
+
+        /// <summary>False for the empty answer a failed request returns: there is nowhere to go.</summary>
+        public bool IsValid => !string.IsNullOrEmpty(Host) && UdpPort > 0 && !string.IsNullOrEmpty(MatchId);
     }
 
     /// <summary>

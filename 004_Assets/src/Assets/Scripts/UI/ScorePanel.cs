@@ -11,9 +11,10 @@ namespace MimeLin.UI
     /// <summary>
     /// The score strip along the top: each team's painted area and share of the paint, and which
     /// team the car paints for. Hidden while the efficiency panel has the score HUD switched off.
+    /// During a networked match it shows the match's areas and clock instead.
     /// </summary>
     [DisallowMultipleComponent]
-    public sealed class ScorePanel : MonoBehaviour
+    public sealed class ScorePanel : MonoBehaviour, IMatchScoreView
     {
         public const float Width = 588f;
         public const float Height = 84f;
@@ -26,6 +27,7 @@ namespace MimeLin.UI
         private Text _teamB;
         private Text _status;
         private float _sinceRefresh;
+        private bool _networked;
 
         public void Configure(PrototypeDirector director)
         {
@@ -56,8 +58,29 @@ namespace MimeLin.UI
             Refresh();
         }
 
+        public void ShowMatch(float blueAreaSquareMetres, float redAreaSquareMetres, float claimableAreaSquareMetres,
+            int elapsedSeconds, int remainingSeconds)
+        {
+            _networked = true;
+            if (_content == null) return;
+            float painted = blueAreaSquareMetres + redAreaSquareMetres;
+            _teamA.text = Line("BLUE", blueAreaSquareMetres, painted > 0f ? blueAreaSquareMetres / painted : 0f);
+            _teamA.color = HudTheme.TeamColour(1);
+            _teamB.text = Line("RED", redAreaSquareMetres, painted > 0f ? redAreaSquareMetres / painted : 0f);
+            _teamB.color = HudTheme.TeamColour(2);
+            _status.text = string.Format("{0}:{1:00} left   arena {2:F0} m²", remainingSeconds / 60, remainingSeconds % 60,
+                claimableAreaSquareMetres);
+        }
+
+        public void ShowNoMatch()
+        {
+            _networked = false;
+            if (_content != null) Refresh();
+        }
+
         private void Refresh()
         {
+            if (_networked) return;
             PaintScoreboard score = _director != null ? _director.Scoreboard : null;
             ActiveTeamController teams = _director != null ? _director.TeamController : null;
             if (score == null || teams == null) return;

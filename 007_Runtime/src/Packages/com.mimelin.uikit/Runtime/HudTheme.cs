@@ -26,6 +26,12 @@ namespace MimeLin.UI
             get { return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf") != null; }
         }
 
+        /// <summary>The built-in UI font the labels draw with.</summary>
+        public static Font Font
+        {
+            get { return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf"); }
+        }
+
         /// <summary>Team 1 is blue, team 2 red; anything else is a neutral grey.</summary>
         public static Color TeamColour(int team)
         {
