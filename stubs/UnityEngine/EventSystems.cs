@@ -12,6 +12,7 @@ namespace UnityEngine.EventSystems
     {
         public PointerEventData(EventSystem eventSystem) { }
         public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
     }
 
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }

@@ -172,7 +172,7 @@ namespace MimeLin.Client.Presentation
                 _speedSensitivity.value,
                 Mathf.Lerp(0.5f, 1.2f, _targetSlip.value),
                 _countersteer.value,
-                SteeringComposition.Effort,
+                SteeringComposition.Blend,
                 0.75f);
 
             Refresh();
@@ -223,7 +223,7 @@ namespace MimeLin.Client.Presentation
                 return;
 
             ControlPreferences.SteeringMode = _steering.value >= 0.5f ? SteeringControlMode.Analog : SteeringControlMode.Digital;
-            ControlPreferences.ThrottleMode = _throttle.value >= 0.5f ? ThrottleControlMode.Analog : ThrottleControlMode.Bang;
+            ControlPreferences.ThrottleMode = _throttle.value >= 0.5f ? ThrottleControlMode.Analog : ThrottleControlMode.Simple;
             Refresh();
         }
 
