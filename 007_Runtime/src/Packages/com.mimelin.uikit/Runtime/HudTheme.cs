@@ -34,12 +34,10 @@ namespace MimeLin.UI
             get { return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf") != null; }
         }
 
-        private static Font _font;
-
-        /// <summary>The built-in UI font every label is drawn with.</summary>
+        /// <summary>The built-in UI font the labels draw with.</summary>
         public static Font Font
         {
-            get { return _font != null ? _font : (_font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf")); }
+            get { return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf"); }
         }
 
         /// <summary>The team's name as the menu shows it: Azul, Vermelho, or a dash for no team.</summary>
