@@ -1,21 +1,26 @@
 // Stands in for the Unity player (the host): runs the [RuntimeInitializeOnLoadMethod] methods, "loads" a scene by
 // creating what it would hold (scenes are not written), then runs frames in real time until Application.Quit,
 // passing its exit code on. The input script (--input FILE) has one step a line: `<seconds> key <keyName> down|up`,
-// `<seconds> click <button caption or name>`, `<seconds> screen` (prints the active UI), `<seconds> quit`.
+// `<seconds> click <button caption or name>`, `<seconds> set <slider or field name> <value>`, `<seconds> screen` (prints the
+// active UI), `<seconds> quit`.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using MimeLin.Client.Presentation;
+using MimeLin.Prototype;
+using MimeLin.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
-static class Program
+public static class Program
 {
     static readonly Dictionary<string, Action<string[]>> Scenes = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
     {
@@ -23,9 +28,9 @@ static class Program
         ["empty"] = args => { },
         // The dedicated server's scene: one object holding DedicatedServerBootstrap (AC_MODE picks server or benchmark).
         ["server"] = args => new GameObject("DedicatedServer").AddComponent<MimeLin.Server.DedicatedServerBootstrap>(),
-        // The game's scene: the prototype scene built in code with the preset cars; its objects start themselves.
-        ["main"] = args => MimeLin.Prototype.PrototypeSceneBuilder.BuildOrRepair(SceneManager.GetActiveScene(),
-            MimeLin.Vehicle.Config.VehiclePresets.All.Select(p => MimeLin.Vehicle.Config.VehiclePresets.CreateInstance(p)).ToList()),
+        // The game's scene: the prototype scene built in code with the preset cars, and the menu beside it.
+        ["main"] = args => Menu(MimeLin.Prototype.PrototypeSceneBuilder.BuildOrRepair(SceneManager.GetActiveScene(),
+            MimeLin.Vehicle.Config.VehiclePresets.All.Select(p => MimeLin.Vehicle.Config.VehiclePresets.CreateInstance(p)).ToList())),
         // The bots' scene: one object holding NetworkBotBootstrap (AC_BOT_* settings pick host, port, count, seconds…).
         ["bots"] = args => new GameObject("NetworkBots").AddComponent<MimeLin.Client.Bots.NetworkBotBootstrap>(),
     };
@@ -72,6 +77,40 @@ static class Program
         return PlayerLoop.ExitCode;
     }
 
+    /// <summary>
+    /// The MenuShell object with MultiplayerSession, MenuCarStage and MultiplayerSceneBridge, their references set
+    /// before Awake as the scene file sets them, and the shell's events joined to the director.
+    /// </summary>
+    public static MenuShell Menu(PrototypeSceneHandles scene)
+    {
+        var go = new GameObject("MenuShell");
+        go.SetActive(false);
+        var shell = go.AddComponent<MenuShell>();
+        var session = go.AddComponent<MultiplayerSession>();
+        var stage = go.AddComponent<MenuCarStage>();
+        var bridge = go.AddComponent<MultiplayerSceneBridge>();
+        Set(scene.Director, "_autoStart", false);
+        Set(stage, "_catalog", scene.Catalog);
+        Set(bridge, "_catalog", scene.Catalog);
+        Set(bridge, "_followCamera", scene.FollowCamera);
+        Set(session, "_inputSource", scene.InputReader);
+        Set(session, "_carViews", bridge);
+        Set(session, "_paintView", scene.TerritorySurface);
+        Set(session, "_scoreView", scene.Canvas.GetComponentInChildren<ScorePanel>(true));
+        Set(session, "_qualityView", scene.PerformanceHud);
+        Set(shell, "_session", session);
+        Set(shell, "_trainingCar", scene.Director);
+        Set(shell, "_carStage", stage);
+        shell.TrainingBegan.AddListener(scene.Director.BeginTraining);
+        shell.TrainingEnded.AddListener(scene.Director.EndTraining);
+        shell.TrackChosen.AddListener(scene.Director.SelectTrackById);
+        go.SetActive(true);
+        return shell;
+    }
+
+    static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+
     static void Run(string[] words)
     {
         switch (words[1])
@@ -82,6 +121,7 @@ static class Program
                 foreach (Canvas canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None))
                     if (canvas.transform.parent?.GetComponentInParent<Canvas>() == null) Print(canvas.transform, 0);
                 break;
+            case "set": Enter(words[2], string.Join(" ", words.Skip(3))); break;
             case "quit": Application.Quit(); break;
             default: Console.Error.WriteLine($"input script: unknown step '{string.Join(" ", words)}'"); break;
         }
@@ -96,6 +136,19 @@ static class Program
             .FirstOrDefault(b => b.interactable && (b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text == caption) || b.name == caption));
         if (button == null) Console.Error.WriteLine($"input script: no active button '{caption}'");
         else button.onClick.Invoke();
+    }
+
+    /// <summary>Moves the first active slider named so to the value, or types the text into the field named so.</summary>
+    static void Enter(string name, string value)
+    {
+        if (Object.FindObjectsByType<Slider>(FindObjectsSortMode.None).FirstOrDefault(s => s.name == name) is Slider slider)
+            slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+        else if (Object.FindObjectsByType<InputField>(FindObjectsSortMode.None).FirstOrDefault(f => f.name == name) is InputField field)
+        {
+            field.text = value;
+            field.onEndEdit.Invoke(value);
+        }
+        else Console.Error.WriteLine($"input script: no active slider or field '{name}'");
     }
 
     /// <summary>Prints the active UI under a canvas: texts, button captions, slider values and field texts, by depth.</summary>

@@ -1,7 +1,6 @@
 using MimeLin.Client.Session;
 using MimeLin.Core;
 using MimeLin.Networking.Protocol;
-using MimeLin.Networking.Unity;
 using MimeLin.Networking.Transport;
 using MimeLin.Simulation;
 using MimeLin.UI;

@@ -616,7 +616,7 @@ namespace MimeLin.Client.Presentation
                     continue;
                 }
                 DriverAidFlags.Knob knob = DriverAidFlags.All[i];
-                _aidButtons[i].GetComponentInChildren<Text>().text = knob.Face;
+                _aidButtons[i].GetComponentInChildren<Text>(true).text = knob.Face;
                 if (_aidButtons[i].targetGraphic is Image image)
                 {
                     image.color = !DriverAidFlags.IsActive(knob) ? Inactive
@@ -628,7 +628,7 @@ namespace MimeLin.Client.Presentation
             if (next < _aidButtons.Length && _aidButtons[next] != null)
             {
                 SteeringAssistLevel level = ControlPreferences.Steering.Level;
-                _aidButtons[next].GetComponentInChildren<Text>().text = "DIRECAO " + AidLevelNames[(int)level];
+                _aidButtons[next].GetComponentInChildren<Text>(true).text = "DIRECAO " + AidLevelNames[(int)level];
                 if (_aidButtons[next].targetGraphic is Image image)
                 {
                     image.color = level == SteeringAssistLevel.Off ? Default : Changed;
@@ -638,7 +638,7 @@ namespace MimeLin.Client.Presentation
             if (next + 1 < _aidButtons.Length && _aidButtons[next + 1] != null)
             {
                 TractionControlLevel level = ControlPreferences.Traction;
-                _aidButtons[next + 1].GetComponentInChildren<Text>().text = "TRACAO " + AidLevelNames[(int)level];
+                _aidButtons[next + 1].GetComponentInChildren<Text>(true).text = "TRACAO " + AidLevelNames[(int)level];
                 if (_aidButtons[next + 1].targetGraphic is Image image)
                 {
                     image.color = level == TractionControlLevel.Off ? Default : Changed;
