@@ -310,6 +310,7 @@ namespace MimeLin.Prototype
                     continue;
                 }
                 Material material = PrototypeMaterials.CreateLit(colour, "NetworkCarBody");
+                if (material == null) continue;
                 material.hideFlags = HideFlags.DontSave;
                 renderers[i].sharedMaterial = material;
                 instance.OwnedMaterials.Add(material);
