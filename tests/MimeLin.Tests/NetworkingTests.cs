@@ -5,6 +5,7 @@ using MimeLin.Networking.Protocol;
 using MimeLin.Networking.Transport;
 using MimeLin.Simulation;
 using UnityEngine;
+using MimeLin.Simulation.Paint;
 using Xunit;
 
 namespace MimeLin.Tests
@@ -133,6 +134,35 @@ namespace MimeLin.Tests
             public void OnConnected(ConnectionId connection) => Connected.Add(connection);
             public void OnDisconnected(ConnectionId connection) { }
             public void OnData(ConnectionId connection, byte[] buffer, int length) => Data.Add(buffer[..length]);
+        }
+
+        [Fact]
+        public void PaintStreamSweepsChangedChunksInCappedPacketsAndRaisesTheFloorOnlyAtTheEnd()
+        {
+            var grid = new PaintGrid();
+            grid.Stamp(new Vector2(0f, 0f), 0f, 100f, 4f, CellOwner.Blue);
+            grid.CommitRevision();
+            int changed = 0;
+            for (int i = 0; i < grid.ChunkCount; i++) if (grid.RevisionOf(i) > 0u) changed++;
+
+            var state = PaintStreamState.Fresh(grid.ChunkCount);
+            var delta = new PaintDeltaPacket();
+            var scratch = new byte[PaintGrid.CellsPerChunkSide * PaintGrid.CellsPerChunkSide];
+            int sent = 0, packets = 0;
+            do
+            {
+                Assert.True(PaintStreamPlanner.Plan(grid, ref state, delta, scratch));
+                Assert.InRange(delta.ChunkCount, 1, PaintDeltaPacket.MaxChunks);
+                Assert.Equal(delta.IsComplete ? grid.Revision : 0u, state.AcknowledgedRevision);
+                sent += delta.ChunkCount;
+                packets++;
+            } while (!delta.IsComplete);
+
+            Assert.True(changed > PaintDeltaPacket.MaxChunks, $"{changed} chunks");
+            Assert.Equal(changed, sent);
+            Assert.True(packets > 1);
+            Assert.Equal(state.ReceiverChecksum(), delta.Checksum);
+            Assert.False(PaintStreamPlanner.Plan(grid, ref state, delta, scratch));
         }
     }
 }
