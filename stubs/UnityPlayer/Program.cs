@@ -78,7 +78,8 @@ public static class Program
     }
 
     /// <summary>
-    /// The MenuShell object with MultiplayerSession, MenuCarStage and MultiplayerSceneBridge, their references set
+    /// The MenuShell object with MultiplayerSession, MenuCarStage and MultiplayerSceneBridge (and the session's NET
+    /// overlay), their references set
     /// before Awake as the scene file sets them, and the shell's events joined to the director.
     /// </summary>
     public static MenuShell Menu(PrototypeSceneHandles scene)
@@ -98,6 +99,7 @@ public static class Program
         Set(session, "_paintView", scene.TerritorySurface);
         Set(session, "_scoreView", scene.Canvas.GetComponentInChildren<ScorePanel>(true));
         Set(session, "_qualityView", scene.PerformanceHud);
+        Set(session, "_overlay", new GameObject("NetworkDebugOverlay").AddComponent<NetworkDebugOverlay>());
         Set(shell, "_session", session);
         Set(shell, "_trainingCar", scene.Director);
         Set(shell, "_carStage", stage);
