@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using MimeLin.Client.Session;
 using MimeLin.Networking.Handshake;
 using MimeLin.Networking.Protocol;
 using MimeLin.Networking.Transport;
@@ -131,6 +132,40 @@ namespace MimeLin.Tests
             Assert.True(Vector3.Distance(match.SpawnPosition(1, TeamId.Red), match.Simulation.GetState(1).Position) > 5f);
             Assert.Equal(MatchState.ResultCommitted, match.Lifecycle.State);
             Assert.True(resultReceived);
+        }
+
+        [Fact]
+        public void ABotThatLeftConnectsAgainOnTheSameConnectionAndGetsItsSeatBack()
+        {
+            MatchConfiguration configuration = MatchConfiguration.FromLookup(key => key == "MATCH_TOKEN_SECRET" ? "s" : null);
+            var match = new MatchServer(configuration, VehiclePresets.CreateInstance(VehiclePresets.Japan), new StructuredLog((level, line) => { }, LogLevel.Info));
+            var link = new LoopbackTransport();
+            using var host = new MatchConnectionHost(link.ServerTransport, match, new MatchTokenAuthority("s"), new CryptoNonceSource(), VersionSet.Current);
+            Assert.True(match.Start(0d));
+            host.Bind();
+            long unix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            MatchConnectionToken token = new MatchTokenAuthority("s").Issue("bot", configuration.MatchId, unix, unix + 3600);
+            var bot = new MatchConnection(link.ClientTransport, VersionSet.Current, "bot", configuration.MatchId, in token, "loopback", link.ServerTransport.BoundPort, CarSetupPayload.Factory);
+            double now = 0d;
+            void Run(double seconds)
+            {
+                for (double end = now + seconds; now < end; now += 1d / 60d)
+                {
+                    bot.Pump(now, unix * 1000L);
+                    host.Pump(now, unix * 1000L);
+                    match.Advance(1d / 60d, now);
+                }
+            }
+
+            bot.Connect(now, unix * 1000L);
+            Run(1d);
+            bot.Leave();
+            Run(1d);
+            bot.Connect(now, unix * 1000L);
+            Run(2d);
+
+            Assert.Equal((MatchConnectionState.Connected, 0), (bot.State, bot.Slot));
+            Assert.Equal(1, host.FullStatesByReason[(int)FullStateReason.Reconnect]);
         }
 
         sealed class Inbox : ITransportEventSink

@@ -32,7 +32,7 @@ namespace MimeLin.Client.Session
         private readonly FullStateSnapshotPacket _inboundFullState = new FullStateSnapshotPacket();
         private readonly string _host;
         private readonly int _port;
-        private readonly AckTracker _acks = new AckTracker();
+        private AckTracker _acks = new AckTracker();
         private readonly byte[] _sendBuffer = new byte[1200];
 
         private ConnectionId _connection = ConnectionId.None;
@@ -124,6 +124,7 @@ namespace MimeLin.Client.Session
             _nowSeconds = nowSeconds;
             _nowMilliseconds = nowUnixMilliseconds;
             _lastReceivedAtSeconds = nowSeconds;
+            _acks = new AckTracker();
 
             _connection = _transport.Connect(_host, _port);
             _handshake.Begin(nowSeconds);
