@@ -1,7 +1,7 @@
 // Stands in for the room directory service (a game's server, not in the repo): HttpListener on 127.0.0.1 with the
 // requests DirectoryClient and DirectoryHeartbeat make. It fronts one match server that is already running (settings:
 // DIRECTORY_URL, SERVER_HOST, UDP_PORT, MATCH_ID, MATCH_TOKEN_SECRET, JOIN_CODE, TRACK_ID, as the server reads them)
-// and signs join tokens with the project's MatchTokenAuthority.
+// and signs join tokens with the project's MatchTokenAuthority. Each response closes its connection.
 using System;
 using System.IO;
 using System.Net;
@@ -82,6 +82,7 @@ static class Program
             byte[] bytes = Encoding.UTF8.GetBytes(reply);
             context.Response.StatusCode = answer;
             context.Response.ContentType = "application/json";
+            context.Response.KeepAlive = false;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }

@@ -1,5 +1,5 @@
 // Stands in for Unity's events (UnityEngine.Events: UnityEvent, UnityEvent<T>, UnityAction): runtime listeners
-// only, called in the order they were added.
+// only, called in the order they were added; an exception thrown by one is logged and the others still run.
 using System;
 using System.Collections.Generic;
 
@@ -16,6 +16,12 @@ namespace UnityEngine.Events
         protected void Remove(Delegate listener) => _listeners.Remove(listener);
         protected Delegate[] Listeners => _listeners.ToArray();
         public void RemoveAllListeners() => _listeners.Clear();
+
+        protected static void Call(Action listener)
+        {
+            try { listener(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
     }
 
     [Serializable]
@@ -26,7 +32,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
-            foreach (Delegate listener in Listeners) ((UnityAction)listener)();
+            foreach (Delegate listener in Listeners) Call(() => ((UnityAction)listener)());
         }
     }
 
@@ -38,7 +44,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
-            foreach (Delegate listener in Listeners) ((UnityAction<T0>)listener)(arg0);
+            foreach (Delegate listener in Listeners) Call(() => ((UnityAction<T0>)listener)(arg0));
         }
     }
 }

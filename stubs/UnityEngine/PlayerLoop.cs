@@ -1,10 +1,13 @@
 // Stands in for the Unity player's frame loop (not a Unity API): the host (stubs/UnityPlayer) and the tests
 // call it to run frames. It sends Awake, OnEnable, Start, FixedUpdate (fixed step accumulated), Update,
-// Invoke'd methods, LateUpdate, OnDisable and OnDestroy as Unity does.
+// Invoke'd methods, LateUpdate, OnDisable and OnDestroy as Unity does. An exception thrown from a message is
+// logged and the frame goes on. Work posted to its SynchronizationContext (the host sets it on the main thread:
+// `await` continuations) runs once a frame, after Update, on the main thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -17,6 +20,19 @@ namespace UnityEngine
         static readonly Dictionary<MonoBehaviour, State> States = new Dictionary<MonoBehaviour, State>();
         static readonly List<Pending> Invokes = new List<Pending>();
         static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
+
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> Posted =
+                new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback work, object state) => Posted.Enqueue((work, state));
+        }
+
+        static readonly MainThreadContext Context = new MainThreadContext();
+
+        /// <summary>The main thread's context, as the player sets it before the first scene loads.</summary>
+        public static SynchronizationContext SynchronizationContext => Context;
 
         public static bool QuitRequested { get; private set; }
         public static int ExitCode { get; private set; }
@@ -50,6 +66,11 @@ namespace UnityEngine
                 StartPending();
             }
             foreach (MonoBehaviour mb in Live()) Send(mb, "Update");
+            for (int n = Context.Posted.Count; n > 0 && Context.Posted.TryDequeue(out (SendOrPostCallback work, object state) posted); n--)
+            {
+                try { posted.work(posted.state); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             foreach (Pending due in Invokes.Where(p => p.Due <= Time.time).ToArray())
             {
                 Invokes.Remove(due);

@@ -54,6 +54,7 @@ public static class Program
         }
 
         SceneManager.ActiveName = scene;
+        SynchronizationContext.SetSynchronizationContext(PlayerLoop.SynchronizationContext);
         var game = typeof(MimeLin.Core.MobileFrameBudget).Assembly;
         PlayerLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
         load(args);
