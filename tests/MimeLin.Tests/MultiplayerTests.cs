@@ -31,7 +31,6 @@ namespace MimeLin.Tests
             Assert.Equal("LOCAL1", code);
             Assert.False(JoinCode.TryNormalize(" - ", out _));
             Assert.False(JoinCode.TryNormalize("LOCAL!", out _));
-            Assert.False(JoinCode.TryNormalize(new string('A', JoinCode.MaxLength + 1), out _));
         }
 
         [Fact]

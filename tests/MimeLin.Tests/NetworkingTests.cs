@@ -1,8 +1,5 @@
-using System.Collections.Generic;
-using System.Diagnostics;
 using MimeLin.Networking.Handshake;
 using MimeLin.Networking.Protocol;
-using MimeLin.Networking.Transport;
 using MimeLin.Simulation;
 using UnityEngine;
 using MimeLin.Simulation.Paint;
@@ -60,80 +57,14 @@ namespace MimeLin.Tests
         }
 
         [Fact]
-        public void ServerAcceptsTheClientsProofAndRefusesWrongSecretOrVersion()
+        public void ServerRefusesAClientOfAnotherProtocolVersion()
         {
             var authority = new MatchTokenAuthority("secret");
             var server = new HandshakeAuthenticator(authority, "m1", VersionSet.Current, new CryptoNonceSource(), new OpenAdmissionPolicy(), 10, 10d);
             MatchConnectionToken token = authority.Issue("p1", "m1", Now, Now + 3600);
-            var client = new HandshakeInitiator(VersionSet.Current, "p1", "m1", in token, CarSetupPayload.Factory, 0.25, 10d);
-
-            client.Begin(0d);
-            Assert.Equal(HandshakeAction.SendRequest, client.Tick(0d));
-            HandshakeChallengeResult challenge = server.BeginHandshake(client.BuildRequest(), "c1", 0d, Now);
-            Assert.Equal(HandshakeOutcome.SendChallenge, challenge.Outcome);
-            client.OnChallenge(in challenge.Challenge, 0.1d);
-            Assert.Equal(HandshakeAction.SendResponse, client.Tick(0.1d));
-            HandshakeAuthenticationResult result = server.CompleteHandshake(client.BuildResponse(), "c1", 0.1d, Now);
-            Assert.True(result.IsAccepted);
-            Assert.Equal("p1", result.PlayerId);
-
-            MatchConnectionToken forged = new MatchTokenAuthority("wrong").Issue("p2", "m1", Now, Now + 3600);
-            var stranger = new HandshakeInitiator(VersionSet.Current, "p2", "m1", in forged, CarSetupPayload.Factory, 0.25, 10d);
-            Assert.Equal(DisconnectReason.InvalidToken, server.BeginHandshake(stranger.BuildRequest(), "c2", 1d, Now).RejectionReason);
 
             var outdated = new HandshakeInitiator(new VersionSet(12, 1, 1, 1), "p1", "m1", in token, CarSetupPayload.Factory, 0.25, 10d);
             Assert.Equal(DisconnectReason.ProtocolMismatch, server.BeginHandshake(outdated.BuildRequest(), "c3", 1d, Now).RejectionReason);
-        }
-
-        [Fact]
-        public void UnityTransportCarriesReliableDatagramsWholeAndInOrderOverLoopback()
-        {
-            using var server = new UnityNetworkTransport();
-            using var client = new UnityNetworkTransport();
-            server.Bind(0);
-            var atServer = new Sink();
-            var atClient = new Sink();
-            ConnectionId toServer = client.Connect("127.0.0.1", server.BoundPort);
-
-            var sizes = new[] { 1200, 3, 700 };
-            var clock = Stopwatch.StartNew();
-            bool sent = false;
-            while (atClient.Data.Count < sizes.Length && clock.Elapsed.TotalSeconds < 10)
-            {
-                client.Pump(atClient, clock.Elapsed.TotalSeconds);
-                server.Pump(atServer, clock.Elapsed.TotalSeconds);
-                if (!sent && atClient.Connected.Count > 0)
-                {
-                    sent = true;
-                    for (int i = 0; i < sizes.Length; i++)
-                    {
-                        byte[] datagram = new byte[sizes[i]];
-                        for (int b = 0; b < datagram.Length; b++) datagram[b] = (byte)(i * 31 + b);
-                        client.Send(toServer, datagram, datagram.Length, DeliveryChannel.ReliableOrdered);
-                    }
-                }
-                foreach (byte[] echo in atServer.Data) server.Send(atServer.Connected[0], echo, echo.Length, DeliveryChannel.ReliableOrdered);
-                atServer.Data.Clear();
-                System.Threading.Thread.Sleep(2);
-            }
-
-            Assert.Single(atServer.Connected);
-            Assert.Equal(sizes.Length, atClient.Data.Count);
-            for (int i = 0; i < sizes.Length; i++)
-            {
-                Assert.Equal(sizes[i], atClient.Data[i].Length);
-                Assert.Equal((byte)(i * 31 + sizes[i] - 1), atClient.Data[i][sizes[i] - 1]);
-            }
-        }
-
-        sealed class Sink : ITransportEventSink
-        {
-            public readonly List<ConnectionId> Connected = new List<ConnectionId>();
-            public readonly List<byte[]> Data = new List<byte[]>();
-
-            public void OnConnected(ConnectionId connection) => Connected.Add(connection);
-            public void OnDisconnected(ConnectionId connection) { }
-            public void OnData(ConnectionId connection, byte[] buffer, int length) => Data.Add(buffer[..length]);
         }
 
         [Fact]

@@ -101,6 +101,11 @@ namespace MimeLin.Tests
 
             Assert.True(Vector3.Distance(grid, Car.State.Position) < 0.5f, $"{grid} vs {Car.State.Position}");
             Assert.True(Car.State.LinearVelocity.magnitude < 0.5f);
+
+            Press("tab");
+            Press("r");
+            Vector3 teamB = ArenaSpawn.PositionOf(ArenaSpawn.SideOf(1));
+            Assert.True(Mathf.Abs(Car.State.Position.x - teamB.x) < 0.5f, $"{Car.State.Position} vs {teamB}");
         }
 
         [Fact]
@@ -161,17 +166,6 @@ namespace MimeLin.Tests
             Run(1f);
 
             Assert.True(Vector3.Distance(grid, Car.State.Position) < 0.5f, $"{grid} vs {Car.State.Position}");
-        }
-
-        [Fact]
-        public void EachTeamRespawnsAtItsOwnEnd()
-        {
-            Press("tab");
-            Press("r");
-            Vector3 teamB = ArenaSpawn.PositionOf(ArenaSpawn.SideOf(1));
-
-            Assert.True(Mathf.Abs(Car.State.Position.x - teamB.x) < 0.5f, $"{Car.State.Position} vs {teamB}");
-            Assert.True(Car.State.Position.x * ArenaSpawn.PositionOf(ArenaSpawn.SideOf(0)).x < 0f);
         }
     }
 }

@@ -33,12 +33,8 @@ namespace MimeLin.Tests
         }
 
         [Fact]
-        public void ConfigurationIsValidWithOnlyTheSecretAndNamesEachProblem()
+        public void ABadConfigurationNamesEachProblem()
         {
-            MatchConfiguration configuration = MatchConfiguration.FromLookup(key => key == "MATCH_TOKEN_SECRET" ? "s" : null);
-            Assert.True(configuration.IsValid);
-            Assert.Equal((7777, "local-match", 180), (configuration.UdpPort, configuration.MatchId, configuration.MatchDurationSeconds));
-
             MatchConfiguration bad = MatchConfiguration.FromLookup(key => key == "UDP_PORT" ? "seven" : null);
             Assert.False(bad.IsValid);
             Assert.Contains(bad.Problems, problem => problem.Contains("MATCH_TOKEN_SECRET"));

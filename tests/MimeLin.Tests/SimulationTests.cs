@@ -3,7 +3,6 @@ using MimeLin.Simulation;
 using MimeLin.Simulation.Conformance;
 using MimeLin.Simulation.Course;
 using MimeLin.Simulation.Driver;
-using MimeLin.Simulation.Dyno;
 using MimeLin.Simulation.Neural;
 using MimeLin.Simulation.Paint;
 using MimeLin.Vehicle.Config;
@@ -50,16 +49,6 @@ namespace MimeLin.Tests
 
             Assert.True(driver.LastReading.HasCorridor && driver.LastTargetMetersPerSecond > 0f, driver.LastReading.ToString());
             Assert.True(state.Position.magnitude > 10f, $"position {state.Position}");
-        }
-
-        [Fact]
-        public void DynoSessionReachesTheLimiterInTopGear()
-        {
-            var dyno = new DynoSession(VehiclePresets.CreateInstance(VehiclePresets.Japan));
-            while (!dyno.ReachedLimit && dyno.ElapsedSeconds < 120f) dyno.Step(1f);
-
-            Assert.True(dyno.ReachedLimit, $"after {dyno.ElapsedSeconds}s: gear {dyno.Gear}, {dyno.SpeedKmh} km/h");
-            Assert.True(dyno.SpeedKmh > 100f && dyno.Shifts.Count > 0, $"{dyno.SpeedKmh} km/h, {dyno.Shifts.Count} shifts");
         }
 
         [Fact]

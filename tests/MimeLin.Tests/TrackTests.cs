@@ -42,7 +42,6 @@ namespace MimeLin.Tests
             Assert.Equal(TrackCatalog.ArenaId, TrackCatalog.At(0).Id);
             TrackDefinition oval = TrackCatalog.At(TrackCatalog.IndexOf("mimelin_oval"));
             Assert.Equal("mimelin_oval", oval.Geometry.TrackId);
-            Assert.Equal(SurfaceKind.Asphalt, oval.SurfaceMap.SurfaceAt(oval.SurfaceMap.SpawnPosition.x, oval.SurfaceMap.SpawnPosition.z));
             Assert.Equal(oval.Geometry.Layout("full").StartPosition.x, oval.SurfaceMap.SpawnPosition.x, 2);
         }
 

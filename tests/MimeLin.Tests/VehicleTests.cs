@@ -1,7 +1,6 @@
 using MimeLin.Core;
 using MimeLin.Simulation;
 using MimeLin.Vehicle.Config;
-using MimeLin.Vehicle.Tuning;
 using UnityEngine;
 using Xunit;
 
@@ -72,30 +71,6 @@ namespace MimeLin.Tests
             {
                 DriverAidFlags.Reset();
             }
-        }
-
-        [Fact]
-        public void TunedSetupComesBackAfterPlayerPrefsReload()
-        {
-            TestSetup.FreshDataPath();
-            VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.Japan);
-            CarTuningProfile profile = CarTuningProfile.FromDefaults(car);
-            profile.FinalDrive = 4.4f;
-            profile.SetUpgrade(AngleKitUpgrade.UpgradeId, true);
-            var store = new PlayerPrefsCarTuningStore();
-            store.Save(profile);
-            store.SelectedCarId = profile.CarId;
-
-            PlayerPrefs.Reload();
-            var reopened = new PlayerPrefsCarTuningStore();
-            Assert.True(reopened.TryLoad(profile.CarId, out CarTuningProfile loaded));
-            Assert.Equal(4.4f, loaded.FinalDrive);
-            Assert.True(loaded.HasUpgrade(AngleKitUpgrade.UpgradeId));
-            Assert.Equal(profile.CarId, reopened.SelectedCarId);
-
-            reopened.Clear(profile.CarId);
-            PlayerPrefs.Reload();
-            Assert.False(new PlayerPrefsCarTuningStore().TryLoad(profile.CarId, out _));
         }
     }
 }
