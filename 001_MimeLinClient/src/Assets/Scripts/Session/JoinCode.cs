@@ -7,12 +7,9 @@ namespace MimeLin.Client.Session
     /// </summary>
     public static class JoinCode
     {
-        /// <summary>The longest code the directory hands out.</summary>
-        public const int MaxLength = 16;
-
         /// <summary>
         /// The code in the form the directory knows it, or false when what was typed cannot be one:
-        /// empty, too long, or holding anything but letters and digits.
+        /// empty, or holding anything but letters and digits.
         /// </summary>
         public static bool TryNormalize(string typed, out string code)
         {
@@ -29,14 +26,14 @@ namespace MimeLin.Client.Session
                 {
                     continue;
                 }
-                if (!char.IsAsciiLetterOrDigit(c))
+                if (!char.IsLetterOrDigit(c))
                 {
                     return false;
                 }
                 builder.Append(char.ToUpperInvariant(c));
             }
 
-            if (builder.Length == 0 || builder.Length > MaxLength)
+            if (builder.Length == 0)
             {
                 return false;
             }

@@ -147,9 +147,8 @@ namespace MimeLin.Core
         }
 
         /// <summary>
-        /// Reads the saved preferences once, on first use. A missing or corrupt
-        /// record leaves the defaults, and a value an enum no longer declares
-        /// leaves that one preference at its default.
+        /// Reads the saved preferences once, on first use. A missing record leaves
+        /// the defaults.
         /// </summary>
         private static void Load()
         {
@@ -165,44 +164,19 @@ namespace MimeLin.Core
                 return;
             }
 
-            Saved saved;
-            try
-            {
-                saved = JsonUtility.FromJson<Saved>(json);
-            }
-            catch (Exception)
-            {
-                return;
-            }
-
+            Saved saved = JsonUtility.FromJson<Saved>(json);
             if (saved == null)
             {
                 return;
             }
 
-            if (Enum.IsDefined(typeof(SteeringControlMode), saved.SteeringMode))
-            {
-                _steeringMode = (SteeringControlMode)saved.SteeringMode;
-            }
-
-            if (Enum.IsDefined(typeof(ThrottleControlMode), saved.ThrottleMode))
-            {
-                _throttleMode = (ThrottleControlMode)saved.ThrottleMode;
-            }
-
-            if (Enum.IsDefined(typeof(TractionControlLevel), saved.Traction))
-            {
-                _traction = (TractionControlLevel)saved.Traction;
-            }
-
-            if (Enum.IsDefined(typeof(SteeringAssistLevel), saved.AssistLevel)
-                && Enum.IsDefined(typeof(SteeringComposition), saved.Composition))
-            {
-                _steering = new SteeringAssist.Settings(
-                    (SteeringAssistLevel)saved.AssistLevel, saved.Gamma, saved.SteerSpeed,
-                    saved.SpeedSensitivity, saved.TargetSlipAngle, saved.CountersteerResponse,
-                    (SteeringComposition)saved.Composition, saved.PlayerAuthority);
-            }
+            _steeringMode = (SteeringControlMode)saved.SteeringMode;
+            _throttleMode = (ThrottleControlMode)saved.ThrottleMode;
+            _traction = (TractionControlLevel)saved.Traction;
+            _steering = new SteeringAssist.Settings(
+                (SteeringAssistLevel)saved.AssistLevel, saved.Gamma, saved.SteerSpeed,
+                saved.SpeedSensitivity, saved.TargetSlipAngle, saved.CountersteerResponse,
+                (SteeringComposition)saved.Composition, saved.PlayerAuthority);
         }
 
         /// <summary>The record kept under <see cref="PreferencesKey"/>.</summary>

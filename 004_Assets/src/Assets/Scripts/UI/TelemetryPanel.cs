@@ -22,8 +22,6 @@ namespace MimeLin.UI
         private bool _visible = true;
         private float _sinceRefresh;
 
-        public bool Visible { get { return _visible; } }
-
         public void Configure(PrototypeDirector director)
         {
             if (_director != null && _director.InputReader != null)
