@@ -5,7 +5,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Linear }
 
     public sealed class AudioClip : Object
     {
@@ -17,12 +17,6 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
 
         public bool SetData(float[] data, int offsetSamples)
         {

@@ -13,7 +13,6 @@ namespace UnityEngine.Events
         readonly List<Delegate> _listeners = new List<Delegate>();
 
         protected void Add(Delegate listener) => _listeners.Add(listener);
-        protected void Remove(Delegate listener) => _listeners.Remove(listener);
         protected Delegate[] Listeners => _listeners.ToArray();
         public void RemoveAllListeners() => _listeners.Clear();
     }
@@ -22,7 +21,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
@@ -34,7 +32,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)
         {

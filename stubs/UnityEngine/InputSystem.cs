@@ -6,16 +6,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public sealed class KeyControl
     {
         bool _held, _was;
-        internal KeyControl(string name) { this.name = name; }
-        public string name { get; }
+        internal KeyControl() { }
         public bool isPressed => _held;
         public bool wasPressedThisFrame => _held && !_was;
-        public bool wasReleasedThisFrame => !_held && _was;
         internal bool Requested;
         internal void Update() { _was = _held; _held = Requested; }
     }
@@ -30,13 +28,12 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                if (!_keys.TryGetValue(name, out KeyControl key)) _keys[name] = key = new KeyControl(name);
+                if (!_keys.TryGetValue(name, out KeyControl key)) _keys[name] = key = new KeyControl();
                 return key;
             }
         }
 
         public KeyControl f2Key => this["f2"];
-        public KeyControl escapeKey => this["escape"];
 
         /// <summary>The host's input script: holds a key down or lets it go, seen from the next frame on.</summary>
         public void SetKey(string name, bool down) => this[name].Requested = down;
@@ -67,13 +64,9 @@ namespace UnityEngine.InputSystem
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
-            this.name = name;
-            this.type = type;
             if (binding != null) AddBinding(binding);
         }
 
-        public string name { get; }
-        public InputActionType type { get; }
         public bool enabled { get; private set; }
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -137,9 +130,7 @@ namespace UnityEngine.InputSystem
 
         public readonly struct CallbackContext
         {
-            public CallbackContext(InputAction action) { this.action = action; }
-            public InputAction action { get; }
-            public T ReadValue<T>() where T : struct => action.ReadValue<T>();
+            public CallbackContext(InputAction action) { }
         }
 
         public struct BindingSyntax { }

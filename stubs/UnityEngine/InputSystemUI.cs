@@ -3,7 +3,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.InputSystem.UI
 {
-    public enum UIPointerBehavior { SingleMouseOrPenButMultiTouchAndTrack, SingleUnifiedPointer, AllPointersAsIs }
+    public enum UIPointerBehavior { SingleMouseOrPenButMultiTouchAndTrack }
 
     public class InputSystemUIInputModule : BaseInputModule
     {

@@ -2,10 +2,10 @@
 // what is set on the system they belong to; no particle is simulated or drawn.
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemSimulationSpace { World }
+    public enum ParticleSystemShapeType { Circle = 10 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemRenderMode { Mesh }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
-        public void Clear() { }
 
         public MainModule main => new MainModule(_settings);
         public EmissionModule emission => new EmissionModule(_settings);
@@ -48,19 +47,17 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public float constantMin, constantMax;
-            public AnimationCurve curve;
+            public float constantMax;
             public float curveMultiplier;
-            public MinMaxCurve(float constant) { constantMin = constantMax = constant; curve = null; curveMultiplier = 0f; }
-            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curve = null; curveMultiplier = 0f; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve; }
+            public MinMaxCurve(float constant) { constantMax = constant; curveMultiplier = 0f; }
+            public MinMaxCurve(float min, float max) { constantMax = max; curveMultiplier = 0f; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMax = 0f; curveMultiplier = multiplier; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public Gradient gradient;
-            public MinMaxGradient(Gradient gradient) { this.gradient = gradient; }
+            public MinMaxGradient(Gradient gradient) { }
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 

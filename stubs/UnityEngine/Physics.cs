@@ -2,16 +2,15 @@
 // its transform at once; queries hit nothing (there is no physics world).
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum QueryTriggerInteraction { Ignore }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { ContinuousDynamic }
 
     public struct RaycastHit
     {
         public Vector3 point;
         public Vector3 normal;
         public float distance;
-        public Collider collider;
     }
 
     public static class Physics
@@ -44,23 +43,11 @@ namespace UnityEngine
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
     }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-    }
+    public class Collider : Component { }
 
-    public class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-    }
+    public class BoxCollider : Collider { }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-    }
+    public class SphereCollider : Collider { }
 
     public class CapsuleCollider : Collider { }
 

@@ -134,12 +134,6 @@ namespace UnityEngine
         internal static void Schedule(MonoBehaviour target, string method, float delay) =>
             Invokes.Add(new Pending { Target = target, Method = method, Due = Time.time + Mathf.Max(0f, delay) });
 
-        internal static void CancelInvoke(MonoBehaviour target, string method) =>
-            Invokes.RemoveAll(p => ReferenceEquals(p.Target, target) && (method == null || p.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            Invokes.Any(p => ReferenceEquals(p.Target, target) && p.Method == method);
-
         /// <summary>Sends a message (a parameterless method of any visibility) to an object, as Unity does.</summary>
         public static void Send(object target, string message)
         {

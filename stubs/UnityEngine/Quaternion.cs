@@ -65,8 +65,6 @@ namespace UnityEngine
             return Normalized(new Quaternion(c.x, c.y, c.z, 1f + dot));
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 f = forward.normalized;

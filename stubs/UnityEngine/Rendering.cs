@@ -6,15 +6,15 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightmapBakeType { Mixed = 1, Baked = 2, Realtime = 4 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Directional, Point }
+    public enum LightShadows { None, Hard }
+    public enum LightmapBakeType { Realtime = 4 }
+    public enum RenderTextureReadWrite { Linear }
 
     public class Shader : Object
     {
@@ -46,31 +46,23 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public bool enableInstancing { get; set; }
         public int passCount => 0;
         public bool SetPass(int pass) => false;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => _values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => _values.ContainsKey(id);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => _values[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => _values.TryGetValue(id, out object v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => _values[id] = value;
-        public float GetFloat(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => _values[id] = value;
-        public Texture GetTexture(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
-        public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
         public void SetVector(int id, Vector4 value) => _values[id] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public struct Bounds
@@ -79,8 +71,6 @@ namespace UnityEngine
         public Vector3 size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
@@ -106,13 +96,10 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> vertices) { _vertices.Clear(); _vertices.AddRange(vertices); }
         public void SetNormals(List<Vector3> normals) { _normals.Clear(); _normals.AddRange(normals); }
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) { _uv.Clear(); _uv.AddRange(uvs); } }
-        public void SetColors(List<Color32> colors) { _colors.Clear(); _colors.AddRange(colors); }
         public void SetColors(List<Color> colors) { _colors.Clear(); foreach (Color c in colors) _colors.Add(c); }
         public void SetTriangles(List<int> triangles, int submesh) { _triangles.Clear(); _triangles.AddRange(triangles); }
-        public void SetTriangles(int[] triangles, int submesh) { _triangles.Clear(); _triangles.AddRange(triangles); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { if (submesh == 0) _triangles.Clear(); _triangles.AddRange(triangles); }
         public void RecalculateNormals() { }
-        public void RecalculateTangents() { }
 
         public void RecalculateBounds()
         {
@@ -121,13 +108,11 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -139,9 +124,6 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public bool isVisible => false;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -157,7 +139,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color32[] _pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
@@ -181,10 +162,8 @@ namespace UnityEngine
         }
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class RenderTexture : Texture
@@ -271,7 +250,6 @@ namespace UnityEngine
         public static Color color { get; set; }
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawWireSphere(Vector3 center, float radius) { }
     }
 
     public static class Graphics
@@ -281,45 +259,38 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+        public Keyframe(float time, float value) { }
     }
 
     public class AnimationCurve
     {
-        public Keyframe[] keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Trilight = 1 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0 }
+    public enum RenderQueue { Transparent = 3000 }
 
     public class CommandBuffer
     {
@@ -327,7 +298,6 @@ namespace UnityEngine.Rendering
         public void Clear() { }
         public void SetRenderTarget(RenderTexture target) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 projection) { }
         public void Release() { }
@@ -336,5 +306,5 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8 }
+    public enum GraphicsFormat { R8G8B8A8_UNorm = 8 }
 }

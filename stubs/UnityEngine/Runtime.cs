@@ -15,8 +15,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float unscaledDeltaTime { get; private set; }
-        public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => Clock.Elapsed.TotalSeconds;
         static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         static float _deltaTime;
@@ -24,7 +22,6 @@ namespace UnityEngine
 
         internal static void BeginFrame(float unscaled)
         {
-            frameCount++;
             unscaledDeltaTime = unscaled;
             unscaledTime += unscaled;
             _deltaTime = Mathf.Min(unscaled, maximumDeltaTime) * timeScale;
@@ -37,12 +34,9 @@ namespace UnityEngine
         internal static void Reset()
         {
             time = unscaledTime = fixedTime = _deltaTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
             timeScale = 1f;
         }
     }
-
-    public enum RuntimePlatform { LinuxPlayer, WindowsPlayer, OSXPlayer, Android, IPhonePlayer }
 
     public static class Application
     {
@@ -52,7 +46,6 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string version => "0.1";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 
         /// <summary>UNITY_PERSISTENT_DATA_PATH moves it (tests do); else a MimeLin folder in the user's data folder.</summary>
         public static string persistentDataPath
@@ -75,13 +68,10 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => true;
         public static void Log(object message) => Write(message);
-        public static void Log(object message, Object context) => Write(message);
         public static void LogWarning(object message) => Write(message);
-        public static void LogWarning(object message, Object context) => Write(message);
         public static void LogError(object message) => Write(message);
         public static void LogError(object message, Object context) => Write(message);
         public static void LogException(Exception exception) => Write(exception);
-        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args));
 
         static void Write(object message)
         {
@@ -89,7 +79,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum ScreenOrientation { LandscapeLeft = 3 }
 
     public static class Screen
     {
@@ -125,7 +115,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Vulkan = 21, OpenGLES3 = 11, Metal = 16 }
+    public enum GraphicsDeviceType { Null = 4 }
 }
 
 namespace UnityEngine

@@ -8,7 +8,6 @@ namespace UnityEngine.SceneManagement
     {
         readonly bool _valid;
         internal Scene(bool valid) { _valid = valid; }
-        public string name => _valid ? SceneManager.ActiveName : null;
         public bool IsValid() => _valid;
         public GameObject[] GetRootGameObjects() => _valid ? GameObject.All.Where(g => g.transform.parent == null).ToArray() : new GameObject[0];
     }

@@ -42,13 +42,6 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => (RectTransform)transform;
 
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
-        readonly VertexHelper _mesh = new VertexHelper();
-
-        /// <summary>Rebuilds the mesh at once (Unity does it before the frame is drawn); nothing draws it.</summary>
-        public virtual void SetVerticesDirty()
-        {
-            if (isActiveAndEnabled) OnPopulateMesh(_mesh);
-        }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
@@ -139,7 +132,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -170,7 +163,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { FixedColumnCount }
 
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
         public Vector2 spacing { get; set; }
@@ -195,14 +188,12 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
     }
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 }

@@ -45,7 +45,6 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 v, float d) => new Vector2(v.x * d, v.y * d);
         public static Vector2 operator /(Vector2 v, float d) => new Vector2(v.x / d, v.y / d);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
@@ -58,13 +57,6 @@ namespace UnityEngine
 
     public struct Vector2Int
     {
-        public int x;
-        public int y;
-
-        public Vector2Int(int x, int y)
-        {
-            this.x = x;
-            this.y = y;
-        }
+        public Vector2Int(int x, int y) { }
     }
 }
