@@ -14,8 +14,6 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        /// <summary>The host names the scene it loads.</summary>
-        public static string ActiveName { get; set; } = "";
         public static Scene GetActiveScene() => new Scene(true);
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { }
     }

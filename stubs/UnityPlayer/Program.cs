@@ -53,7 +53,6 @@ public static class Program
             return 2;
         }
 
-        SceneManager.ActiveName = scene;
         SynchronizationContext.SetSynchronizationContext(PlayerLoop.SynchronizationContext);
         var game = typeof(MimeLin.Core.MobileFrameBudget).Assembly;
         PlayerLoop.RunInitializeMethods(game, RuntimeInitializeLoadType.BeforeSceneLoad);
