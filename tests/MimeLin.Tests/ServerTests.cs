@@ -79,11 +79,7 @@ namespace MimeLin.Tests
                 ["COUNTDOWN_SECONDS"] = "1", ["MATCH_DURATION_SECONDS"] = "3",
             };
             MatchConfiguration configuration = MatchConfiguration.FromLookup(key => settings.GetValueOrDefault(key));
-            var match = new MatchServer(configuration, VehiclePresets.CreateInstance(VehiclePresets.Japan), new StructuredLog((level, line) => { }, LogLevel.Info));
-            var link = new LoopbackTransport();
-            using var host = new MatchConnectionHost(link.ServerTransport, match, new MatchTokenAuthority("s"), new CryptoNonceSource(), VersionSet.Current);
-            Assert.True(match.Start(0d));
-            host.Bind();
+            using MatchConnectionHost host = Serve(configuration, out MatchServer match, out LoopbackTransport link);
 
             long unix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             MatchConnectionToken token = new MatchTokenAuthority("s").Issue("p1", configuration.MatchId, unix, unix + 3600);
@@ -134,11 +130,7 @@ namespace MimeLin.Tests
         public void ABotThatLeftConnectsAgainOnTheSameConnectionAndGetsItsSeatBack()
         {
             MatchConfiguration configuration = MatchConfiguration.FromLookup(key => key == "MATCH_TOKEN_SECRET" ? "s" : null);
-            var match = new MatchServer(configuration, VehiclePresets.CreateInstance(VehiclePresets.Japan), new StructuredLog((level, line) => { }, LogLevel.Info));
-            var link = new LoopbackTransport();
-            using var host = new MatchConnectionHost(link.ServerTransport, match, new MatchTokenAuthority("s"), new CryptoNonceSource(), VersionSet.Current);
-            Assert.True(match.Start(0d));
-            host.Bind();
+            using MatchConnectionHost host = Serve(configuration, out MatchServer match, out LoopbackTransport link);
             long unix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             MatchConnectionToken token = new MatchTokenAuthority("s").Issue("bot", configuration.MatchId, unix, unix + 3600);
             var bot = new MatchConnection(link.ClientTransport, VersionSet.Current, "bot", configuration.MatchId, in token, "loopback", link.ServerTransport.BoundPort, CarSetupPayload.Factory);
@@ -162,6 +154,17 @@ namespace MimeLin.Tests
 
             Assert.Equal((MatchConnectionState.Connected, 0), (bot.State, bot.Slot));
             Assert.Equal(1, host.FullStatesByReason[(int)FullStateReason.Reconnect]);
+        }
+
+        /// <summary>A started match on a loopback link, its connection host bound, as the server's bootstrap joins them.</summary>
+        static MatchConnectionHost Serve(MatchConfiguration configuration, out MatchServer match, out LoopbackTransport link)
+        {
+            match = new MatchServer(configuration, VehiclePresets.CreateInstance(VehiclePresets.Japan), new StructuredLog((level, line) => { }, LogLevel.Info));
+            link = new LoopbackTransport();
+            var host = new MatchConnectionHost(link.ServerTransport, match, new MatchTokenAuthority("s"), new CryptoNonceSource(), VersionSet.Current);
+            Assert.True(match.Start(0d));
+            host.Bind();
+            return host;
         }
 
         sealed class Inbox : ITransportEventSink
