@@ -24,51 +24,16 @@ namespace MimeLin.Core
         /// One handling setting as the diagnostics page shows it. The first of its
         /// steps is the default.
         /// </summary>
-        public sealed class Knob
+        public sealed class Knob : FlagKnob
         {
-            private readonly string _caption;
-            private readonly Func<float, string> _format;
-            private readonly float[] _steps;
-            private int _index;
-
             internal Knob(string id, string caption, Func<float, string> format, params float[] steps)
+                : base(caption, format, RaiseChanged, steps)
             {
                 Id = id;
-                _caption = caption;
-                _format = format;
-                _steps = steps;
             }
 
             /// <summary>Short stable name, free of spaces.</summary>
             public string Id { get; }
-
-            /// <summary>The setting in force.</summary>
-            public float Value => _steps[_index];
-
-            /// <summary>True while the knob sits on its default step.</summary>
-            public bool IsDefault => _index == 0;
-
-            /// <summary>The caption and the setting in force, as a button shows it.</summary>
-            public string Face => _caption + " " + _format(Value);
-
-            /// <summary>Steps to the next setting, wrapping back to the default.</summary>
-            public void Advance()
-            {
-                _index = (_index + 1) % _steps.Length;
-                RaiseChanged();
-            }
-
-            /// <summary>Moves the knob back to its default step. Returns whether the setting changed.</summary>
-            internal bool Restore()
-            {
-                if (_index == 0)
-                {
-                    return false;
-                }
-
-                _index = 0;
-                return true;
-            }
         }
 
         /// <summary>Tyre load sensitivity. Zero is the model's 0.2.</summary>
