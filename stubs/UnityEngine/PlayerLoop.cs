@@ -4,6 +4,7 @@
 // logged and the frame goes on. Work posted to its SynchronizationContext (the host sets it on the main thread:
 // `await` continuations) runs once a frame, after Update, on the main thread.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -23,8 +24,8 @@ namespace UnityEngine
 
         sealed class MainThreadContext : SynchronizationContext
         {
-            public readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> Posted =
-                new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+            public readonly ConcurrentQueue<(SendOrPostCallback, object)> Posted =
+                new ConcurrentQueue<(SendOrPostCallback, object)>();
 
             public override void Post(SendOrPostCallback work, object state) => Posted.Enqueue((work, state));
         }
