@@ -115,6 +115,22 @@ namespace MimeLin.Tests
         }
 
         [Fact]
+        public void TheAngleKitSetToFactoryStaysSoWhenTheNextSliderMoves()
+        {
+            Click("Tuning");
+            Click("Tuning");
+            Slider kit = Find<Slider>("FrontEnd");
+            kit.value = 0f; // the drift default has the kit at its maximum
+            Find<Slider>("Gearbox").value = 0f;
+            Click("Close");
+
+            VehicleDefinition car = _shell.BuildTunedCar();
+            Assert.Equal(0f, car.FrontTrackIncrease);
+            Assert.Equal(car.FactorySteeringAngleDegrees, car.MaximumSteeringAngleDegrees);
+            Assert.Equal("FÁBRICA", kit.transform.parent.Find("Value").GetComponent<Text>().text);
+        }
+
+        [Fact]
         public void ControlsReachTheInputReaderAndTheAssistCountersteersASlide()
         {
             Click("ControlSettings");

@@ -16,6 +16,7 @@ public sealed partial class GarageScreen
     {
         if (_profile is null || _archetypes is null || _archetypes.Length == 0) return;
         FrontEndKit.ApplyTo(_profile, _archetypes[_index], _frontEnd.value);
+        Bind();
         Refresh();
     }
 
@@ -238,6 +239,16 @@ public sealed partial class GarageScreen
 
         if (_store is not null) _store.SelectedCarId = archetype.Id;
 
+        Bind();
+        _carName.text = archetype.DisplayName;
+        PaintStats(archetype);
+        Refresh();
+    }
+
+    /// <summary>Põe os sliders e o nível do kit onde o perfil está.</summary>
+    private void Bind()
+    {
+        var archetype = _archetypes[_index];
         _suppress = true;
 
         for (int i = 0; i < _upgradeSwitches.Length; i++)
@@ -273,9 +284,6 @@ public sealed partial class GarageScreen
         }
 
         _suppress = false;
-        _carName.text = archetype.DisplayName;
-        PaintStats(archetype);
-        Refresh();
     }
 
     /// <summary>Aplica o setup do preview ao carro marcado no showroom.</summary>
