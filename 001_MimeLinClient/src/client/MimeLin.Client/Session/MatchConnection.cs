@@ -125,6 +125,7 @@ namespace MimeLin.Client.Session
             _nowMilliseconds = nowUnixMilliseconds;
             _lastReceivedAtSeconds = nowSeconds;
             _acks = new AckTracker();
+            _reportedReady = false;
 
             _connection = _transport.Connect(_host, _port);
             _handshake.Begin(nowSeconds);
