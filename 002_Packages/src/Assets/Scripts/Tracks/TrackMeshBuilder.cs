@@ -154,11 +154,12 @@ namespace MimeLin.Core.Tracks
             int rows = barrier.Closed ? n + 1 : n;
             float half = Mathf.Max(0.05f, barrier.ThicknessMetres) * 0.5f;
 
-            // Four vertices per station: base-left, top-left, top-right, base-right. The sides are
-            // therefore real vertical planes with their own normals, not slopes.
-            var vertices = new Vector3[rows * 4];
-            var normals = new Vector3[rows * 4];
-            var uv = new Vector2[rows * 4];
+            // Six vertices per station: base-left, top-left, top-right, base-right, then top-left and
+            // top-right again for the top face. The sides and top are therefore real planes with
+            // their own normals, not slopes.
+            var vertices = new Vector3[rows * 6];
+            var normals = new Vector3[rows * 6];
+            var uv = new Vector2[rows * 6];
             var triangles = new List<int>(rows * 18);
 
             float along = 0f;
@@ -170,38 +171,44 @@ namespace MimeLin.Core.Tracks
                     along += Vector2.Distance(barrier.Points[(i - 1) % n], p);
                 }
 
-                // The left of the polyline, so the left face points away from it.
+                // The same sides as the band builder, so each face points away from the barrier.
                 Vector2 across = AcrossLine(barrier.Points, barrier.Closed, i, n);
-                Vector2 left = p + across * half;
-                Vector2 right = p - across * half;
+                Vector2 left = p - across * half;
+                Vector2 right = p + across * half;
 
-                int row = i * 4;
+                int row = i * 6;
                 vertices[row + 0] = new Vector3(left.x, 0f, left.y);
                 vertices[row + 1] = new Vector3(left.x, BarrierHeight, left.y);
                 vertices[row + 2] = new Vector3(right.x, BarrierHeight, right.y);
                 vertices[row + 3] = new Vector3(right.x, 0f, right.y);
+                vertices[row + 4] = vertices[row + 1];
+                vertices[row + 5] = vertices[row + 2];
 
                 Vector3 sideNormal = new Vector3(across.x, 0f, across.y);
-                normals[row + 0] = sideNormal;
-                normals[row + 1] = sideNormal;
-                normals[row + 2] = -sideNormal;
-                normals[row + 3] = -sideNormal;
+                normals[row + 0] = -sideNormal;
+                normals[row + 1] = -sideNormal;
+                normals[row + 2] = sideNormal;
+                normals[row + 3] = sideNormal;
+                normals[row + 4] = Vector3.up;
+                normals[row + 5] = Vector3.up;
 
                 for (int c = 0; c < 4; c++)
                 {
                     uv[row + c] = new Vector2(along, c * 0.333f);
                 }
+                uv[row + 4] = uv[row + 1];
+                uv[row + 5] = uv[row + 2];
 
                 if (i == 0)
                 {
                     continue;
                 }
 
-                int a = (i - 1) * 4;
-                int b = i * 4;
+                int a = (i - 1) * 6;
+                int b = i * 6;
                 // Three faces joining one station to the next: left, top, right. The ends stay open.
                 Quad(triangles, a + 0, a + 1, b + 0, b + 1);
-                Quad(triangles, a + 1, a + 2, b + 1, b + 2);
+                Quad(triangles, a + 4, a + 5, b + 4, b + 5);
                 Quad(triangles, a + 2, a + 3, b + 2, b + 3);
             }
 
