@@ -118,6 +118,7 @@ namespace MimeLin.Core.Tracks
 
             float longestStraight = 0f;
             float runMeters = 0f;
+            float leadingStraight = -1f;    // straight run before the first bend, joined to the last at the lap's end
 
             int directionChanges = 0;
             int corners = 0;
@@ -162,6 +163,10 @@ namespace MimeLin.Core.Tracks
                     continue;
                 }
 
+                if (leadingStraight < 0f)
+                {
+                    leadingStraight = runMeters;
+                }
                 runMeters = 0f;
                 straightRun = 0;
                 bendRun++;
@@ -212,6 +217,11 @@ namespace MimeLin.Core.Tracks
                 {
                     sense = raw;
                 }
+            }
+
+            if (ribbon.IsClosed && leadingStraight > 0f && runMeters + leadingStraight > longestStraight)
+            {
+                longestStraight = runMeters + leadingStraight;
             }
 
             return new TrackProfile(
