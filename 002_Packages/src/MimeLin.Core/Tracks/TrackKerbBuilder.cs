@@ -51,12 +51,19 @@ namespace MimeLin.Core.Tracks
             float[] turn = Turns(centreline, closed);
             var runs = Collect(turn);
             Join(runs, centreline);
+            if (closed && runs.Count > 1 && runs[0].Start == 0 && runs[runs.Count - 1].End == stations - 1
+                && runs[0].TurnsLeft == runs[runs.Count - 1].TurnsLeft)
+            {
+                Run last = runs[runs.Count - 1];
+                runs[runs.Count - 1] = new Run(last.Start, runs[0].End + stations, last.TurnsLeft, last.Cornering + runs[0].Cornering);
+                runs.RemoveAt(0);
+            }
             int serial = 0;
             foreach (Run run in runs)
             {
                 IReadOnlyList<Vector2> edge = run.TurnsLeft ? leftEdge : rightEdge;
                 var outline = new List<Vector2>();
-                for (int station = run.Start; station <= run.End; station++) { outline.Add(edge[station]); }
+                for (int station = run.Start; station <= run.End; station++) { outline.Add(edge[station % stations]); }
                 if (Length(outline) < MinimumLengthMetres) { continue; }
 
                 kerbs.Add(new TrackKerb
