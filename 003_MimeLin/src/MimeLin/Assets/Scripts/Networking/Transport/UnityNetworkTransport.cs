@@ -179,7 +179,11 @@ namespace MimeLin.Networking.Transport
             // hot path allocation-free.
             NativeArray<byte>.Copy(payload, 0, _scratch, 0, length);
             writer.WriteBytes(_scratch.GetSubArray(0, length));
-            _driver.EndSend(writer);
+            if (_driver.EndSend(writer) < 0)
+            {
+                Counters.SendFailures++;
+                return;
+            }
 
             Counters.BytesSent += length;
             Counters.PacketsSent++;
