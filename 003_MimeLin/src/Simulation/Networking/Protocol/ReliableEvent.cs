@@ -82,6 +82,7 @@ namespace MimeLin.Networking.Protocol
 
         uint _newestAckedByPeer;
         bool _hasBeenAcked;
+        uint _peerAckBits;
 
         public uint NextOutgoingSequence => _nextOutgoingSequence;
         public uint NewestReceivedSequence => _newestReceived;
@@ -100,23 +101,26 @@ namespace MimeLin.Networking.Protocol
         /// <summary>
         /// Records a reliable packet arriving. Returns false for duplicates.
         /// </summary>
-        public bool RecordReceived(uint sequence)
+        public bool RecordReceived(uint sequence) =>
+            Record(ref _hasReceivedAnything, ref _newestReceived, ref _receivedBits, sequence);
+
+        static bool Record(ref bool any, ref uint newest, ref uint bits, uint sequence)
         {
-            if (!_hasReceivedAnything)
+            if (!any)
             {
-                _hasReceivedAnything = true;
-                _newestReceived = sequence;
-                _receivedBits = 0u;
+                any = true;
+                newest = sequence;
+                bits = 0u;
                 return true;
             }
 
-            int distance = SequenceNumber.Distance(_newestReceived, sequence);
+            int distance = SequenceNumber.Distance(newest, sequence);
             if (distance > 0)
             {
-                _receivedBits = distance >= AckHistoryLength
+                bits = distance >= AckHistoryLength
                     ? 0u
-                    : (_receivedBits << distance) | (1u << (distance - 1));
-                _newestReceived = sequence;
+                    : (bits << distance) | (1u << (distance - 1));
+                newest = sequence;
                 return true;
             }
 
@@ -128,10 +132,10 @@ namespace MimeLin.Networking.Protocol
                 return false;
 
             uint bit = 1u << (behind - 1);
-            if ((_receivedBits & bit) != 0u)
+            if ((bits & bit) != 0u)
                 return false;
 
-            _receivedBits |= bit;
+            bits |= bit;
             return true;
         }
 
@@ -141,29 +145,20 @@ namespace MimeLin.Networking.Protocol
         /// </summary>
         public void RecordPeerAck(uint ack, uint ackBits, System.Action<uint> onAcked = null)
         {
-            uint previousNewest = _newestAckedByPeer;
-            bool hadPrevious = _hasBeenAcked;
-
             for (int i = AckHistoryLength - 1; i >= 0; i--)
             {
                 if ((ackBits & (1u << i)) == 0)
                     continue;
 
                 uint sequence = ack - (uint)(i + 1);
-                if (hadPrevious && !SequenceNumber.IsNewer(sequence, previousNewest))
+                if (!MarkPeerAcked(sequence))
                     continue;
 
                 onAcked?.Invoke(sequence);
             }
 
-            if (!hadPrevious || SequenceNumber.IsNewer(ack, previousNewest))
+            if (MarkPeerAcked(ack))
                 onAcked?.Invoke(ack);
-
-            if (!hadPrevious || SequenceNumber.IsNewer(ack, _newestAckedByPeer))
-            {
-                _newestAckedByPeer = ack;
-                _hasBeenAcked = true;
-            }
         }
 
         /// <summary>
@@ -180,6 +175,10 @@ namespace MimeLin.Networking.Protocol
             _hasReceivedAnything = false;
             _newestAckedByPeer = 0u;
             _hasBeenAcked = false;
+            _peerAckBits = 0u;
         }
+
+        bool MarkPeerAcked(uint sequence) =>
+            Record(ref _hasBeenAcked, ref _newestAckedByPeer, ref _peerAckBits, sequence);
     }
 }
