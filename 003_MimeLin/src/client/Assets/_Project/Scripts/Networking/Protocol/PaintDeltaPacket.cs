@@ -135,7 +135,7 @@ namespace MimeLin.Networking.Protocol
         /// <summary>Bytes of chunk data a single delta may carry.</summary>
         public const int PayloadBudgetBytes = 1100;
 
-        public const int HeaderSizeInBytes = (sizeof(uint) * 2) + sizeof(ulong) + sizeof(byte) + sizeof(byte);
+        public const int HeaderSizeInBytes = (sizeof(uint) * 3) + sizeof(ulong) + sizeof(byte) + sizeof(byte);
 
         public readonly PaintChunkPayload[] Chunks = new PaintChunkPayload[MaxChunks];
 
