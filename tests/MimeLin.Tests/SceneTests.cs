@@ -167,5 +167,18 @@ namespace MimeLin.Tests
 
             Assert.True(Vector3.Distance(grid, Car.State.Position) < 0.5f, $"{grid} vs {Car.State.Position}");
         }
+
+        [Fact]
+        public void ATrackChosenWhileDrivingIsTheGroundTheCarDrivesOn()
+        {
+            _scene.Director.SelectTrack("mimelin_oval"); // the DEV panel's NextTrack
+            CarState state = Car.State;
+            state.Position = new Vector3(0f, state.Position.y, 0f); // the oval's infield
+            Car.State = state;
+            Run(0.2f);
+
+            Assert.Equal(SurfaceKind.Grass, _scene.Director.ActiveTrack.SurfaceMap.SurfaceAt(0f, 0f));
+            Assert.All(Car.Wheels, w => Assert.Equal(SurfaceProfile.Of(SurfaceKind.Grass).GripMultiplier, w.SurfaceGrip));
+        }
     }
 }

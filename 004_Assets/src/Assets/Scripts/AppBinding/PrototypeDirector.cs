@@ -119,7 +119,7 @@ namespace MimeLin.Prototype
             {
                 if (_visualStyle == value) return;
                 _visualStyle = value;
-                if (ActiveVehicleIndex >= 0) SelectVehicle(ActiveVehicleIndex);
+                if (_vehicle != null && ActiveVehicleIndex >= 0) SelectVehicle(ActiveVehicleIndex);
             }
         }
 
@@ -170,6 +170,7 @@ namespace MimeLin.Prototype
             ResizeGround(track);
             if (_paintApplicator != null) _paintApplicator.enabled = track.PaintsTerritory;
             ClearCanvas();
+            if (_vehicle != null && ActiveVehicleIndex >= 0) SelectVehicle(ActiveVehicleIndex);
             RespawnVehicle();
             if (TrackChanged != null) TrackChanged(track);
             return track;
