@@ -190,10 +190,12 @@ namespace MimeLin.UI
 
             UiFactory.PlaceCorner(rect, new Vector2(1f, 1f), 16f, GearClearance, Width, Height);
 
-            Canvas canvas = gameObject.GetComponent<Canvas>() ?? gameObject.AddComponent<Canvas>();
+            Canvas canvas = gameObject.GetComponent<Canvas>();
+            if (canvas == null) canvas = gameObject.AddComponent<Canvas>();
             canvas.overridePixelPerfect = false;
 
-            _background = gameObject.GetComponent<Image>() ?? gameObject.AddComponent<Image>();
+            _background = gameObject.GetComponent<Image>();
+            if (_background == null) _background = gameObject.AddComponent<Image>();
             _background.color = HudTheme.Surface;
             _background.raycastTarget = false;
 
