@@ -157,6 +157,29 @@ namespace MimeLin.Tests
         }
 
         /// <summary>A started match on a loopback link, its connection host bound, as the server's bootstrap joins them.</summary>
+        [Fact]
+        public void ABotKeepsItsSeatWhileTheRoomHasRoomButTheWelcomeBotMakesWayForASecondHuman()
+        {
+            MatchServer Room(string botsOnEntry)
+            {
+                var settings = new Dictionary<string, string> { ["MATCH_TOKEN_SECRET"] = "s", ["BOTS_ON_ENTRY"] = botsOnEntry };
+                var match = new MatchServer(MatchConfiguration.FromLookup(key => settings.GetValueOrDefault(key)), VehiclePresets.CreateInstance(VehiclePresets.Japan), new StructuredLog((level, line) => { }, LogLevel.Info));
+                Assert.True(match.Start(0d));
+                match.Join("p1", 0d);
+                return match;
+            }
+
+            MatchServer hosted = Room("0");
+            Assert.Equal(MatchServer.BotRefusal.Granted, hosted.RequestBot("p1", 0d));
+            Assert.NotNull(hosted.Join("p2", 0d));
+            Assert.Equal((3, 1), (hosted.SeatedPlayers, hosted.SeatedBots));
+
+            MatchServer welcomed = Room("1");
+            Assert.Equal(1, welcomed.SeatedBots);
+            Assert.NotNull(welcomed.Join("p2", 0d));
+            Assert.Equal((2, 0), (welcomed.SeatedPlayers, welcomed.SeatedBots));
+        }
+
         static MatchConnectionHost Serve(MatchConfiguration configuration, out MatchServer match, out LoopbackTransport link)
         {
             match = new MatchServer(configuration, VehiclePresets.CreateInstance(VehiclePresets.Japan), new StructuredLog((level, line) => { }, LogLevel.Info));

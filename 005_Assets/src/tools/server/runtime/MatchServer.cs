@@ -673,11 +673,14 @@ namespace MimeLin.Server
                 return null;
             }
 
-            // A ROOM THAT HAS BOTS IN IT: the human comes first — a bot
-            // gives its slot back rather than the join being turned away.
-            bool yieldedBot = SeatedBots > 0 && YieldOneBot();
+            // A ROOM THAT HAS BOTS IN IT: the human comes first — the welcome
+            // bot makes way for a second human, and a bot gives its slot back
+            // rather than the join being turned away.
+            bool yieldedBot = Configuration.BotsOnEntry > 0 && SeatedHumans == 1 && SeatedBots == 1 && YieldOneBot();
+            bool seated = Teams.TryAssign(out int slot, out TeamId team);
+            yieldedBot |= !seated && SeatedBots > 0 && YieldOneBot();
 
-            if (!Teams.TryAssign(out int slot, out TeamId team))
+            if (!seated && !(yieldedBot && Teams.TryAssign(out slot, out team)))
             {
                 Log.Warning("join_rejected",
                             ("player_id", playerId),
