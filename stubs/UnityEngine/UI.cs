@@ -68,6 +68,7 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public float lineSpacing { get; set; } = 1f;
+        public bool supportRichText { get; set; } = true;
     }
 
     public class Selectable : UIBehaviour
@@ -94,6 +95,8 @@ namespace UnityEngine.UI
         public float minValue { get => _minValue; set { _minValue = value; Set(_value, true); } }
         public float maxValue { get => _maxValue; set { _maxValue = value; Set(_value, true); } }
         public bool wholeNumbers { get => _wholeNumbers; set { _wholeNumbers = value; Set(_value, true); } }
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
         public float value { get => _value; set => Set(value, true); }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
@@ -114,6 +117,8 @@ namespace UnityEngine.UI
         public class SubmitEvent : UnityEvent<string> { }
 
         string _text = "";
+
+        public Text textComponent { get; set; }
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();

@@ -127,6 +127,13 @@ namespace MimeLin.UI
             var slider = go.GetComponent<Slider>();
             slider.targetGraphic = go.GetComponent<Image>();
             slider.targetGraphic.color = HudTheme.MenuControlQuiet;
+            var fill = Fill(go.transform, "Fill", typeof(RectTransform), typeof(Image));
+            fill.GetComponent<Image>().color = HudTheme.TextSecondary;
+            slider.fillRect = fill;
+            var handle = Fill(go.transform, "Handle", typeof(RectTransform), typeof(Image));
+            handle.GetComponent<Image>().color = HudTheme.TextPrimary;
+            handle.sizeDelta = new Vector2(16f, 0f);
+            slider.handleRect = handle;
 
             var ends = new GameObject("Range", typeof(RectTransform), typeof(HorizontalLayoutGroup));
             ends.transform.SetParent(row.transform, false);
@@ -143,6 +150,14 @@ namespace MimeLin.UI
             go.GetComponent<Image>().color = HudTheme.MenuControlQuiet;
             var field = go.GetComponent<InputField>();
             field.targetGraphic = go.GetComponent<Image>();
+            var text = Label(go.transform, "Text", string.Empty, 18, HudTheme.TextPrimary, TextAnchor.MiddleLeft);
+            text.supportRichText = false;
+            var textRect = text.rectTransform;
+            textRect.anchorMin = Vector2.zero;
+            textRect.anchorMax = Vector2.one;
+            textRect.offsetMin = Vector2.zero;
+            textRect.offsetMax = Vector2.zero;
+            field.textComponent = text;
             return field;
         }
     }
