@@ -95,9 +95,11 @@ namespace MimeLin.UI
         /// <summary>Turns an existing square node into a button showing <paramref name="label"/>.</summary>
         public static Button CreateIconButton(GameObject target, string label)
         {
-            Image background = target.GetComponent<Image>() ?? target.AddComponent<Image>();
+            Image background = target.GetComponent<Image>();
+            if (background == null) background = target.AddComponent<Image>();
             background.color = ButtonNormal;
-            Button button = target.GetComponent<Button>() ?? target.AddComponent<Button>();
+            Button button = target.GetComponent<Button>();
+            if (button == null) button = target.AddComponent<Button>();
             button.targetGraphic = background;
             ClearChildren(target.transform);
             Text text = CreateText(target.transform, "Label", label, 0f, 0f, 0f, 0f, 22, TextAnchor.MiddleCenter);
@@ -116,6 +118,7 @@ namespace MimeLin.UI
             Image background = CreatePanel(parent, name, x, y, width, height, ButtonNormal);
             Slider slider = background.gameObject.AddComponent<Slider>();
             slider.targetGraphic = background;
+            slider.fillRect = CreateSwatch(background.transform, "Fill", 0f, 0f, 0f, 0f, ButtonSelected).rectTransform;
             slider.minValue = 0f;
             slider.maxValue = 1f;
             slider.value = value;
