@@ -290,8 +290,8 @@ namespace MimeLin.Vehicle.Simulation.Powertrain
                 -1.0f,
                 1.0f);
             float half = axleTorque * 0.5f;
-            driveTorque[first] = half * (1.0f - bias);
-            driveTorque[second] = half * (1.0f + bias);
+            driveTorque[first] = half - Mathf.Abs(half) * bias;
+            driveTorque[second] = half + Mathf.Abs(half) * bias;
 
             if (lockingCapacity <= 0.0f)
             {
