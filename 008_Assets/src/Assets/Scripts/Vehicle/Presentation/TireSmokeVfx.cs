@@ -83,6 +83,13 @@ namespace MimeLin.Vehicle.Presentation
         {
             _particleMaterial = particleMaterial;
             _particleMesh = particleMesh;
+            for (int i = 0; i < _emitters.Length; i++)
+            {
+                if (_emitters[i] == null) continue;
+                ParticleSystemRenderer renderer = _emitters[i].GetComponent<ParticleSystemRenderer>();
+                renderer.mesh = _particleMesh;
+                renderer.sharedMaterial = _particleMaterial;
+            }
         }
 
         public void Configure(VehicleController controller)
