@@ -1,6 +1,7 @@
 using MimeLin.Core;
 using MimeLin.Simulation;
 using MimeLin.Vehicle.Config;
+using MimeLin.Vehicle.Simulation.Powertrain;
 using UnityEngine;
 using Xunit;
 
@@ -71,6 +72,34 @@ namespace MimeLin.Tests
             {
                 DriverAidFlags.Reset();
             }
+        }
+
+        [Fact]
+        public void DriveTorqueFollowsTheClutchAsItReengages()
+        {
+            VehicleDefinition car = VehiclePresets.CreateInstance(VehiclePresets.Japan);
+            var context = SimulationContext.Standard(car, new FlatGroundProbe());
+            CarState rest = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
+            var go = new CarInput(0f, 1f, 0f, 0f);
+
+            // The handbrake has just let go: the clutch clamp starts from open and grips over 0.2 s.
+            CarState released = rest;
+            released.ClutchClamp = 0f;
+            CarSimulation.Step(in rest, in go, in context, out CarStepTelemetry engaged);
+            CarSimulation.Step(in released, in go, in context, out CarStepTelemetry gripping);
+
+            float share = gripping.RearLeft.DriveTorque / engaged.RearLeft.DriveTorque;
+            Assert.True(share <= gripping.ClutchCoupling + 0.01f, $"share {share} at coupling {gripping.ClutchCoupling}");
+        }
+
+        [Fact]
+        public void LockedDifferentialFeedsTheSlowerWheelInReverse()
+        {
+            var contact = new[] { true, true, true, true };
+            var spin = new[] { 0f, 0f, -30f, -10f };
+            var torque = new float[4];
+            DrivetrainModel.DistributeAxleTorque(Drivetrain.RearWheelDrive, contact, -1000f, torque, 1f, spin);
+            Assert.True(Mathf.Abs(torque[2]) < Mathf.Abs(torque[3]), $"faster {torque[2]}, slower {torque[3]}");
         }
     }
 }

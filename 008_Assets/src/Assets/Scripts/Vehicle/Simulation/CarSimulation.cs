@@ -214,19 +214,19 @@ namespace MimeLin.Simulation
             next.EngineRpm = engineShaftSpeed;
             float engineSpeed = engineLoad;
 
+            // A partly engaged clutch transmits a proportional share of every wheel's torque.
+            if (coupling < 1f)
+            {
+                for (int order = 0; order < wheelDrive.Length; order++)
+                {
+                    wheelDrive[order] *= coupling;
+                }
+            }
+
             float transmittedEngineTorque = clutchTorque;
             if (transmittedEngineTorque > 0f)
             {
                 DrivetrainModel.AddAxleTorque(definition, hasContact, selectedGear, transmittedEngineTorque, wheelDrive, wheelSpinBefore);
-            }
-
-            // A partly engaged clutch transmits a proportional share of every wheel's torque.
-            if (clutchTarget < 1f)
-            {
-                for (int order = 0; order < wheelDrive.Length; order++)
-                {
-                    wheelDrive[order] *= clutchTarget;
-                }
             }
 
             float bodyGroundForwardSpeed = Vector3.Dot(state.LinearVelocity, forward);
