@@ -176,6 +176,7 @@ namespace MimeLin.Vehicle.Tuning
             var factoryLock = definition.FactoryLock;
             var factoryTrack = definition.FactoryTrack;
             definition.FactorySteeringAngleDegrees = factoryLock;
+            definition.MaximumSteeringAngleDegrees = factoryLock;
             definition.FactoryFrontTrack = factoryTrack;
 
             if (Upgrades != null)
