@@ -103,6 +103,7 @@ namespace MimeLin.Vehicle.Unity
             if (_body == null) _body = GetComponent<Rigidbody>();
             if (_groundProbe == null)
                 _groundProbe = new RaycastGroundProbe(Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            if (_definition != null && _wheels[0] == null) Configure(_definition, _groundProbe);
         }
 
         public void SetInput(CarInput input) => _input = input;
