@@ -56,7 +56,7 @@ namespace MimeLin.Vehicle.Simulation.Suspension
             float brakeForce = Mathf.Clamp01(input.Brake) * definition.MaximumBrakeTorquePerWheel * 4f
                 / Mathf.Max(0.01f, definition.DrivenWheelRadius);
 
-            float brakingSign = Mathf.Sign(forwardSpeed);
+            float brakingSign = forwardSpeed == 0f ? 0f : Mathf.Sign(forwardSpeed);
             float net = driveForce - brakingSign * (resistance + Mathf.Min(brakeForce, tireGripForce * 2f));
             float acceleration = MathUtility.SafeDivide(net, definition.Mass, 0f);
 
