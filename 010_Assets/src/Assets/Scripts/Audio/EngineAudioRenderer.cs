@@ -63,7 +63,8 @@ namespace MimeLin.Audio
 
         private void ApplyTone()
         {
-            if (_tone == null) _tone = GetComponent<AudioLowPassFilter>() ?? gameObject.AddComponent<AudioLowPassFilter>();
+            if (_tone == null) _tone = GetComponent<AudioLowPassFilter>();
+            if (_tone == null) _tone = gameObject.AddComponent<AudioLowPassFilter>();
             if (_tone == null) return;
             _tone.cutoffFrequency = _cutoffHz;
             _tone.lowpassResonanceQ = 1f;
