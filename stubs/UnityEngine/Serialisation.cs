@@ -1,11 +1,10 @@
 // Stands in for Unity's PlayerPrefs, JsonUtility, TextAsset and Resources (UnityEngine). PlayerPrefs persist
 // to a JSON file under Application.persistentDataPath; JsonUtility hands on to Newtonsoft.Json with Unity's
-// field rules; Resources reads the project's Resources folders from disk (AudioClips from .wav files; an asset's
+// field rules; Resources reads the project's Assets/Resources folder from disk (AudioClips from .wav files; an asset's
 // reference to another asset is written as its Resources path).
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -148,8 +147,8 @@ namespace UnityEngine
     {
         static List<string> _roots;
 
-        /// <summary>Every folder named Resources in the project's numbered folders (UNITY_PROJECT_ROOT names the
-        /// project; else the first folder up from here, or from the program, that holds MimeLin.slnx).</summary>
+        /// <summary>The project's Assets/Resources folder (UNITY_PROJECT_ROOT names the project; else the first
+        /// folder up from here, or from the program, that holds MimeLin.slnx).</summary>
         static List<string> Roots
         {
             get
@@ -158,7 +157,7 @@ namespace UnityEngine
                 string project = Environment.GetEnvironmentVariable("UNITY_PROJECT_ROOT");
                 if (string.IsNullOrEmpty(project)) project = FindProject(Directory.GetCurrentDirectory()) ?? FindProject(AppContext.BaseDirectory);
                 _roots = project == null ? new List<string>()
-                    : Directory.GetDirectories(project, "0*").SelectMany(d => Directory.GetDirectories(d, "Resources", SearchOption.AllDirectories)).OrderBy(d => d, StringComparer.Ordinal).ToList();
+                    : new List<string> { Path.Combine(project, "Assets", "Resources") };
                 return _roots;
             }
         }

@@ -87,7 +87,7 @@ static class Program
         Individual champion = loop.Run(seed, shape.Inputs, shape.Hidden, eyes, new[] { route },
             new[] { track.SurfaceMap }, cars);
         string path = Array.IndexOf(args, "--bots") >= 0
-            ? Path.Combine(ProjectRoot(), "005_Assets/src/Assets/Resources/Bots", track.Id + ".json")
+            ? Path.Combine(ProjectRoot(), "Assets/Resources/Bots", track.Id + ".json")
             : Option(args, "--out", $"neural-{track.Id}-{shape.CarId}.json");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
         File.WriteAllText(path, NeuralTrainingLoop.ToJson(shape, in champion, track.Id, shape.CarId));
@@ -193,7 +193,7 @@ static class Program
         return 1;
     }
 
-    // The folder that holds MimeLin.slnx, where the Resources folders are.
+    // The folder that holds MimeLin.slnx, where Assets/Resources is.
     static string ProjectRoot()
     {
         for (var dir = new DirectoryInfo(Directory.GetCurrentDirectory()); dir != null; dir = dir.Parent)
