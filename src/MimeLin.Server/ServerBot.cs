@@ -35,8 +35,8 @@ namespace MimeLin.Server
 
             // For a short moment every seven seconds the throttle drops and
             // the third input is pressed instead.
-            bool bunny = Mathf.Repeat(t + _phase, 7) < 0.4f;
-            return new CarInput(steer, bunny ? 0 : 1, bunny ? 0.8f : 0, 0);
+            bool brakePulse = Mathf.Repeat(t + _phase, 7) < 0.4f;
+            return new CarInput(steer, brakePulse ? 0 : 1, brakePulse ? 0.8f : 0, 0);
         }
     }
 }
