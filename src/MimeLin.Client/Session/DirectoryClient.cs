@@ -252,9 +252,9 @@ namespace MimeLin.Client.Session
         private static int ValueStart(string json, string key)
         {
             if (string.IsNullOrEmpty(json)) return -1;
-            int key_at = json.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
-            if (key_at < 0) return -1;
-            int colon = json.IndexOf(':', key_at);
+            int keyAt = json.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
+            if (keyAt < 0) return -1;
+            int colon = json.IndexOf(':', keyAt);
             if (colon < 0) return -1;
             int at = colon + 1;
             while (at < json.Length && char.IsWhiteSpace(json[at])) at++;
