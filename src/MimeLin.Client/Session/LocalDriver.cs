@@ -143,11 +143,11 @@ namespace MimeLin.Client.Session
                 _hasPreviousState = true;
 
                 Tick tick = _car.CurrentTick.Next;
-                var input_out = QuantizedCarInput.From(tick, in input);
+                var quantized = QuantizedCarInput.From(tick, in input);
 
-                CarInput predicted = input_out.ToCarInput();
+                CarInput predicted = quantized.ToCarInput();
                 _car.Predict(tick, in predicted);
-                Remember(in input_out);
+                Remember(in quantized);
             }
 
             // The remainder of the step, after every tick that could run this frame has run.
