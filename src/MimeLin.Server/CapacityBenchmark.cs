@@ -4,6 +4,7 @@ using System.Text;
 using UnityEngine;
 using MimeLin.Core;
 using MimeLin.Shared;
+using MimeLin.Simulation;
 using MimeLin.Simulation.Paint;
 using MimeLin.Vehicle.Config;
 using Input = MimeLin.Core.CarInput;
@@ -22,7 +23,7 @@ namespace MimeLin.Server
     /// </summary>
     public sealed class CapacityBenchmark
     {
-        private const float TickSeconds = 1f / 60f;
+        private const float TickSeconds = SimulationTickClock.FixedDeltaTime;
 
         private readonly VehicleDefinition _vehicle;
         private readonly System.Collections.Generic.List<MatchServer> _rooms =

@@ -26,7 +26,7 @@ namespace MimeLin.Client.Session
         }
         private const int RedundantInputs = 3;
         // The simulation's fixed step: 60 ticks per second.
-        private const float TickSeconds = 1f / 60f;
+        private const float TickSeconds = SimulationTickClock.FixedDeltaTime;
         private const int MaxPredictionStepsPerFrame = 8;
 
         private readonly System.Collections.Generic.Queue<QuantizedCarInput> _recentInputs =
