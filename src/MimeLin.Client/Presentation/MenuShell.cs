@@ -648,13 +648,13 @@ namespace MimeLin.Client.Presentation
             button.onClick.AddListener(() => Show(Page.Paused));
 
             //  The pause symbol is drawn as text: two bars.
-            var g = MenuWidgets.Label(go.transform, "Glyph", "II", 26,
+            var glyph = MenuWidgets.Label(go.transform, "Glyph", "II", 26,
                 HudTheme.TextPrimary, TextAnchor.MiddleCenter);
-            var grt = (RectTransform)g.transform;
-            grt.anchorMin = Vector2.zero;
-            grt.anchorMax = Vector2.one;
-            grt.offsetMin = Vector2.zero;
-            grt.offsetMax = Vector2.zero;
+            var glyphRect = (RectTransform)glyph.transform;
+            glyphRect.anchorMin = Vector2.zero;
+            glyphRect.anchorMax = Vector2.one;
+            glyphRect.offsetMin = Vector2.zero;
+            glyphRect.offsetMax = Vector2.zero;
 
             return button;
         }
