@@ -94,7 +94,7 @@ namespace MimeLin.Client.Presentation
 
             // The room itself, with its join code at the top in big type.
             var room = new GameObject("Room", typeof(RectTransform), typeof(VerticalLayoutGroup));
-            room.transform.SetParent((Transform)body, false);
+            room.transform.SetParent(body, false);
             var roomColumn = room.GetComponent<VerticalLayoutGroup>();
             roomColumn.spacing = 12f;
             roomColumn.childForceExpandHeight = false;
@@ -117,7 +117,7 @@ namespace MimeLin.Client.Presentation
 
             // The actions beside it. A fixed rail so the buttons keep one shape as the roster changes.
             var rail = new GameObject("Actions", typeof(RectTransform), typeof(VerticalLayoutGroup));
-            rail.transform.SetParent((Transform)body, false);
+            rail.transform.SetParent(body, false);
             var railColumn = rail.GetComponent<VerticalLayoutGroup>();
             railColumn.spacing = 18f;
             railColumn.childAlignment = TextAnchor.UpperCenter;
@@ -215,7 +215,7 @@ namespace MimeLin.Client.Presentation
         private GameObject BuildRow(int slot, byte team, bool isLocal, bool isHost, bool isReady, bool isBot)
         {
             var row = new GameObject($"Player_{slot}", typeof(RectTransform), typeof(Image));
-            row.transform.SetParent((Transform)_roster, false);
+            row.transform.SetParent(_roster, false);
             row.GetComponent<Image>().color = HudTheme.MenuControl;
             var rowLayout = row.AddComponent<LayoutElement>();
             rowLayout.minHeight = 96f;
