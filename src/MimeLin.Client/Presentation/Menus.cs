@@ -131,10 +131,10 @@ namespace MimeLin.Client.Presentation
             var teamCaption = MenuWidgets.Label(rail.transform, "RailTitle", "Seu time",
                 18, HudTheme.TextSecondary, TextAnchor.LowerCenter);
             teamCaption.gameObject.AddComponent<LayoutElement>().preferredHeight = 62f;
-            _blue = MenuWidgets.Button(rail.transform, "TeamBlue", "Azul", HudTheme.TeamColour(1),
-                () => TeamChosen?.Invoke((byte)1), 104f, 26);
-            _red = MenuWidgets.Button(rail.transform, "TeamRed", "Vermelho", HudTheme.TeamColour(2),
-                () => TeamChosen?.Invoke((byte)2), 104f, 26);
+            _blue = MenuWidgets.Button(rail.transform, "TeamBlue", "Azul", HudTheme.TeamColour(WireTeam.Blue),
+                () => TeamChosen?.Invoke(WireTeam.Blue), 104f, 26);
+            _red = MenuWidgets.Button(rail.transform, "TeamRed", "Vermelho", HudTheme.TeamColour(WireTeam.Red),
+                () => TeamChosen?.Invoke(WireTeam.Red), 104f, 26);
 
             _bots = MenuWidgets.Button(rail.transform, "AddBot", "Adicionar bots", HudTheme.MenuControl,
                 () => BotRequested?.Invoke(), 104f, 26);
@@ -162,12 +162,12 @@ namespace MimeLin.Client.Presentation
 
             RebuildRoster(in room, localSlot);
 
-            byte localTeam = localSlot >= 0 ? room.TeamOf(localSlot) : (byte)0;
+            byte localTeam = localSlot >= 0 ? room.TeamOf(localSlot) : WireTeam.None;
             bool seatable = room.IsWaitingForPlayers;
-            _blue.interactable = seatable && localTeam != 1;
-            _red.interactable = seatable && localTeam != 2;
-            MenuWidgets.SetCaption(_blue, localTeam == 1 ? "Azul (você)" : "Azul");
-            MenuWidgets.SetCaption(_red, localTeam == 2 ? "Vermelho (você)" : "Vermelho");
+            _blue.interactable = seatable && localTeam != WireTeam.Blue;
+            _red.interactable = seatable && localTeam != WireTeam.Red;
+            MenuWidgets.SetCaption(_blue, localTeam == WireTeam.Blue ? "Azul (você)" : "Azul");
+            MenuWidgets.SetCaption(_red, localTeam == WireTeam.Red ? "Vermelho (você)" : "Vermelho");
 
             _start.gameObject.SetActive(room.RecipientIsHost);
             _start.interactable = room.RecipientIsHost && room.CanStartNow && room.IsWaitingForPlayers;
@@ -207,7 +207,7 @@ namespace MimeLin.Client.Presentation
             for (int slot = 0; slot < room.MaximumPlayers; slot++)
             {
                 byte team = room.TeamOf(slot);
-                if (team == 0) continue;
+                if (team == WireTeam.None) continue;
                 _rows.Add(BuildRow(slot, team, slot == localSlot, slot == room.HostSlot, room.IsReady(slot), room.IsBot(slot)));
             }
         }
