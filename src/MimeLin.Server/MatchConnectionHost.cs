@@ -694,7 +694,7 @@ namespace MimeLin.Server
 
             return new RoomStatePayload(
                 joinCode: _match.Configuration.JoinCode,
-                hostSlot: hostSession != null ? (byte)hostSession.Slot : (byte)255,
+                hostSlot: hostSession != null ? (byte)hostSession.Slot : RoomStatePayload.NoHost,
                 blueSeats: _match.Teams.SeatMaskOf(TeamId.Blue),
                 redSeats: _match.Teams.SeatMaskOf(TeamId.Red),
                 readySeats: _match.ReadySeatMask(),
