@@ -53,7 +53,7 @@ namespace MimeLin.Server
         // Scratch buffers reused every cycle so a busy server produces no garbage.
         readonly System.Collections.Generic.List<ConnectionId> _scratchConnections =
             new System.Collections.Generic.List<ConnectionId>();
-        readonly byte[] _sendBuffer = new byte[1200];
+        readonly byte[] _sendBuffer = new byte[UnityNetworkTransport.MaxPayloadBytes];
         readonly WorldSnapshot _snapshot = new WorldSnapshot();
         readonly PaintDeltaPacket _paintDelta = new PaintDeltaPacket();
         readonly FullStateSnapshotPacket _fullState = new FullStateSnapshotPacket();

@@ -33,7 +33,7 @@ namespace MimeLin.Client.Session
         private readonly string _host;
         private readonly int _port;
         private AckTracker _acks = new AckTracker();
-        private readonly byte[] _sendBuffer = new byte[1200];
+        private readonly byte[] _sendBuffer = new byte[UnityNetworkTransport.MaxPayloadBytes];
 
         private ConnectionId _connection = ConnectionId.None;
         private double _nowSeconds;
