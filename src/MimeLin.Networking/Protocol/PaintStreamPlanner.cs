@@ -94,7 +94,7 @@ namespace MimeLin.Networking.Protocol
 
                 // Respect the wire budget so the packet is never rejected as
                 // oversize; the rest of the sweep continues next tick.
-                if (count > 0 && bytes + encoded > 1100) { finishedSweep = false; break; }
+                if (count > 0 && bytes + encoded > PaintDeltaPacket.PayloadBudgetBytes) { finishedSweep = false; break; }
 
                 delta.Chunks[count] = new PaintChunkPayload
                 {
