@@ -234,7 +234,7 @@ namespace MimeLin.Client.Bots
                 _bots.Add(new NetworkBot(
                     playerId,
                     matchId,
-                    authority.Issue(playerId, matchId, now, now + 14400, 300),
+                    authority.Issue(playerId, matchId, now, now + 14400, MatchTokenAuthority.DefaultLifetimeSeconds),
                     host,
                     port,
                     botVehicle,
