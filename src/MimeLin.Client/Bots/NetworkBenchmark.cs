@@ -181,7 +181,7 @@ namespace MimeLin.Client.Bots
 
     /// <summary>
     /// A bank of network bots and their aggregate measurements. This is the product’s network overhead,
-    /// measured where it is actually paid (spec section 41.1, task 31): real connections from real
+    /// measured where it is actually paid: real connections from real
     /// client transports, so the per-player bytes-per-second it reports are the server’s real answer
     /// to “how badly do 100 players load networking”.
     /// </summary>
@@ -479,7 +479,7 @@ namespace MimeLin.Client.Bots
     }
 
     /// <summary>
-    /// The headless network load test (spec section 41.1, task 31). It is an ordinary scene: the shell
+    /// The headless network load test. It is an ordinary scene: the shell
     /// only needs somewhere to run, not graphics. It runs N bots against a running match server and
     /// prints per-player network overhead, so “how much does 100 players cost” has a measured answer that
     /// is not tied to an editor figure or to a laptop.
