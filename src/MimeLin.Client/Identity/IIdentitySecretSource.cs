@@ -9,8 +9,8 @@ namespace MimeLin.Client.Identity
     public interface IIdentitySecretSource
     {
         /// <summary>
-        /// Fills <paramref name="destination"/> with unpredictable entropy (spec section 15 — temporary
-        /// session/showcase identity). The caller owns the buffer and governs its length.
+        /// Fills <paramref name="destination"/> with unpredictable entropy for the temporary
+        /// session/showcase identity. The caller owns the buffer and governs its length.
         /// </summary>
         void Fill(byte[] destination);
     }

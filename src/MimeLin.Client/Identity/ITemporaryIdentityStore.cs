@@ -1,7 +1,7 @@
 namespace MimeLin.Client.Identity
 {
     /// <summary>
-    /// Persistence boundary for the temporary match/showcase identity (spec section 15, task 18).
+    /// Persistence boundary for the temporary match/showcase identity.
     ///
     /// The runtime policy — generate, expire, restore, regenerate — lives in
     /// <see cref="TemporaryIdentityProvider"/>. A store only answers "is there something already?" and

@@ -3,7 +3,7 @@ using System;
 namespace MimeLin.Client.Identity
 {
     /// <summary>
-    /// Creates or restores the temporary match/showcase identity (spec section 15, task 18).
+    /// Creates or restores the temporary match/showcase identity.
     ///
     /// Creation generates a random player identifier and high-entropy secret for a bounded TTL so a player
     /// can be told apart within a match. It is a creation/restore/expiry boundary, <b>not</b> an

@@ -2,7 +2,7 @@ namespace MimeLin.Client.Identity
 {
     /// <summary>
     /// The temporary match/showcase identity: a random player identifier and secret, good until it
-    /// expires (spec section 15). Not an account.
+    /// expires. Not an account.
     /// </summary>
     public sealed class TemporaryPlayerIdentity
     {
