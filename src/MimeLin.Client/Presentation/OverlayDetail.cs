@@ -1,7 +1,7 @@
 namespace MimeLin.Client.Presentation
 {
     /// <summary>
-    /// How much of the shared session overlay (spec section 27.3, task 22) a match scene shows,
+    /// How much of the shared session overlay a match scene shows,
     /// declared explicitly per scene rather than left to whatever reserved space the canvas happens to
     /// contain.
     /// </summary>
