@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace MimeLin.Server
 {
     /// <summary>
-    /// The backend match-state chain (PART-6 §6.3): a pure transition machine with no
+    /// The backend match-state chain: a pure transition machine with no
     /// engine dependency, so the full lifecycle — including the failure states — can be
     /// driven and asserted in EditMode without a running room. The room owns one of these.
     /// </summary>
@@ -22,7 +22,7 @@ namespace MimeLin.Server
             { MatchState.ResultCommitted,  new[] { MatchState.Terminating } },
             { MatchState.Terminating,      new MatchState[0] },
 
-            // Failure states funnel into Terminating for cleanup (PART-6 §6.3).
+            // Failure states funnel into Terminating for cleanup.
             { MatchState.StartFailed,      new[] { MatchState.Terminating } },
             { MatchState.PlayerTimeout,    new[] { MatchState.Terminating } },
             { MatchState.ServerTimeout,    new[] { MatchState.Terminating } },
@@ -37,7 +37,7 @@ namespace MimeLin.Server
 
         public bool IsTerminal => State == MatchState.Terminating;
 
-        /// <summary>Players may only join while the match is being set up (PART-6 §6.4).</summary>
+        /// <summary>Players may only join while the match is being set up.</summary>
         public bool IsAcceptingPlayers => State == MatchState.AcceptingPlayers || State == MatchState.Countdown;
 
         /// <summary>True while the simulation should advance. Countdown still counts as

@@ -18,9 +18,8 @@ namespace MimeLin.Server
     }
 
     /// <summary>
-    /// The frozen outcome of a ranked match (PART-6 §6.4–6.5): team totals plus each painter's
-    /// contribution. Built from the authoritative grid at finalize — never from a client
-    /// (PART-11 §11.7).
+    /// The frozen outcome of a ranked match: team totals plus each painter's
+    /// contribution. Built from the authoritative grid at finalize — never from a client.
     /// </summary>
     public sealed class MatchResult
     {
