@@ -58,7 +58,7 @@ namespace MimeLin.Client.Presentation
         /// <summary>
         /// Ground the match presenter starts with; a flat floor unless one is assigned.
         /// </summary>
-        public IGroundProbe GroundProbe { get => _groundProbe ?? (_groundProbe = new FlatGroundProbe(0f, 102.4f, true)); set => _groundProbe = value; }
+        public IGroundProbe GroundProbe { get => _groundProbe ?? (_groundProbe = new FlatGroundProbe(0f, ArenaDimensions.GroundHalfExtentMeters, true)); set => _groundProbe = value; }
         /// <summary>Track to host from, when the host action is used.</summary>
         public string HostTrackId { get; set; } = string.Empty;
         /// <summary>Layout to host from; empty keeps the track's first layout.</summary>
@@ -347,7 +347,7 @@ namespace MimeLin.Client.Presentation
                 // Floored on the paintable region, not on which mesh the track supplied: a
                 // road wider than the arena lands in this presenter whichever mesh the colliders
                 // carry (ADR-013).
-                float floor = session.PaintableRegion is ArenaPaintableRegion ? 80f : 0f;
+                float floor = session.PaintableRegion is ArenaPaintableRegion ? ArenaDimensions.ScoringHalfExtentMeters : 0f;
                 PaintGrid practice = TrackSessionGround.PracticePaintGridFor(in track, floor);
 
                 // The wider of the two grids contains both, so the overrun the server announced
@@ -503,7 +503,7 @@ namespace MimeLin.Client.Presentation
                 }
                 else
                 {
-                    _presenter.Driver.UseGroundProbe(new FlatGroundProbe(0f, 102.4f, true));
+                    _presenter.Driver.UseGroundProbe(new FlatGroundProbe(0f, ArenaDimensions.GroundHalfExtentMeters, true));
                 }
             }
 
