@@ -336,7 +336,7 @@ namespace MimeLin.Client.Presentation
             PaintGrid session = _connection != null ? _connection.World.Territory : grid;
 
             // Ribbons adapt the mat as well as the surface, so a curved circuit follows its road
-            // rather than only gaining bands drawn into it (ADR-014).
+            // rather than only gaining bands drawn into it.
             if (session.Space is RibbonPaintSpace ribbon)
             {
                 _presenter.ConfigurePaintRibbon(
@@ -346,14 +346,13 @@ namespace MimeLin.Client.Presentation
             {
                 // Floored on the paintable region, not on which mesh the track supplied: a
                 // road wider than the arena lands in this presenter whichever mesh the colliders
-                // carry (ADR-013).
+                // carry.
                 float floor = session.PaintableRegion is ArenaPaintableRegion ? ArenaDimensions.ScoringHalfExtentMeters : 0f;
                 PaintGrid practice = TrackSessionGround.PracticePaintGridFor(in track, floor);
 
                 // The wider of the two grids contains both, so the overrun the server announced
                 // always has a canvas to land on. Plain derivation, run entirely on the client -
-                // the host wrote blocks with this same shape when it built its presenter
-                // (ADR-010, physics asset rule).
+                // the host wrote blocks with this same shape when it built its presenter.
                 PaintGrid layout = PaintGrid.Encompassing(session, practice);
 
                 _presenter.ConfigurePaintGrid(
@@ -361,7 +360,7 @@ namespace MimeLin.Client.Presentation
                     layout.Rows,
                     layout.CellSizeMeters,
                     // Carried by the grid, so arena and ribbon views cannot drift into owning
-                    // their own centre (ADR-013 / ADR-014).
+                    // their own centre.
                     session.Cartesian?.CentreMeters ?? Vector2.zero,
                     floor);
             }
