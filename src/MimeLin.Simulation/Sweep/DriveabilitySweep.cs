@@ -63,14 +63,14 @@ public static class DriveabilitySweep
         CarState car0 = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
         float heading0 = car0.Rotation.eulerAngles.y;
         Vector3 start = car0.Position;
-        float peakSlip = 0f, off = 0f, peakDeviation = 0f;
-        float onset = -1f, throttleRise = -1f, throttleFull = -1f, spinAt = -1f;
+        float peakSlip = 0f, slipSeconds = 0f, peakDeviation = 0f;
+        float onset = -1f, throttleRise = -1f, throttleFull = -1f, firstMotionMilliseconds = -1f;
         bool spin = false;
         int steps = Mathf.RoundToInt(5f / dt);
         for (int i = 0; i < steps; i++)
         {
-            var neutral = new CarInput(0, 1f, 0f, 0f);
-            CarInput afterPedal = VirtualPedalInput.Apply(ref neutral, ref pedalTravel, ref pedal, dt);
+            var fullThrottle = new CarInput(0, 1f, 0f, 0f);
+            CarInput afterPedal = VirtualPedalInput.Apply(ref fullThrottle, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref afterPedal, in car0, car, model, ref throttle, dt);
             afterPedal = SteeringAssistInput.Apply(ref afterPedal, in car0, car, ref controls, ref state, dt);
             afterPedal = TractionControlInput.Apply(ref afterPedal, in car0, car, traction, ref tc, dt);
@@ -81,21 +81,21 @@ public static class DriveabilitySweep
             car0 = CarSimulation.Step(ref car0, in input, context, out CarStepTelemetry t);
             float slip = DrivenSlipRatio(car, in t);
             peakSlip = Mathf.Max(peakSlip, slip);
-            if (slip > EntrySteerRampSeconds) off += dt;
+            if (slip > EntrySteerRampSeconds) slipSeconds += dt;
             float speed = car0.ForwardSpeed;
-            if (spinAt < 0 && speed > 0.1f) spinAt = (i + 1) * dt * 1000f;
+            if (firstMotionMilliseconds < 0 && speed > 0.1f) firstMotionMilliseconds = (i + 1) * dt * 1000f;
             if (onset < 0 && speed >= 13.888889f)
                 onset = Vector3.Distance(new Vector3(car0.Position.x, 0, car0.Position.z),
                     new Vector3(start.x, 0, start.z));
             peakDeviation = Mathf.Max(peakDeviation,
                 Mathf.Abs(Mathf.DeltaAngle(heading0, car0.Rotation.eulerAngles.y)));
-            float slip90 = Mathf.Abs(DriverPerception.BodySlipDegrees(in car0));
-            spin |= slip90 >= 90f;
+            float bodySlipDegrees = Mathf.Abs(DriverPerception.BodySlipDegrees(in car0));
+            spin |= bodySlipDegrees >= 90f;
         }
-        float coverage = throttleRise >= 0f && throttleFull >= throttleRise
+        float riseMilliseconds = throttleRise >= 0f && throttleFull >= throttleRise
             ? (throttleFull - throttleRise) * 1000f : 0f;
-        return new LaunchMetrics(onset, peakSlip, off, peakDeviation, spin,
-            new ResponseMetrics(spinAt < 0 ? -1f : spinAt, coverage));
+        return new LaunchMetrics(onset, peakSlip, slipSeconds, peakDeviation, spin,
+            new ResponseMetrics(firstMotionMilliseconds < 0 ? -1f : firstMotionMilliseconds, riseMilliseconds));
     }
 
     /// <summary>Corner exit: a two-second rolling setup at part throttle with steer held, then four seconds of
@@ -129,9 +129,9 @@ public static class DriveabilitySweep
         float peakSlipMagnitude = 0f, peakSlipRatio = 0f;
         bool spin = false;
         float pedalCommandGap = 0f, pedalCommandMax = 0f;
-        float peakGrip = 0f, peakDrift = 0f;
+        float gripSum = 0f, driftSum = 0f;
         int pedalCommandSamples = 0;
-        float throttleRise = -1f, throttleFull = -1f, spinAt = -1f;
+        float throttleRise = -1f, throttleFull = -1f, firstMotionMilliseconds = -1f;
         const float throttleResponseFloor = 0.35f;
         const float throttleResponseSpan = 0.65f;
         for (int i = 0; i < steps; i++)
@@ -146,27 +146,27 @@ public static class DriveabilitySweep
             float gap = Mathf.Abs(held.Throttle - delivered);
             pedalCommandGap += gap;
             pedalCommandMax = Mathf.Max(pedalCommandMax, gap);
-            peakGrip += throttle.Weights.Grip;
-            peakDrift += throttle.Weights.Drifting;
+            gripSum += throttle.Weights.Grip;
+            driftSum += throttle.Weights.Drifting;
             pedalCommandSamples++;
             float response = Mathf.Clamp01((delivered - throttleResponseFloor) / throttleResponseSpan);
             if (throttleRise < 0 && response >= 0.1f) throttleRise = i * dt;
             if (throttleFull < 0 && response >= 0.9f) throttleFull = i * dt;
             car0 = CarSimulation.Step(ref car0, in input, context, out CarStepTelemetry t);
-            if (spinAt < 0 && car0.ForwardSpeed > start + 0.1f) spinAt = (i + 1) * dt * 1000f;
+            if (firstMotionMilliseconds < 0 && car0.ForwardSpeed > start + 0.1f) firstMotionMilliseconds = (i + 1) * dt * 1000f;
             peakSlipRatio = Mathf.Max(peakSlipRatio, DrivenSlipRatio(car, in t));
-            float slip90 = Mathf.Abs(DriverPerception.BodySlipDegrees(in car0));
-            peakSlipMagnitude = Mathf.Max(peakSlipMagnitude, slip90);
-            spin |= slip90 >= 90f;
+            float bodySlipDegrees = Mathf.Abs(DriverPerception.BodySlipDegrees(in car0));
+            peakSlipMagnitude = Mathf.Max(peakSlipMagnitude, bodySlipDegrees);
+            spin |= bodySlipDegrees >= 90f;
         }
         float speedGain = car0.ForwardSpeed - start;
-        float responseCoverage = throttleRise >= 0f && throttleFull >= throttleRise
+        float riseMilliseconds = throttleRise >= 0f && throttleFull >= throttleRise
             ? (throttleFull - throttleRise) * 1000f : 0f;
         return new CornerExitMetrics(peakSlipMagnitude, spin, peakSlipRatio, speedGain,
             pedalCommandSamples == 0 ? 0f : pedalCommandGap / pedalCommandSamples,
-            new ResponseMetrics(spinAt < 0 ? -1f : spinAt, responseCoverage),
-            pedalCommandSamples == 0 ? 0f : peakGrip / pedalCommandSamples,
-            pedalCommandSamples == 0 ? 0f : peakDrift / pedalCommandSamples,
+            new ResponseMetrics(firstMotionMilliseconds < 0 ? -1f : firstMotionMilliseconds, riseMilliseconds),
+            pedalCommandSamples == 0 ? 0f : gripSum / pedalCommandSamples,
+            pedalCommandSamples == 0 ? 0f : driftSum / pedalCommandSamples,
             pedalCommandMax);
     }
 
@@ -228,7 +228,7 @@ public static class DriveabilitySweep
             // opposite steer from the first step.
             rampSteps = Mathf.RoundToInt(EntrySteerRampSeconds / dt);
         float target = Mathf.Abs(targetDegrees);
-        float onset = -1f, peakDeviation = 0f, peakYawAccel = 0f, peakSlipRatio = 0f;
+        float onset = -1f, peakDeviation = 0f, onsetYawRate = 0f, peakSlipRatio = 0f;
         bool spin = false;
         trace = new HydroTrace { ApplyTime = -1f, ReleaseTime = -1f };
         float speedAtArm = car0.ForwardSpeed,
@@ -241,8 +241,8 @@ public static class DriveabilitySweep
             float entrySteerAmplitude = style == EntryStyle.Legacy || rampSteps <= 0
                 ? 0.6f
                 : 0.6f * Mathf.Clamp01((float)(i + 1) / rampSteps);
-            var debt = new CarInput(entrySteerAmplitude, 1f, 0, clamped ? 1f : 0);
-            CarInput afterPedal = VirtualPedalInput.Apply(ref debt, ref pedalTravel, ref pedal, dt);
+            var entryInput = new CarInput(entrySteerAmplitude, 1f, 0, clamped ? 1f : 0);
+            CarInput afterPedal = VirtualPedalInput.Apply(ref entryInput, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref afterPedal, in car0, car, model, ref throttle, dt);
             afterPedal = SteeringAssistInput.Apply(ref afterPedal, in car0, car,
                 ref controls, ref state, dt);
@@ -270,7 +270,7 @@ public static class DriveabilitySweep
             if (onset < 0 && angle >= target)
             {
                 onset = (i + 1) * dt;
-                peakYawAccel = Mathf.Abs(car0.YawRateDegreesPerSecond);
+                onsetYawRate = Mathf.Abs(car0.YawRateDegreesPerSecond);
             }
             if (onset >= 0) peakDeviation = Mathf.Max(peakDeviation, angle);
         }
@@ -278,7 +278,7 @@ public static class DriveabilitySweep
         trace.Conflict = conflictSamples == 0 ? 0f : conflictSum / conflictSamples;
         bool never = onset < 0f;
         return new DriftEntryMetrics(target, onset,
-            never ? 0f : Mathf.Max(0f, peakDeviation - target), peakYawAccel, never, peakSlipRatio,
+            never ? 0f : Mathf.Max(0f, peakDeviation - target), onsetYawRate, never, peakSlipRatio,
             spin);
     }
 
@@ -315,7 +315,7 @@ public static class DriveabilitySweep
         var tc = default(TractionControl.State);
         var pedal = default(VirtualPedal.State);
         var throttle = default(StateThrottleInput.State);
-        var controller2 = new DriverModel(skill, DriverPolicy.VelocityVector, dt) { TargetDegrees = targetDegrees };
+        var driverModel = new DriverModel(skill, DriverPolicy.VelocityVector, dt) { TargetDegrees = targetDegrees };
         CarState car0 = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
         car0.LinearVelocity = new Vector3(0f, 0f, 16.666668f);
         int setupSteps = Mathf.RoundToInt(1f / dt);
@@ -334,8 +334,8 @@ public static class DriveabilitySweep
             float angle = DriverPerception.BodySlipDegrees(in car0);
             float gauge = DriverPerception.FrontAxleTravelDegrees(in car0, car);
             var composedBase = new CarInput(
-                controller2.Steer(angle, gauge, car.MaximumSteeringAngleDegrees, 0f),
-                controller2.Throttle(angle), 0f, i < holdSteps ? 1f : 0f);
+                driverModel.Steer(angle, gauge, car.MaximumSteeringAngleDegrees, 0f),
+                driverModel.Throttle(angle), 0f, i < holdSteps ? 1f : 0f);
 
             CarInput afterPedal = VirtualPedalInput.Apply(ref composedBase, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref afterPedal, in car0, car, model, ref throttle, dt);
@@ -348,13 +348,13 @@ public static class DriveabilitySweep
             car0 = CarSimulation.Step(ref car0, in input, context, out CarStepTelemetry t);
 
             angle = DriverPerception.BodySlipDegrees(in car0);
-            float speed = Mathf.Abs(angle);
-            maximum = Mathf.Max(maximum, speed);
-            angleSum += speed;
-            angleSquareSum += speed * speed;
+            float slipMagnitude = Mathf.Abs(angle);
+            maximum = Mathf.Max(maximum, slipMagnitude);
+            angleSum += slipMagnitude;
+            angleSquareSum += slipMagnitude * slipMagnitude;
             admitted++;
-            spun |= speed >= 90f;
-            bool admissible = Mathf.Abs(speed - Mathf.Abs(targetDegrees)) <= 15f;
+            spun |= slipMagnitude >= 90f;
+            bool admissible = Mathf.Abs(slipMagnitude - Mathf.Abs(targetDegrees)) <= 15f;
             if (admissible) { held += dt; longestHeld = Mathf.Max(longestHeld, held); }
             else held = 0f;
             if (trace != null)
@@ -410,7 +410,7 @@ public static class DriveabilitySweep
         if (Mathf.Approximately(entryYawSign, 0f)) entryYawSign = 1f;
         int steps = Mathf.RoundToInt(5f / dt);
         int settleSteps = Mathf.RoundToInt(0.25f / dt);
-        float onset = -1f, peakDecay = 0f, peakRate = 0f, settle = -1f;
+        float onset = -1f, peakCounterDegrees = 0f, peakCounterYawRate = 0f, settle = -1f;
         int freeSteps = 0;
         bool spun = false;
         for (int i = 0; i < steps; i++)
@@ -426,15 +426,15 @@ public static class DriveabilitySweep
             float angle = DriverPerception.BodySlipDegrees(in car0);
             spun |= Mathf.Abs(angle) >= 90f;
             if (onset < 0 && Mathf.Abs(angle) <= 5f) onset = (i + 1) * dt;
-            float decay = -entryYawSign * angle;
-            if (decay > 0f) peakDecay = Mathf.Max(peakDecay, decay);
+            float counter = -entryYawSign * angle;
+            if (counter > 0f) peakCounterDegrees = Mathf.Max(peakCounterDegrees, counter);
             float angularSpeed = -entryYawSign * car0.YawRateDegreesPerSecond;
-            if (angularSpeed > 0f) peakRate = Mathf.Max(peakRate, angularSpeed);
+            if (angularSpeed > 0f) peakCounterYawRate = Mathf.Max(peakCounterYawRate, angularSpeed);
             freeSteps = (t.RearLeft.FrictionSaturated || t.RearRight.FrictionSaturated) ? 0 : freeSteps + 1;
             if (settle < 0 && freeSteps >= settleSteps) settle = (i + 1 - settleSteps) * dt;
         }
-        return new DriftExitMetrics(onset, peakDecay, peakRate, settle,
-            spun || peakDecay >= 15f);
+        return new DriftExitMetrics(onset, peakCounterDegrees, peakCounterYawRate, settle,
+            spun || peakCounterDegrees >= 15f);
     }
 
     private static SimulationContext Context(VehicleDefinition car, float dt) =>
