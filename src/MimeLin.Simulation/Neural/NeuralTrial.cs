@@ -61,17 +61,17 @@ namespace MimeLin.Simulation.Neural
             bool analog = false, float perturbationMeters = 0f, int perturbationPhase = 0,
             TractionControlLevel traction = TractionControlLevel.Off)
         {
-            float[] phases = startFractions ?? DefaultStartFractions;
-            int given = phases.Length;
-            if (MicroStarts > 0 && phases.Length > 0 && Mathf.Approximately(phases[0], 0f))
+            float[] starts = startFractions ?? DefaultStartFractions;
+            int given = starts.Length;
+            if (MicroStarts > 0 && starts.Length > 0 && Mathf.Approximately(starts[0], 0f))
             {
-                float[] withMicro = new float[phases.Length + MicroStarts];
-                Array.Copy(phases, withMicro, phases.Length);
-                phases = withMicro;
+                float[] withMicro = new float[starts.Length + MicroStarts];
+                Array.Copy(starts, withMicro, starts.Length);
+                starts = withMicro;
             }
 
-            NeuralRun[] runs = new NeuralRun[phases.Length];
-            bool all = true;
+            NeuralRun[] runs = new NeuralRun[starts.Length];
+            bool allFinished = true;
             float worst = 0f;
             float fullCourse = float.PositiveInfinity;
             int departures = 0;
@@ -85,23 +85,23 @@ namespace MimeLin.Simulation.Neural
             bool abandoned = false;
             int handbrake = 0;
 
-            for (int index = 0; index < phases.Length; index++)
+            for (int index = 0; index < starts.Length; index++)
             {
                 if (abandoned && abandonWhenDisqualified)
                 {
-                    runs[index] = new NeuralRun(phases[index], 0f, false, budgetSeconds, budgetSeconds, 0f, 0f, 0f, 0, 0f, 0f, 0f, 0, abandoned: true);
-                    all = false;
+                    runs[index] = new NeuralRun(starts[index], 0f, false, budgetSeconds, budgetSeconds, 0f, 0f, 0f, 0, 0f, 0f, 0f, 0, abandoned: true);
+                    allFinished = false;
                     continue;
                 }
 
                 bool atLine = index == 0;
                 bool micro = index >= given;
-                float latEvery = atLine ? 0f : perturbationMeters * LateralAt(index, perturbationPhase);
-                float headEvery = atLine ? 0f : perturbationMeters * HeadingAt(index, perturbationPhase) * PerturbationDegreesPerMeter;
-                if (micro) { latEvery = MicroMeters * LateralAt(index, perturbationPhase); headEvery = MicroDegrees * HeadingAt(index, perturbationPhase); }
-                runs[index] = Drive(network, eyes, route, map, car, delayTicks, budgetSeconds, phases[index], departureAllowance, assist, decideEveryTicks, withHandbrake, analog, latEvery, headEvery, traction);
+                float lateralMeters = atLine ? 0f : perturbationMeters * LateralAt(index, perturbationPhase);
+                float headingDegrees = atLine ? 0f : perturbationMeters * HeadingAt(index, perturbationPhase) * PerturbationDegreesPerMeter;
+                if (micro) { lateralMeters = MicroMeters * LateralAt(index, perturbationPhase); headingDegrees = MicroDegrees * HeadingAt(index, perturbationPhase); }
+                runs[index] = Drive(network, eyes, route, map, car, delayTicks, budgetSeconds, starts[index], departureAllowance, assist, decideEveryTicks, withHandbrake, analog, lateralMeters, headingDegrees, traction);
                 sampled++;
-                all &= runs[index].Finished;
+                allFinished &= runs[index].Finished;
                 worst = Mathf.Max(worst, runs[index].ProjectedSeconds);
                 worstProjected = Mathf.Max(worstProjected, runs[index].ProjectedSeconds);
                 worstLegal = Mathf.Max(worstLegal, runs[index].LegalSeconds);
@@ -110,10 +110,10 @@ namespace MimeLin.Simulation.Neural
                 slipSum += runs[index].MeanSlipDegrees;
                 lateralSum += runs[index].LateralFraction;
                 handbrake += runs[index].HandbrakeTicks;
-                float cov = runs[index].CourseMeters <= 0f
+                float coverage = runs[index].CourseMeters <= 0f
                     ? 1f
                     : Mathf.Clamp01(runs[index].LegalMeters / runs[index].CourseMeters);
-                progress = Mathf.Min(progress, cov);
+                progress = Mathf.Min(progress, coverage);
                 if (index == 0)
                 {
                     fullCourse = runs[index].Seconds;
@@ -121,11 +121,11 @@ namespace MimeLin.Simulation.Neural
                 abandoned |= !runs[index].Finished || runs[index].Departures > departureAllowance;
             }
 
-            if (!all)
+            if (!allFinished)
             {
                 worst = float.PositiveInfinity;
             }
-            return new NeuralResult(all, worst, fullCourse, departures, progress, worstProjected,
+            return new NeuralResult(allFinished, worst, fullCourse, departures, progress, worstProjected,
                 worstLegal, sampled > 0 ? (float)(offset / sampled) : 0f,
                 sampled > 0 ? (float)(slipSum / sampled) : 0f,
                 sampled > 0 ? (float)(lateralSum / sampled) : 0f,
@@ -148,9 +148,9 @@ namespace MimeLin.Simulation.Neural
             /// <summary>A start away from the line is placed on the route at that fraction of its length,
             /// facing along it.</summary>
             bool fromLine = Mathf.Approximately(startFraction, 0f);
-            float pos = fromLine ? 0f : startFraction * route.LengthMeters;
-            Vector3 at = fromLine ? route.StartPosition : route.PointAt(pos, 0f);
-            float facing = fromLine ? route.StartHeadingDegrees : route.HeadingDegreesAt(pos);
+            float startMeters = fromLine ? 0f : startFraction * route.LengthMeters;
+            Vector3 at = fromLine ? route.StartPosition : route.PointAt(startMeters, 0f);
+            float facing = fromLine ? route.StartHeadingDegrees : route.HeadingDegreesAt(startMeters);
             if (!Mathf.Approximately(lateralMeters, 0f))
             {
                 at += Quaternion.Euler(0f, facing + 90f, 0f) * (Vector3.forward * lateralMeters);
@@ -158,20 +158,20 @@ namespace MimeLin.Simulation.Neural
 
             facing += headingDegrees;
             CarState vehicle = CarState.AtRest(car, at, Quaternion.Euler(0f, facing, 0f));
-            NeuralCar driver = NeuralCar.Start(network, eyes, route, in vehicle, delayTicks, decideEveryTicks, withHandbrake, analog);
+            NeuralCar neuralCar = NeuralCar.Start(network, eyes, route, in vehicle, delayTicks, decideEveryTicks, withHandbrake, analog);
             /// <summary>An assisted run gets its steering filter here, after Start has built the car.</summary>
-            if (assist.HasValue) { driver.Filter = new SteeringFilter(); driver.Assist = assist; driver.Analog = analog; }
-            driver.Traction = traction;
+            if (assist.HasValue) { neuralCar.Filter = new SteeringFilter(); neuralCar.Assist = assist; neuralCar.Analog = analog; }
+            neuralCar.Traction = traction;
             int totalTicks = Mathf.RoundToInt(budgetSeconds / dt) + Mathf.RoundToInt(LaunchHoldSeconds / dt);
             /// <summary>Where the car's progress stood when the network took it, so the run reports only
             /// what it drove.</summary>
-            float from = driver.Progress.DistanceMeters;
+            float from = neuralCar.Progress.DistanceMeters;
             double offset = 0.0;
             double slipSum = 0.0;
             int slipSamples = 0;
             int handbrake = 0;
-            int shaking = 0;
-            int churning = 0;
+            int lateralTicks = 0;
+            int movingTicks = 0;
             float finish = budgetSeconds;
             bool finished = false;
 
@@ -180,7 +180,7 @@ namespace MimeLin.Simulation.Neural
 
             CarInput idle = CarInput.Neutral;
             CarSimulation.Step(ref vehicle, ref idle, ref settle, out carStep);
-            driver.LastStep = carStep;
+            neuralCar.LastStep = carStep;
             int shown = 0;
             float legalSeconds = 0f;
             System.IO.StreamWriter traceFile = null;
@@ -198,7 +198,7 @@ namespace MimeLin.Simulation.Neural
             for (int tick = 0; tick < totalTicks; tick++)
             {
                 SimulationContext stepContext = tick < settleTicks ? settle : driving;
-                driver.Tick(in stepContext, car, ground, map);
+                neuralCar.Tick(in stepContext, car, ground, map);
 
                 /// <summary>One row per tick: what the network asked for beside what the car took, then the
                 /// state and the telemetry bit for bit.</summary>
@@ -206,7 +206,7 @@ namespace MimeLin.Simulation.Neural
                 {
                     CultureInfo invariant = CultureInfo.InvariantCulture;
                     string R(float value) => value.ToString("R", invariant);
-                    float[] observation = driver.Driver.LastObservation;
+                    float[] observation = neuralCar.Driver.LastObservation;
                     StringBuilder observed = new StringBuilder(observation.Length * 9);
                     for (int beam = 0; beam < observation.Length; beam++)
                     {
@@ -214,29 +214,29 @@ namespace MimeLin.Simulation.Neural
                         observed.Append(beam + 1 < observation.Length ? " " : string.Empty);
                     }
 
-                    CarState now = driver.State;
+                    CarState now = neuralCar.State;
                     Vector3 nose = now.Rotation * Vector3.forward;
                     traceFile.WriteLine(string.Join(",",
                         (tick - settleTicks).ToString(invariant),
-                        R(driver.LastAsked.Steer),
-                        R(driver.LastAsked.Throttle),
-                        R(driver.LastAsked.Brake),
-                        R(driver.LastInput.Steer),
-                        R(driver.LastInput.Throttle),
-                        R(driver.LastInput.Brake),
+                        R(neuralCar.LastAsked.Steer),
+                        R(neuralCar.LastAsked.Throttle),
+                        R(neuralCar.LastAsked.Brake),
+                        R(neuralCar.LastInput.Steer),
+                        R(neuralCar.LastInput.Throttle),
+                        R(neuralCar.LastInput.Brake),
                         R(now.Position.x),
                         R(now.Position.z),
                         R(Mathf.Atan2(nose.x, nose.z) * Mathf.Rad2Deg),
                         R(now.LinearVelocity.magnitude * 3.6f),
                         observed.ToString(),
                         StateBits(in now),
-                        TelemetryBits(driver.LastStep)));
+                        TelemetryBits(neuralCar.LastStep)));
                 }
 
                 if (Verbose && shown < 6 && tick < 6)
                 {
                     shown++;
-                    float[] inputs = driver.Driver.LastObservation;
+                    float[] inputs = neuralCar.Driver.LastObservation;
                     StringBuilder line = new StringBuilder(256);
                     line.Append("[neural] repeticao  obs[");
                     for (int beam = 0; beam < inputs.Length; beam++)
@@ -245,36 +245,36 @@ namespace MimeLin.Simulation.Neural
                         line.Append(beam + 1 < inputs.Length ? " " : string.Empty);
                     }
                     line.AppendFormat("]  volante {0:+0.00;-0.00} acel {1:F2} trav {2:F2}",
-                        driver.LastAsked.Steer, driver.LastAsked.Throttle, driver.LastAsked.Brake);
+                        neuralCar.LastAsked.Steer, neuralCar.LastAsked.Throttle, neuralCar.LastAsked.Brake);
                     Debug.Log(line.ToString());
                 }
 
-                if (driver.LastInput.Handbrake > 0.5f) { handbrake++; }
-                float slip = Mathf.Abs(DriverPerception.BodySlipDegrees(in driver.State));
-                float calmSpeed = driver.State.LinearVelocity.magnitude;
+                if (neuralCar.LastInput.Handbrake > 0.5f) { handbrake++; }
+                float slip = Mathf.Abs(DriverPerception.BodySlipDegrees(in neuralCar.State));
+                float speed = neuralCar.State.LinearVelocity.magnitude;
                 slipSum += slip;
                 slipSamples++;
-                if (calmSpeed >= 2f)
+                if (speed >= 2f)
                 {
-                    churning++;
-                    if (slip >= 20f) { shaking++; }
+                    movingTicks++;
+                    if (slip >= 20f) { lateralTicks++; }
                 }
 
-                offset += Mathf.Abs(driver.Progress.OffsetMeters);
+                offset += Mathf.Abs(neuralCar.Progress.OffsetMeters);
 
                 if (Verbose && tick >= settleTicks && (tick - settleTicks) % 60 == 0)
                 {
                     Debug.Log($"[ensaio] {(tick - settleTicks) * dt,6:F1}s " +
-                              $"{driver.Progress.DistanceMeters - from,6:F0}m/" +
-                              $"{route.LengthMeters:F0}m v={driver.State.LinearVelocity.magnitude,5:F1}m/s");
+                              $"{neuralCar.Progress.DistanceMeters - from,6:F0}m/" +
+                              $"{route.LengthMeters:F0}m v={neuralCar.State.LinearVelocity.magnitude,5:F1}m/s");
                 }
 
                 /// <summary>Time on the course while it stayed legal: it stops counting at the first departure.</summary>
-                if (driver.Departures == 0)
+                if (neuralCar.Departures == 0)
                 {
                     legalSeconds = Mathf.Max(0f, (tick + 1 - settleTicks) * dt);
                 }
-                if (driver.Progress.Finished)
+                if (neuralCar.Progress.Finished)
                 {
                     finished = true;
                     finish = (tick + 1 - settleTicks) * dt;
@@ -282,20 +282,20 @@ namespace MimeLin.Simulation.Neural
                 }
             }
 
-            int covered = driver.Departures;
-            float legal = driver.LegalMeters;
-            float itsLength = fromLine ? route.LengthMeters : route.LengthMeters - pos;
+            int departures = neuralCar.Departures;
+            float legalMeters = neuralCar.LegalMeters;
+            float courseMeters = fromLine ? route.LengthMeters : route.LengthMeters - startMeters;
 
             /// <summary>A legal finish is projected over the whole course; a run that stopped short is projected
             /// from the legal distance it covered.</summary>
             float projected;
-            if (finished && covered <= departureAllowance && itsLength > 0.1f)
+            if (finished && departures <= departureAllowance && courseMeters > 0.1f)
             {
-                projected = finish * (route.LengthMeters / itsLength);
+                projected = finish * (route.LengthMeters / courseMeters);
             }
-            else if (legal > 0.1f)
+            else if (legalMeters > 0.1f)
             {
-                projected = budgetSeconds * (route.LengthMeters / legal);
+                projected = budgetSeconds * (route.LengthMeters / legalMeters);
             }
             else
             {
@@ -303,11 +303,11 @@ namespace MimeLin.Simulation.Neural
             }
 
             traceFile?.Dispose();
-            return new NeuralRun(startFraction, itsLength, finished, finish, projected,
-                driver.Progress.DistanceMeters - from, legal, finished ? finish : legalSeconds,
-                covered, slipSamples > 0 ? (float)(offset / slipSamples) : 0f,
+            return new NeuralRun(startFraction, courseMeters, finished, finish, projected,
+                neuralCar.Progress.DistanceMeters - from, legalMeters, finished ? finish : legalSeconds,
+                departures, slipSamples > 0 ? (float)(offset / slipSamples) : 0f,
                 slipSamples > 0 ? (float)(slipSum / slipSamples) : 0f,
-                churning > 0 ? (float)shaking / churning : 0f,
+                movingTicks > 0 ? (float)lateralTicks / movingTicks : 0f,
                 handbrake);
         }
 
