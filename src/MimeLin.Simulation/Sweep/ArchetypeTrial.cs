@@ -36,7 +36,7 @@ namespace MimeLin.Simulation.Sweep
             double lateralSum = 0;
             double slipSum = 0;
             float slipPeak = 0f;
-            int samples = 0;
+            int entries = 0;
             bool disqualifiedSoFar = false;
             for (int i = 0; i < starts.Length; i++)
             {
@@ -59,7 +59,7 @@ namespace MimeLin.Simulation.Sweep
                 lateralSum += run.LateralFraction;
                 slipSum += run.MeanSlipDegrees;
                 slipPeak = Mathf.Max(slipPeak, run.PeakSlipDegrees);
-                samples += run.Entries;
+                entries += run.Entries;
                 disqualifiedSoFar |= !run.Finished || run.Departures > departureAllowance;
             }
             int completed = 0;
@@ -70,7 +70,7 @@ namespace MimeLin.Simulation.Sweep
                 worstLateral,
                 completed > 0 ? (float)(lateralSum / completed) : 0f,
                 completed > 0 ? (float)(slipSum / completed) : 0f,
-                slipPeak, worstSpin, samples);
+                slipPeak, worstSpin, entries);
             return new ArchetypeTrialResult(genome, archetypeFinish, archetypeBehaviour, runs);
         }
 
@@ -131,11 +131,11 @@ namespace MimeLin.Simulation.Sweep
             int budgetTicks = Mathf.RoundToInt(budgetSeconds / dt);
             int departures = 0;
             bool offTrack = false;
-            float peakLateral = 0f;
-            double lateralSum = 0;
+            float peakSlipDegrees = 0f;
+            double slipSum = 0;
             int activeSamples = 0;
-            int slidingSamples = 0;
-            int stallSamples = 0;
+            int movingSamples = 0;
+            int lateralSamples = 0;
             int spinSamples = 0;
             float reportedSeconds = budgetSeconds;
             bool finished = false;
@@ -145,15 +145,15 @@ namespace MimeLin.Simulation.Sweep
                 CarInput input = driver.Drive(in state, ground);
                 if (DriverAids) input = DriverAidChain.Apply(ref input, ref state, car, ref AidSteering, AidTraction, ref aids, dt);
                 state = CarSimulation.Step(ref state, ref input, ref ctx);
-                float lateral = Mathf.Abs(DriverPerception.BodySlipDegrees(in state));
+                float slipDegrees = Mathf.Abs(DriverPerception.BodySlipDegrees(in state));
                 float speed = state.LinearVelocity.magnitude;
-                peakLateral = Mathf.Max(peakLateral, lateral);
-                lateralSum += lateral; activeSamples++;
+                peakSlipDegrees = Mathf.Max(peakSlipDegrees, slipDegrees);
+                slipSum += slipDegrees; activeSamples++;
                 if (speed >= MovingMetersPerSecond)
                 {
-                    slidingSamples++;
-                    if (lateral >= LateralDegrees) stallSamples++;
-                    if (lateral >= SpinDegrees) spinSamples++;
+                    movingSamples++;
+                    if (slipDegrees >= LateralDegrees) lateralSamples++;
+                    if (slipDegrees >= SpinDegrees) spinSamples++;
                 }
                 bool off = IsOffTrack(in state, car, map);
                 if (off && !offTrack) departures++;
@@ -178,10 +178,10 @@ namespace MimeLin.Simulation.Sweep
             return new SeedRun(startFraction, stationMeters, doneMeters, finished, reportedSeconds,
                 finished && doneMeters > 0f ? reportedSeconds * (totalMeters / doneMeters) : float.PositiveInfinity,
                 departures, driver.Progress.DistanceMeters,
-                activeSamples > 0 ? (float)(lateralSum / activeSamples) : 0f,
-                peakLateral,
-                slidingSamples > 0 ? (float)stallSamples / slidingSamples : 0f,
-                slidingSamples > 0 ? (float)spinSamples / slidingSamples : 0f,
+                activeSamples > 0 ? (float)(slipSum / activeSamples) : 0f,
+                peakSlipDegrees,
+                movingSamples > 0 ? (float)lateralSamples / movingSamples : 0f,
+                movingSamples > 0 ? (float)spinSamples / movingSamples : 0f,
                 driver.Drift?.Entries ?? 0,
                 abandoned);
         }
