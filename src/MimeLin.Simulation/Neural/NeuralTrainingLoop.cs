@@ -23,7 +23,7 @@ namespace MimeLin.Simulation.Neural
         public uint Seed = 1u;
         public float Sigma = 0.20f;
         public float BudgetSeconds = NeuralTrial.DefaultBudgetSeconds;
-        public int Gate;
+        public int DepartureAllowance;
         public int DelayTicks;
         /// <summary>How far, in metres, each start away from the line is pushed sideways, with a matching
         /// turn of heading: the interference every network is obliged to overcome.</summary>
@@ -127,7 +127,7 @@ namespace MimeLin.Simulation.Neural
             CourseRoute[] routes, TrackSurfaceMap[] maps, VehicleDefinition[] cars, float[] starts, int phase)
         {
             Individual[] evaluated = NeuralEvolution.Evaluate(pool, inputs, hidden, eyes, routes, maps, cars,
-                DelayTicks, BudgetSeconds, Gate, starts, Assist, DecideEveryTicks, Handbrake,
+                DelayTicks, BudgetSeconds, DepartureAllowance, starts, Assist, DecideEveryTicks, Handbrake,
                 SpeedFitness.Instance, Analog, PerturbationMeters, phase, Traction);
             Evaluated += evaluated.Length;
             return evaluated;
