@@ -49,7 +49,7 @@ namespace MimeLin.Simulation.Neural
             VehicleDefinition[] cars)
         {
             NeuralEvolution evolution = new NeuralEvolution(inputs, hidden, Seed);
-            float[] phase = NeuralTrial.DefaultStartFractions;
+            float[] starts = NeuralTrial.DefaultStartFractions;
             int children = Math.Max(1, Population - Parents);
             float sigma = Sigma;
 
@@ -57,7 +57,7 @@ namespace MimeLin.Simulation.Neural
             initial[0] = seedWeights;
             Array.Copy(evolution.Breed(new[] { new Individual(seedWeights, default, 0f) }, Population - 1, sigma), 0, initial, 1, Population - 1);
             Individual[] parents = NeuralEvolution.Select(
-                Evaluate(initial, inputs, hidden, eyes, routes, maps, cars, phase, 0), Parents);
+                Evaluate(initial, inputs, hidden, eyes, routes, maps, cars, starts, 0), Parents);
 
             float best = parents[0].Fitness;
             int stale = 0;
@@ -67,7 +67,7 @@ namespace MimeLin.Simulation.Neural
             for (int generation = 1; generation <= Generations; generation++)
             {
                 float[][] bred = evolution.Breed(parents, children, sigma);
-                Individual[] offspring = Evaluate(bred, inputs, hidden, eyes, routes, maps, cars, phase, generation);
+                Individual[] offspring = Evaluate(bred, inputs, hidden, eyes, routes, maps, cars, starts, generation);
 
                 /// <summary>Standing members are re-driven alongside their descendants every generation and
                 /// ranked together with them, so the evaluation decides rather than an earlier draw.</summary>
@@ -77,7 +77,7 @@ namespace MimeLin.Simulation.Neural
                     standing[index] = parents[index].Weights;
                 }
 
-                Individual[] rerun = Evaluate(standing, inputs, hidden, eyes, routes, maps, cars, phase, generation);
+                Individual[] rerun = Evaluate(standing, inputs, hidden, eyes, routes, maps, cars, starts, generation);
                 Individual[] together = new Individual[rerun.Length + offspring.Length];
                 Array.Copy(rerun, together, rerun.Length);
                 Array.Copy(offspring, 0, together, rerun.Length, offspring.Length);
