@@ -267,8 +267,8 @@ namespace MimeLin.Simulation.Neural
         {
             float diversityFraction = Mathf.Clamp01(diversity / TargetDiversity);
             crossedFraction = Mathf.Lerp(0.2f, 0.80f, diversityFraction);
-            float swarmed = Mathf.Lerp(MaximumSigma, MinimumSigma, diversityFraction);
-            sigma = Mathf.Lerp(MinimumSigma, swarmed, Mathf.Clamp01(survivalRate / 0.5f));
+            float sigmaCeiling = Mathf.Lerp(MaximumSigma, MinimumSigma, diversityFraction);
+            sigma = Mathf.Lerp(MinimumSigma, sigmaCeiling, Mathf.Clamp01(survivalRate / 0.5f));
         }
 
         /// <summary>Fração da geração que acaba a volta.</summary>
