@@ -71,11 +71,11 @@ namespace MimeLin.Simulation.Neural
             
             if (Assist.HasValue)
             {
-                bool boldLeft = !Analog && asked.Steer < -0.5f;
-                bool boldRight = !Analog && asked.Steer > 0.5f;
+                bool leftHeld = !Analog && asked.Steer < -0.5f;
+                bool rightHeld = !Analog && asked.Steer > 0.5f;
                 float targetSteer = Analog ? asked.Steer : 0f;
                 
-                float shaped = Filter.Advance(SteeringControlMode.Analog, boldLeft, boldRight,
+                float shaped = Filter.Advance(SteeringControlMode.Analog, leftHeld, rightHeld,
                     targetSteer, context.DeltaTime, Assist.Value.SteerSpeed);
                 _steer = SteeringRateLimit.Apply(_steer, shaped, context.DeltaTime);
                 LastInput = SteeringAssistInput.Apply(
