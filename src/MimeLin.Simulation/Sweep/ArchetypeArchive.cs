@@ -67,13 +67,13 @@ namespace MimeLin.Simulation.Sweep
         {
             get
             {
-                ArchetypeTrialResult sol = null;
+                ArchetypeTrialResult fastest = null;
                 for (int bin = 0; bin < _bins.Length; bin++)
                 {
-                    ArchetypeTrialResult defi = _bins[bin];
-                    if (defi != null && (sol == null || defi.Seconds(_departureAllowance) < sol.Seconds(_departureAllowance))) sol = defi;
+                    ArchetypeTrialResult candidate = _bins[bin];
+                    if (candidate != null && (fastest == null || candidate.Seconds(_departureAllowance) < fastest.Seconds(_departureAllowance))) fastest = candidate;
                 }
-                return sol;
+                return fastest;
             }
         }
 
