@@ -66,8 +66,8 @@ namespace MimeLin.Simulation.Sweep
 
             for (int i = 0; i < 60; i++)
             {
-                var push = CarInput.Neutral;
-                s = CarSimulation.Step(ref s, ref push, ref context);
+                var coast = CarInput.Neutral;
+                s = CarSimulation.Step(ref s, ref coast, ref context);
             }
 
             const int steps = 1200;
@@ -78,11 +78,11 @@ namespace MimeLin.Simulation.Sweep
             bool spun = false;
             for (int step = 0; step < steps; step++)
             {
-                float slip0 = DriverPerception.BodySlipDegrees(s);
-                float axle0 = DriverPerception.FrontAxleTravelDegrees(s, car);
+                float bodySlipDegrees = DriverPerception.BodySlipDegrees(s);
+                float axleTravelDegrees = DriverPerception.FrontAxleTravelDegrees(s, car);
                 var input = new CarInput(
-                    driver.Steer(slip0, axle0, car.MaximumSteeringAngleDegrees, 0f),
-                    driver.Throttle(slip0),
+                    driver.Steer(bodySlipDegrees, axleTravelDegrees, car.MaximumSteeringAngleDegrees, 0f),
+                    driver.Throttle(bodySlipDegrees),
                     0f,
                     step < 36 ? 1f : 0f);
                 input = SteeringAssistInput.Apply(
@@ -154,24 +154,24 @@ namespace MimeLin.Simulation.Sweep
         private static float Saddle(VehicleDefinition car, float steer)
         {
             var context = SimulationContext.Standard(car, FlatGroundProbe.Unbounded());
-            float od = 43f / 3.6f;
+            float speed = 43f / 3.6f;
             var state = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
-            state.LinearVelocity = new Vector3(0f, 0f, od);
+            state.LinearVelocity = new Vector3(0f, 0f, speed);
             for (int i = 0; i < 60; i++)
             {
-                var push = CarInput.Neutral;
-                state = CarSimulation.Step(ref state, ref push, ref context);
+                var coast = CarInput.Neutral;
+                state = CarSimulation.Step(ref state, ref coast, ref context);
             }
 
             state.Rotation = Quaternion.Euler(0f, -HandlingSweep.DefaultTargetDegrees, 0f);
-            state.AngularVelocity = new Vector3(0f, -od / 12f, 0f);
+            state.AngularVelocity = new Vector3(0f, -speed / 12f, 0f);
             for (int w = 0; w < 4; w++)
             {
-                state.WheelAngularVelocity[w] = od / car.RadiusFor((WheelId)w);
+                state.WheelAngularVelocity[w] = speed / car.RadiusFor((WheelId)w);
             }
 
             const int limit = 3600;
-            int entered = -1;
+            int leftWindowTick = -1;
             for (int t = 0; t < limit; t++)
             {
                 var input = new CarInput(steer, 0.5f, 0f, 0f);
@@ -179,18 +179,18 @@ namespace MimeLin.Simulation.Sweep
                 var velocity = new Vector3(state.LinearVelocity.x, 0f, state.LinearVelocity.z);
                 if (velocity.sqrMagnitude > 0.0001f)
                 {
-                    velocity = velocity.normalized * od;
+                    velocity = velocity.normalized * speed;
                     state.LinearVelocity = new Vector3(velocity.x, state.LinearVelocity.y, velocity.z);
                 }
 
                 float slip = DriverPerception.BodySlipDegrees(state);
-                if (entered < 0 && Mathf.Abs(Mathf.Abs(slip) - HandlingSweep.DefaultTargetDegrees) > 15f)
+                if (leftWindowTick < 0 && Mathf.Abs(Mathf.Abs(slip) - HandlingSweep.DefaultTargetDegrees) > 15f)
                 {
-                    entered = t;
+                    leftWindowTick = t;
                 }
             }
 
-            return entered >= 0 ? entered * Dt : 99f;
+            return leftWindowTick >= 0 ? leftWindowTick * Dt : 99f;
         }
 
         /// <summary>
@@ -199,12 +199,12 @@ namespace MimeLin.Simulation.Sweep
         private static float SteadyLateralG(VehicleDefinition car)
         {
             var context = SimulationContext.Standard(car, FlatGroundProbe.Unbounded());
-            var od = 50f / 3.6f;
+            var speed = 50f / 3.6f;
             var state = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
-            state.LinearVelocity = new Vector3(0f, 0f, od);
+            state.LinearVelocity = new Vector3(0f, 0f, speed);
             for (int w = 0; w < 4; w++)
             {
-                state.WheelAngularVelocity[w] = od / car.RadiusFor((WheelId)w);
+                state.WheelAngularVelocity[w] = speed / car.RadiusFor((WheelId)w);
             }
 
             float sum = 0f;
@@ -242,12 +242,12 @@ namespace MimeLin.Simulation.Sweep
             out bool rearSaturated)
         {
             var context = SimulationContext.Standard(car, FlatGroundProbe.Unbounded());
-            float od = 50f / 3.6f;
+            float speed = 50f / 3.6f;
             var state = CarState.AtRest(car, Vector3.zero, Quaternion.identity);
-            state.LinearVelocity = new Vector3(0f, 0f, od);
+            state.LinearVelocity = new Vector3(0f, 0f, speed);
             for (int w = 0; w < 4; w++)
             {
-                state.WheelAngularVelocity[w] = od / car.RadiusFor((WheelId)w);
+                state.WheelAngularVelocity[w] = speed / car.RadiusFor((WheelId)w);
             }
             for (int i = 0; i < 60; i++)
             {
