@@ -82,10 +82,10 @@ namespace MimeLin.Simulation
         /// </summary>
         private static Vector2 Centre(TrackSurfaceMap layoutMap, Vector2 at, Vector2 across)
         {
-            float to = 0f, fro = 0f;
-            while (to + WidthStepMeters <= HalfWidthSearchMeters && IsRoad(layoutMap, at + across * (to + WidthStepMeters))) to += WidthStepMeters;
-            while (fro + WidthStepMeters <= HalfWidthSearchMeters && IsRoad(layoutMap, at - across * (fro + WidthStepMeters))) fro += WidthStepMeters;
-            return at + across * ((to - fro) * 0.5f);
+            float plusMeters = 0f, minusMeters = 0f;
+            while (plusMeters + WidthStepMeters <= HalfWidthSearchMeters && IsRoad(layoutMap, at + across * (plusMeters + WidthStepMeters))) plusMeters += WidthStepMeters;
+            while (minusMeters + WidthStepMeters <= HalfWidthSearchMeters && IsRoad(layoutMap, at - across * (minusMeters + WidthStepMeters))) minusMeters += WidthStepMeters;
+            return at + across * ((plusMeters - minusMeters) * 0.5f);
         }
 
         private static bool IsRoad(TrackSurfaceMap layoutMap, Vector2 at) => layoutMap.SurfaceAt(at.x, at.y) == SurfaceKind.Asphalt;
