@@ -32,11 +32,11 @@ namespace MimeLin.Simulation.Paint
             float halfWidth = width * 0.5f;
 
             var nose = new Vector2(sinHeading, cosHeading);
-            var out_ = new Vector2(cosHeading, -sinHeading);
-            destination[0] = centre + nose * halfLength + out_ * halfWidth;
-            destination[1] = centre + nose * halfLength - out_ * halfWidth;
-            destination[2] = centre - nose * halfLength - out_ * halfWidth;
-            destination[3] = centre - nose * halfLength + out_ * halfWidth;
+            var right = new Vector2(cosHeading, -sinHeading);
+            destination[0] = centre + nose * halfLength + right * halfWidth;
+            destination[1] = centre + nose * halfLength - right * halfWidth;
+            destination[2] = centre - nose * halfLength - right * halfWidth;
+            destination[3] = centre - nose * halfLength + right * halfWidth;
         }
 
         /// <summary>Andrew's monotone chain, counter-clockwise, collinear points dropped.</summary>
