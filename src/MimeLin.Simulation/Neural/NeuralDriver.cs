@@ -99,7 +99,7 @@ namespace MimeLin.Simulation.Neural
                 return _held;
             }
 
-            float[] current, delivered, outputs;
+            float[] current, outputs;
             if (!_seeded)
             {
                 for (int i = 0; i < _delayTicks; i++)
@@ -107,8 +107,7 @@ namespace MimeLin.Simulation.Neural
                 _seeded = true;
             }
             current = _delayed[_head];
-            delivered = current;
-            outputs = _network.Evaluate(delivered);
+            outputs = _network.Evaluate(current);
             Array.Copy(_observation, current, _observation.Length);
             _head = (_head + 1) % _delayTicks;
 
