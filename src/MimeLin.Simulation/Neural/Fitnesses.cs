@@ -13,7 +13,7 @@ namespace MimeLin.Simulation.Neural
         public float Score(in NeuralResult result, int departureAllowance)
         {
             if (result.WorstDepartures > departureAllowance && !result.AllFinished)
-                return 100000f + Mathf.Min(result.WorstProjectedSeconds, 10000f);
+                return SpeedFitness.Barrier + Mathf.Min(result.WorstProjectedSeconds, SpeedFitness.Ceiling);
 
             float coverage = Mathf.Max(FloorCoverage, Mathf.Clamp01(result.WorstProgressFraction));
             float seconds = result.WorstLegalSeconds;
@@ -39,9 +39,9 @@ namespace MimeLin.Simulation.Neural
             if (result.AllFinished && result.WorstDepartures <= departureAllowance)
                 return result.WorstSeconds;
 
-            float projected = Mathf.Min(result.WorstProjectedSeconds, 10000f);
+            float projected = Mathf.Min(result.WorstProjectedSeconds, SpeedFitness.Ceiling);
             float coverage = Mathf.Clamp01(result.WorstProgressFraction);
-            return 100000f + Mathf.Max(0f, projected - coverage * coverage * MaximumCreditSeconds);
+            return SpeedFitness.Barrier + Mathf.Max(0f, projected - coverage * coverage * MaximumCreditSeconds);
         }
     }
 

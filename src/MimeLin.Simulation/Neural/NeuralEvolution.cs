@@ -229,10 +229,10 @@ namespace MimeLin.Simulation.Neural
                 for (int r = 0; r < records.Length; r++)
                 {
                     score += scores[r] / Mathf.Max(0.001f, records[r]);
-                    anyFailed |= scores[r] >= 100000f;
+                    anyFailed |= scores[r] >= SpeedFitness.Barrier;
                 }
                 score /= records.Length;
-                all[i] = all[i].WithFitness(anyFailed ? score + 100000f : score);
+                all[i] = all[i].WithFitness(anyFailed ? score + SpeedFitness.Barrier : score);
             }
         }
 
@@ -245,13 +245,13 @@ namespace MimeLin.Simulation.Neural
             float mean = 0f;
             int count = 0;
             foreach (var individual in all)
-                if (individual.Fitness < 100000f) { mean += individual.Fitness; count++; }
+                if (individual.Fitness < SpeedFitness.Barrier) { mean += individual.Fitness; count++; }
             if (count < 2) return 0f;
             mean /= count;
             if (mean <= 1e-6f) return 0f;
             double variance = 0;
             foreach (var individual in all)
-                if (individual.Fitness < 100000f)
+                if (individual.Fitness < SpeedFitness.Barrier)
                 {
                     double difference = individual.Fitness - mean;
                     variance += difference * difference;
@@ -276,7 +276,7 @@ namespace MimeLin.Simulation.Neural
         {
             if (all == null || all.Length == 0) return 0f;
             int finished = 0;
-            foreach (var individual in all) if (individual.Fitness < 100000f) finished++;
+            foreach (var individual in all) if (individual.Fitness < SpeedFitness.Barrier) finished++;
             return (float)finished / all.Length;
         }
 
@@ -335,12 +335,12 @@ namespace MimeLin.Simulation.Neural
                         float score = Mathf.Min(result.Fitness(rule, departureAllowance), 110000f);
                         scores[route] = score;
                         total += score;
-                        allFinished &= score < 100000f;
+                        allFinished &= score < SpeedFitness.Barrier;
                         aggregate = route == 0 ? result : NeuralResult.Worst(aggregate, result);
                     }
 
                     float mean = total / Mathf.Max(1, routes.Length);
-                    scored[i] = new Individual(population[i], aggregate, allFinished ? mean : mean + 100000f, scores);
+                    scored[i] = new Individual(population[i], aggregate, allFinished ? mean : mean + SpeedFitness.Barrier, scores);
                 }
             });
             return scored;
