@@ -99,12 +99,12 @@ namespace MimeLin.Simulation.Neural
                 {
                     best = parents[0].Fitness;
                     stale = 0;
-                    sigma = Mathf.Min(0.20f, sigma / 0.82f);
+                    sigma = Mathf.Min(NeuralEvolution.DefaultSigma, sigma / NeuralEvolution.Decay);
                 }
                 else
                 {
                     stale++;
-                    sigma = stale % 12 == 0 ? 0.20f : Mathf.Max(0.01f, sigma * 0.82f);
+                    sigma = stale % NeuralEvolution.StallsBeforeKick == 0 ? NeuralEvolution.DefaultSigma : Mathf.Max(NeuralEvolution.MinimumSigma, sigma * NeuralEvolution.Decay);
                 }
 
                 if (generation % 20 == 0 || generation == Generations)
