@@ -82,7 +82,7 @@ namespace MimeLin.Simulation.Neural
         /// </param>
         public BeamObservation Eyes(CourseRoute route = null)
         {
-            var eyes = new BeamObservation(Beams, HalfFanDegrees, ReachMeters, WithSpeed, 22f, HorizonSeconds, Concentration,
+            var eyes = new BeamObservation(Beams, HalfFanDegrees, ReachMeters, WithSpeed, BeamObservation.DefaultSpeedScale, HorizonSeconds, Concentration,
                 Preview && route != null ? new RouteShape(route, 8, 60f) : null,
                 Wheels, Corners);
             if (Inputs > 0 && eyes.Length != Inputs)
@@ -146,17 +146,17 @@ namespace MimeLin.Simulation.Neural
             if (inputs <= 0 || hidden <= 0) throw new InvalidDataException("o ficheiro nao diz a forma da rede");
             int expected = DriverNetwork.WeightCount(inputs, hidden);
             if (weights.Count != expected)
-                throw new InvalidDataException("a forma " + inputs + "->" + hidden + "->" + 5
+                throw new InvalidDataException("a forma " + inputs + "->" + hidden + "->" + DriverNetwork.Outputs
                     + " pede " + expected + " pesos e o ficheiro traz " + weights.Count);
 
             var values = new float[expected];
             for (int i = 0; i < expected; i++) values[i] = weights.At(i).AsFloat(0f);
             Json.Value ranking = root["ranking"];
             Json.Value behaviour = root["behaviour"];
-            int beams = shape["beams"].AsInt(7);
+            int beams = shape["beams"].AsInt(BeamObservation.DefaultBeams);
 
             return new NeuralRecord(
-                values, inputs, hidden, beams, shape["halfFanDegrees"].AsFloat(90f), shape["reachMeters"].AsFloat(40f),
+                values, inputs, hidden, beams, shape["halfFanDegrees"].AsFloat(BeamObservation.DefaultHalfFanDegrees), shape["reachMeters"].AsFloat(BeamObservation.DefaultReachMeters),
                 shape["delayTicks"].AsInt(0), Mathf.Max(1, shape["decideEveryTicks"].AsInt(1)), shape["horizonSeconds"].AsFloat(0f), shape["concentration"].AsFloat(1f),
                 shape["preview"].AsBool(false), shape["withSpeed"].AsBool(inputs > beams),
                 shape["handbrake"].AsBool(true), shape["analog"].AsBool(false),
