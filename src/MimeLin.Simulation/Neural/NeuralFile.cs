@@ -202,8 +202,9 @@ namespace MimeLin.Simulation.Neural
         {
             if (!record.Assist.HasValue) return null;
             return new SteeringAssist.Settings(record.Assist.Value,
-                1.4f, 1f, 0.75f,
-                0.95f, 0.4f, SteeringComposition.Blend, 0.75f);
+                SteeringAssist.DefaultGamma, SteeringAssist.DefaultSteerSpeed, SteeringAssist.DefaultSpeedSensitivity,
+                SteeringAssist.DefaultTargetSlipAngle, SteeringAssist.DefaultCountersteerResponse, SteeringComposition.Blend,
+                SteeringAssist.DefaultPlayerAuthority);
         }
 
         /// <summary>

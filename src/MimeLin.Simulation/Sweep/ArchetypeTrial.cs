@@ -80,8 +80,9 @@ namespace MimeLin.Simulation.Sweep
         // the graded loss for a reason the component breakdown cannot show.
         public static TractionControlLevel AidTraction = TractionControlLevel.Off;
         public static SteeringAssist.Settings AidSteering = new SteeringAssist.Settings(
-            SteeringAssistLevel.Strong, 1.4f, 1f, 0.75f,
-            0.95f, 0.4f, SteeringComposition.Reference, 0.75f);
+            SteeringAssistLevel.Strong, SteeringAssist.DefaultGamma, SteeringAssist.DefaultSteerSpeed,
+            SteeringAssist.DefaultSpeedSensitivity, SteeringAssist.DefaultTargetSlipAngle,
+            SteeringAssist.DefaultCountersteerResponse, SteeringComposition.Reference, SteeringAssist.DefaultPlayerAuthority);
 
         // Off by default so Run drives without assists and the existing
         // suite's numbers cannot move.

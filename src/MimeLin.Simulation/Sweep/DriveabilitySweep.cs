@@ -15,7 +15,7 @@ public static class DriveabilitySweep
     public static SteeringComposition Composition = SteeringComposition.Blend;
 
     /// <summary>The player authority passed to the steering-assist settings under measurement.</summary>
-    public static float PlayerAuthority = 0.75f;
+    public static float PlayerAuthority = SteeringAssist.DefaultPlayerAuthority;
 
     public const float FineDt = 1f / 120f;
 
@@ -441,7 +441,8 @@ public static class DriveabilitySweep
         new(car, FlatGroundProbe.Unbounded(), dt, new Vector3(0f, -9.81f, 0f), 0.05f, false, true);
 
     private static SteeringAssist.Settings Controls(SteeringAssistLevel assist) =>
-        new(assist, 1.4f, 1f, 0.75f, 0.95f, 0.4f, Composition, PlayerAuthority);
+        new(assist, SteeringAssist.DefaultGamma, SteeringAssist.DefaultSteerSpeed, SteeringAssist.DefaultSpeedSensitivity,
+            SteeringAssist.DefaultTargetSlipAngle, SteeringAssist.DefaultCountersteerResponse, Composition, PlayerAuthority);
 
     private static CarState Rolling(VehicleDefinition car, float speed)
     {

@@ -46,13 +46,13 @@ namespace MimeLin.Simulation.Sweep
             var context = SimulationContext.Standard(car, FlatGroundProbe.Unbounded());
             var settings = new SteeringAssist.Settings(
                 assist,
-                1.4f,
-                1f,
-                0.75f,
-                0.95f,
-                0.4f,
+                SteeringAssist.DefaultGamma,
+                SteeringAssist.DefaultSteerSpeed,
+                SteeringAssist.DefaultSpeedSensitivity,
+                SteeringAssist.DefaultTargetSlipAngle,
+                SteeringAssist.DefaultCountersteerResponse,
                 SteeringComposition.Blend,
-                0.75f);
+                SteeringAssist.DefaultPlayerAuthority);
 
             var state = new SteeringAssist.State();
             var tractionState = new TractionControl.State();
