@@ -19,7 +19,7 @@ namespace MimeLin.Simulation.Conformance
         public const int DefaultSteps = 1800;
 
         /// <summary>O passo fixo do produto, 1/60 s.</summary>
-        public const float StepSeconds = 1f / 60f;
+        public const float StepSeconds = SimulationTickClock.FixedDeltaTime;
 
         /// <summary>
         /// A receita: volante senoidal que alterna curva para os dois lados; acelerador cheio nos

@@ -33,7 +33,7 @@ namespace MimeLin.Simulation.Neural
         public static float MicroMeters = 0.002f;
         public static float MicroDegrees = 0.02f;
 
-        public static float Dt => 1f / 60f;
+        public static float Dt => SimulationTickClock.FixedDeltaTime;
 
         const float PerturbationDegreesPerMeter = 3f;
 

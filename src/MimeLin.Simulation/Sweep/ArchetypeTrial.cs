@@ -13,7 +13,7 @@ namespace MimeLin.Simulation.Sweep
         public const float LateralDegrees = 20f;
         public const float SpinDegrees = 90f;
         public const float MovingMetersPerSecond = 2f;
-        public static float Dt => 1f / 60f;
+        public static float Dt => SimulationTickClock.FixedDeltaTime;
 
         public static ArchetypeTrialResult Run(
             in DriverGenome genome,

@@ -9,7 +9,7 @@ namespace MimeLin.Simulation.Sweep;
 /// and reports driveability metrics, so the steering assist can be parameter-swept.</summary>
 public static class DriveabilitySweep
 {
-    public const float Dt = 1f / 60f;
+    public const float Dt = SimulationTickClock.FixedDeltaTime;
 
     /// <summary>The composition under measurement.</summary>
     public static SteeringComposition Composition = SteeringComposition.Blend;

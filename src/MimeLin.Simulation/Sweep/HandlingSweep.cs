@@ -11,7 +11,7 @@ namespace MimeLin.Simulation.Sweep
     /// </summary>
     public static class HandlingSweep
     {
-        public const float Dt = 1f / 60f;
+        public const float Dt = SimulationTickClock.FixedDeltaTime;
 
         public const float DefaultTargetDegrees = 40f;
 
