@@ -415,7 +415,7 @@ public static class DriveabilitySweep
         bool spun = false;
         for (int i = 0; i < steps; i++)
         {
-            var released = new CarInput(0f, 0f, 0f, 0f);
+            var released = CarInput.Neutral;
             CarInput afterPedal = VirtualPedalInput.Apply(ref released, ref pedalTravel, ref pedal, dt);
             StateThrottleInput.ResolveIntent(ref afterPedal, in car0, car, model, ref throttle, dt);
             afterPedal = SteeringAssistInput.Apply(ref afterPedal, in car0, car,
