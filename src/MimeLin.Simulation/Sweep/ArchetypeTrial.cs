@@ -190,7 +190,7 @@ namespace MimeLin.Simulation.Sweep
         public static float CourseMetersFrom(CourseRoute route, float stationMeters) =>
             route.IsClosed
                 ? route.LengthMeters
-                : Mathf.Max(0f, route.LengthMeters - 5f - stationMeters);
+                : Mathf.Max(0f, route.LengthMeters - CourseProgress.FinishLineMeters - stationMeters);
 
         public static bool IsOffTrack(in CarState state, VehicleDefinition car, TrackSurfaceMap map)
         {
