@@ -6,6 +6,7 @@ using MimeLin.Core;
 using static MimeLin.Core.SteeringAssist;
 using MimeLin.Simulation.Course;
 using MimeLin.Simulation.Driver;
+using MimeLin.Simulation.Sweep;
 using MimeLin.Vehicle.Config;
 using MimeLin.Vehicle.Simulation;
 using MimeLin.Vehicle.Simulation.Contact;
@@ -254,10 +255,10 @@ namespace MimeLin.Simulation.Neural
                 float speed = neuralCar.State.LinearVelocity.magnitude;
                 slipSum += slip;
                 slipSamples++;
-                if (speed >= 2f)
+                if (speed >= ArchetypeTrial.MovingMetersPerSecond)
                 {
                     movingTicks++;
-                    if (slip >= 20f) { lateralTicks++; }
+                    if (slip >= ArchetypeTrial.LateralDegrees) { lateralTicks++; }
                 }
 
                 offset += Mathf.Abs(neuralCar.Progress.OffsetMeters);
