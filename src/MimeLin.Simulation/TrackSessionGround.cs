@@ -15,7 +15,7 @@ namespace MimeLin.Simulation
         /// <summary>O chão de uma arena é um plano; o de uma pista, o mapa pintado que o catálogo diz que ela tem.</summary>
         public static IGroundProbe For(in TrackSessionDescriptor descriptor)
         {
-            if (descriptor.IsArena) return new FlatGroundProbe(0f, 102.4f, true);
+            if (descriptor.IsArena) return new FlatGroundProbe(0f, ArenaDimensions.GroundHalfExtentMeters, true);
 
             TrackCompatibility compatibility = TrackSessionResolver.Validate(descriptor);
             if (compatibility != TrackCompatibility.Compatible)
