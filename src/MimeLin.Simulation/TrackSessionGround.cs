@@ -38,7 +38,7 @@ namespace MimeLin.Simulation
 
             var ribbon = RibbonFor(descriptor);
 
-            // Uma pista que não se cruza por cima de si pinta no espaço da fita (M189): o metro onde salpicaste tinta é o metro da pista, e não o
+            // Uma pista que não se cruza por cima de si pinta no espaço da fita: o metro onde salpicaste tinta é o metro da pista, e não o
             // texel que calhou no mapa.
             return ribbon != null && !ribbon.FoldsOverItself
                 ? new PaintGrid(new RibbonPaintSpace(ribbon, map, 0.1f))

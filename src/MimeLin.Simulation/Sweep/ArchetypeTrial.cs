@@ -74,10 +74,10 @@ namespace MimeLin.Simulation.Sweep
             return new ArchetypeTrialResult(genome, archetypeFinish, archetypeBehaviour, runs);
         }
 
-        // What a competent driver is given in the mode graded in NearResidual:
+        // What a competent driver is given:
         // traction control off and the steering assist on with the grip and
         // yaw-reference composition. Silently defaulting one of these changes
-        // the graded loss for a reason the component breakdown cannot show.
+        // the loss for a reason the component breakdown cannot show.
         public static TractionControlLevel AidTraction = TractionControlLevel.Off;
         public static SteeringAssist.Settings AidSteering = new SteeringAssist.Settings(
             SteeringAssistLevel.Strong, SteeringAssist.DefaultGamma, SteeringAssist.DefaultSteerSpeed,
