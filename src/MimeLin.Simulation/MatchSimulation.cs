@@ -261,10 +261,10 @@ namespace MimeLin.Simulation
                 bool clipped = Barriers != null
                     ? TrackBarriers.Contain(Barriers, ref position, ref velocity, bodySize,
                         state.Rotation.eulerAngles.y, ArenaLayout.WallRestitution,
-                        1f / 60f, ArenaLayout.WallTangentialDampingPerSecond)
+                        SimulationTickClock.FixedDeltaTime, ArenaLayout.WallTangentialDampingPerSecond)
                     : ArenaLayout.Contain(ref position, ref velocity, bodySize,
                         state.Rotation.eulerAngles.y, ArenaLayout.WallRestitution,
-                        1f / 60f, ArenaLayout.WallTangentialDampingPerSecond,
+                        SimulationTickClock.FixedDeltaTime, ArenaLayout.WallTangentialDampingPerSecond,
                         ArenaLayout.WallHalfExtentMeters);
                 if (clipped)
                 {
