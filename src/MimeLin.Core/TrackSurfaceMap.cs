@@ -123,14 +123,14 @@ namespace MimeLin.Core
             {
                 foreach (var f in new[] { centreMeters.x, centreMeters.y })
                 {
-                    uint bits = (uint)BitConverter_SingleToInt32Bits(f);
+                    uint bits = (uint)BitConverter.SingleToInt32Bits(f);
                     for (int i = 0; i < 4; i++)
                     {
                         hash ^= (byte)(bits >> (i * 8));
                         hash *= Prime;
                     }
                 }
-                uint sideBits = (uint)BitConverter_SingleToInt32Bits(sideMeters);
+                uint sideBits = (uint)BitConverter.SingleToInt32Bits(sideMeters);
                 for (int i = 0; i < 4; i++)
                 {
                     hash ^= (byte)(sideBits >> (i * 8));
@@ -149,12 +149,6 @@ namespace MimeLin.Core
                 }
             }
             return hash;
-        }
-
-        private static int BitConverter_SingleToInt32Bits(float value)
-        {
-            // The bit pattern of a float, read through its bytes.
-            return BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
         }
 
         /// <summary>Surfaces are stored run-length-encoded but edited as a byte array — encode/decode
