@@ -187,17 +187,17 @@ namespace MimeLin.Core.Tracks
         /// </summary>
         public static void Frame(in TrackGrid grid, byte[] cells, float thicknessMetres)
         {
-            int cells_ = Mathf.Max(1, Mathf.CeilToInt(thicknessMetres / grid.CellSizeMetres));
+            int frameCells = Mathf.Max(1, Mathf.CeilToInt(thicknessMetres / grid.CellSizeMetres));
             byte nothing = (byte)SurfaceKind.OutOfBounds;
             int last = grid.CellsPerSide - 1;
 
             for (int row = 0; row < grid.CellsPerSide; row++)
             {
-                bool rowInFrame = row < cells_ || row > last - cells_;
+                bool rowInFrame = row < frameCells || row > last - frameCells;
                 int rowBase = row * grid.CellsPerSide;
                 for (int col = 0; col < grid.CellsPerSide; col++)
                 {
-                    bool colInFrame = col < cells_ || col > last - cells_;
+                    bool colInFrame = col < frameCells || col > last - frameCells;
                     if (rowInFrame || colInFrame)
                     {
                         cells[rowBase + col] = nothing;
