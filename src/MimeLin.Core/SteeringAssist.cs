@@ -294,7 +294,7 @@ namespace MimeLin.Core
         /// </summary>
         public static float SpeedFade(in CarMotion motion)
         {
-            return Mathf.Clamp01((Mathf.Abs(motion.ForwardSpeed) - MinimumSpeed) / 6f);
+            return Mathf.Clamp01((Mathf.Abs(motion.ForwardSpeed) - MinimumSpeed) / (ConfidentSpeed - MinimumSpeed));
         }
 
         /// <summary>
