@@ -39,10 +39,10 @@ namespace MimeLin.Core
         {
             // grip, rolling, paintable, driveable
             new Profile(1.000f, 1.000f, true, true),
-            new Profile(0.900f, 1.050f, false, true),
-            new Profile(0.600f, 1.100f, false, true),
+            new Profile(KerbGripMultiplier, KerbRollingResistanceMultiplier, false, true),
+            new Profile(GrassGripMultiplier, GrassRollingResistanceMultiplier, false, true),
             new Profile(0.600f, 1.100f, false, false),
-            new Profile(0.450f, 1.350f, false, true),
+            new Profile(DirtGripMultiplier, DirtRollingResistanceMultiplier, false, true),
             new Profile(1.000f, 1.000f, false, true),
             new Profile(1.000f, 1.000f, false, true),
             new Profile(0.600f, 1.100f, false, true),
