@@ -49,7 +49,7 @@ namespace MimeLin.Core
             float marginMeters,
             float heightMeters,
             float smoothSeconds)
-            : this(pitchDegrees, marginMeters, heightMeters, smoothSeconds, 102.4f)
+            : this(pitchDegrees, marginMeters, heightMeters, smoothSeconds, ArenaDimensions.BoundaryHalfExtentMeters)
         {
         }
 
@@ -64,7 +64,7 @@ namespace MimeLin.Core
             MarginMeters = marginMeters;
             HeightMeters = heightMeters;
             SmoothSeconds = smoothSeconds;
-            WorldHalfExtentMeters = worldHalfExtentMeters > 0f ? worldHalfExtentMeters : 102.4f;
+            WorldHalfExtentMeters = worldHalfExtentMeters > 0f ? worldHalfExtentMeters : ArenaDimensions.BoundaryHalfExtentMeters;
         }
 
         public ArenaGameplayCameraProfile WithWorldHalfExtent(float halfExtentMeters) =>

@@ -171,7 +171,7 @@ namespace MimeLin.Core
         }
 
         public static readonly TrackDefinition Arena = new TrackDefinition(
-            ArenaId, "Arena", 102.4f, true,
+            ArenaId, "Arena", ArenaDimensions.BoundaryHalfExtentMeters, true,
             "a pista da partida — pinta e pontua");
     }
 }

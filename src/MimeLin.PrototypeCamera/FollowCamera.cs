@@ -37,7 +37,7 @@ namespace MimeLin.PrototypeCamera
         [Tooltip("Position smoothing time, in seconds. Zero snaps to the target.")]
         [SerializeField] private float _smoothTime = 0.18f;
         [Tooltip("Half the side of the world to anchor against, in metres. The track's, not the arena's.")]
-        [SerializeField] private float _worldHalfExtentMeters = 102.4f;
+        [SerializeField] private float _worldHalfExtentMeters = ArenaDimensions.BoundaryHalfExtentMeters;
 
         // Looking ahead at the car's own speed keeps travel in view; the cap keeps a fast car from
         // pulling the camera far past itself.
@@ -140,7 +140,7 @@ namespace MimeLin.PrototypeCamera
         {
             _worldHalfExtentMeters = halfExtentMeters > 0f
                 ? halfExtentMeters
-                : 102.4f;
+                : ArenaDimensions.BoundaryHalfExtentMeters;
             SnapToTarget();
         }
 
