@@ -53,7 +53,7 @@ namespace MimeLin.Prototype
         private static readonly int RibbonLapId = Shader.PropertyToID("_RibbonLapMeters");
 
         private Vector2 _centreMeters;
-        private float _scoringExtentMeters = 80f;
+        private float _scoringExtentMeters = ArenaDimensions.ScoringHalfExtentMeters;
         private float _cellSizeMeters = 0.1f;
         private Mesh _quadMesh;
         private Mesh _ribbonMesh;

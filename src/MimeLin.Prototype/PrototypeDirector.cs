@@ -262,7 +262,7 @@ namespace MimeLin.Prototype
             SetActive(visual, "Wall", arena);
             SetActive(visual, "GroundDecals", arena);
 
-            float scale = arena ? 1f : track.HalfExtentMeters / 80f;
+            float scale = arena ? 1f : track.HalfExtentMeters / ArenaDimensions.ScoringHalfExtentMeters;
             Transform floor = visual.Find("Floor");
             if (floor != null)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Clipper2Lib;
+using MimeLin.Core;
 using MimeLin.Paint.Geometry;
 using UnityEngine;
 
@@ -17,7 +18,7 @@ namespace MimeLin.Paint.Ownership
     public sealed class TiledPaintOwnershipService
     {
         public const double DefaultTileSizeMeters = 10d;
-        public static readonly double DefaultArenaSizeMeters = 204.8f;
+        public static readonly double DefaultArenaSizeMeters = ArenaDimensions.BoundarySideMeters;
 
         // Tolerance in grid units used when simplifying coverage before clipping.
         public const double SimplificationEpsilonUnits = 2d;
@@ -55,7 +56,7 @@ namespace MimeLin.Paint.Ownership
             ArenaBounds = new Rect64(-HalfArenaUnits, -HalfArenaUnits, HalfArenaUnits, HalfArenaUnits);
             ArenaBoundsPath = PaintTile.RectanglePath(ArenaBounds);
 
-            double scoringExtent = scoringHalfExtentMeters > 0d ? scoringHalfExtentMeters : 80d;
+            double scoringExtent = scoringHalfExtentMeters > 0d ? scoringHalfExtentMeters : ArenaDimensions.ScoringHalfExtentMeters;
             ScoringHalfUnits = Math.Min(HalfArenaUnits, GeometryScale.MetersToUnits(scoringExtent));
             ScoringBounds = new Rect64(-ScoringHalfUnits, -ScoringHalfUnits, ScoringHalfUnits, ScoringHalfUnits);
             ScoringBoundsPath = PaintTile.RectanglePath(ScoringBounds);

@@ -22,7 +22,7 @@ namespace MimeLin.Paint.Rendering
         [SerializeField] private Material _surfaceTemplate;
         [SerializeField] private Material _stampTemplate;
         [Tooltip("Arena side in metres. The texture covers exactly this square, centred on the origin.")]
-        [SerializeField] private float _arenaSideMeters = 204.8f;
+        [SerializeField] private float _arenaSideMeters = ArenaDimensions.BoundarySideMeters;
         [Tooltip("Side of the visual render texture. Zero picks the preset for this device.")]
         [SerializeField] private int _resolution;
 
@@ -139,8 +139,8 @@ namespace MimeLin.Paint.Rendering
             _surfaceMaterial.SetTexture(PaintMapId, _texture);
             _surfaceMaterial.SetVector(PaintHalfExtentId,
                 new Vector4(_arenaSideMeters * 0.5f, _arenaSideMeters * 0.5f, 0f, 0f));
-            _surfaceMaterial.SetFloat(ScoringExtentId, 80f);
-            _surfaceMaterial.SetFloat(ScoringCornerRadiusId, 10f);
+            _surfaceMaterial.SetFloat(ScoringExtentId, ArenaDimensions.ScoringHalfExtentMeters);
+            _surfaceMaterial.SetFloat(ScoringCornerRadiusId, ArenaDimensions.ScoringCornerRadiusMeters);
             _surfaceMaterial.renderQueue = (int)RenderQueue.Transparent + 10;
             ApplyPalette();
 
