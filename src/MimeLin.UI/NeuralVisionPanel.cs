@@ -113,7 +113,7 @@ namespace MimeLin.UI
                 return;
             }
 
-            Resize(neural.Eyes != null ? neural.Eyes.Beams : 7, neural.Eyes?.Preview != null);
+            Resize(neural.Eyes != null ? neural.Eyes.Beams : BeamObservation.DefaultBeams, neural.Eyes?.Preview != null);
             _text.text = Describe(neural);
         }
 
