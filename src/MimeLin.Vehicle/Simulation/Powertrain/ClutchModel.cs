@@ -81,7 +81,7 @@ namespace MimeLin.Vehicle.Simulation.Powertrain
 
             // The clutch's holding torque bounds how far the engine speed can be pulled this step.
             float capacity = engaged * CapacityFactor * definition.PeakEngineTorque
-                / definition.EngineInertia * deltaSeconds / 0.10471976f;
+                / definition.EngineInertia * deltaSeconds / FlywheelModel.RadiansPerSecondPerRpm;
             return Mathf.MoveTowards(freeRpm, kinematicRpm, capacity);
         }
 
@@ -110,7 +110,7 @@ namespace MimeLin.Vehicle.Simulation.Powertrain
             float capacity = engaged * CapacityFactor * Mathf.Max(0f, definition.PeakEngineTorque);
 
             // Torque needed to bring the crankshaft down to the kinematic speed within this step.
-            float synchroniseLimit = definition.EngineInertia * slipSigned * 0.10471976f / deltaSeconds;
+            float synchroniseLimit = definition.EngineInertia * slipSigned * FlywheelModel.RadiansPerSecondPerRpm / deltaSeconds;
             return Mathf.Min(capacity, synchroniseLimit);
         }
 
