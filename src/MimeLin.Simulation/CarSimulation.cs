@@ -181,20 +181,19 @@ namespace MimeLin.Simulation
                 selectedGear,
                 wheelSpinBefore,
                 wheelDrive,
-                out float engineLoad);
+                out float kinematicRpm);
 
-            float engineShaftLoad = engineLoad;
-            float engineShaftSpeed = state.EngineRpm > 0f ? state.EngineRpm : engineShaftLoad;
-            float clutchTorque = ClutchModel.TransmittedTorque(engineShaftSpeed, engineShaftLoad, coupling, definition, context.DeltaTime);
-            engineShaftSpeed = FlywheelModel.Advance(engineShaftSpeed, throttleCommand, clutchTorque, definition, context.DeltaTime);
-            if (engineShaftSpeed < engineShaftLoad)
+            float engineRpm = state.EngineRpm > 0f ? state.EngineRpm : kinematicRpm;
+            float clutchTorque = ClutchModel.TransmittedTorque(engineRpm, kinematicRpm, coupling, definition, context.DeltaTime);
+            engineRpm = FlywheelModel.Advance(engineRpm, throttleCommand, clutchTorque, definition, context.DeltaTime);
+            if (engineRpm < kinematicRpm)
             {
                 // Coupled at speed, the driven wheels turn the engine: reaching that speed costs the
                 // shortfall expressed one way only, against the inertia the engine has. Dissipating
                 // it against the wheels as well would spend the same deficit twice.
-                float coasting = ClutchModel.TransmittedTorque(engineShaftLoad, engineShaftSpeed, coupling, definition, context.DeltaTime);
+                float coasting = ClutchModel.TransmittedTorque(kinematicRpm, engineRpm, coupling, definition, context.DeltaTime);
                 float coastRateDelta = coasting / definition.EngineInertia * context.DeltaTime * (60f / (2f * Mathf.PI));
-                engineShaftSpeed = Mathf.MoveTowards(engineShaftSpeed, engineShaftLoad, coastRateDelta);
+                engineRpm = Mathf.MoveTowards(engineRpm, kinematicRpm, coastRateDelta);
             }
 
             int previousGear = Mathf.Clamp(state.PreviousGear, 0, Mathf.Max(0, definition.GearCount - 1));
@@ -206,13 +205,11 @@ namespace MimeLin.Simulation
                 float nextRatio = definition.GearRatios[selectedGear];
                 if (previousRatio > 0f && nextRatio > 0f)
                 {
-                    engineShaftSpeed *= nextRatio / previousRatio;
+                    engineRpm *= nextRatio / previousRatio;
                 }
             }
             next.PreviousGear = (byte)selectedGear;
-            engineLoad = engineShaftSpeed;
-            next.EngineRpm = engineShaftSpeed;
-            float engineSpeed = engineLoad;
+            next.EngineRpm = engineRpm;
 
             // A partly engaged clutch transmits a proportional share of every wheel's torque.
             if (coupling < 1f)
@@ -240,11 +237,11 @@ namespace MimeLin.Simulation
                 GearPolicy.BodySlipAngleDegrees(bodyGroundForwardSpeed, bodyGroundLateralSpeed),
                 drivenSlip);
             next.CurrentGear = clutchTarget < 1f ? (byte)selectedGear : throttleCommand < 0f ? (byte)0 : (byte)GearPolicy.Next(
-                selectedGear, condition, engineSpeed, bodyGroundForwardSpeed,
+                selectedGear, condition, engineRpm, bodyGroundForwardSpeed,
                 throttleCommand, definition.GearRatios, definition.FinalDriveRatio,
                 definition.RedlineRpm, definition.DrivenWheelRadius);
             telemetry.Gear = throttleCommand < 0f ? -1 : selectedGear;
-            telemetry.EngineRpm = engineLoad;
+            telemetry.EngineRpm = engineRpm;
             telemetry.Condition = condition;
             telemetry.ThrottleCommand = throttleCommand;
             float drivenInertia = clutchTarget * (definition.DrivenWheelInertia(selectedGear) - definition.WheelInertia);
