@@ -167,8 +167,8 @@ namespace MimeLin.Simulation
             float commandedCoupling = clutchTarget;
             float previousClamp = Mathf.Clamp01(state.ClutchClamp);
             float clampTime = commandedCoupling > previousClamp
-                ? 0.2f
-                : 0.05f;
+                ? ClutchModel.GrabSeconds
+                : ClutchModel.ReleaseSeconds;
             float coupling = Mathf.MoveTowards(previousClamp, commandedCoupling, context.DeltaTime / clampTime);
             next.ClutchClamp = coupling;
             telemetry.ClutchCoupling = coupling;
@@ -192,7 +192,7 @@ namespace MimeLin.Simulation
                 // shortfall expressed one way only, against the inertia the engine has. Dissipating
                 // it against the wheels as well would spend the same deficit twice.
                 float coasting = ClutchModel.TransmittedTorque(kinematicRpm, engineRpm, coupling, definition, context.DeltaTime);
-                float coastRateDelta = coasting / definition.EngineInertia * context.DeltaTime * (60f / (2f * Mathf.PI));
+                float coastRateDelta = coasting / definition.EngineInertia * context.DeltaTime * GearboxModel.RpmPerRadianPerSecond;
                 engineRpm = Mathf.MoveTowards(engineRpm, kinematicRpm, coastRateDelta);
             }
 
