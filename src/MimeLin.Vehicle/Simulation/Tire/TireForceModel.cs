@@ -114,8 +114,8 @@ namespace MimeLin.Vehicle.Simulation.Tire
                 return 1f;
             }
 
-            float tireReferenceLoad = input.FrictionCoefficient * normalForce / input.CorneringStiffness;
-            float excessRadians = Mathf.Abs(input.SlipAngleRadians) - tireReferenceLoad;
+            float saturationSlip = input.FrictionCoefficient * normalForce / input.CorneringStiffness;
+            float excessRadians = Mathf.Abs(input.SlipAngleRadians) - saturationSlip;
             if (excessRadians <= 0f)
             {
                 return 1f;
@@ -165,8 +165,8 @@ namespace MimeLin.Vehicle.Simulation.Tire
                 return 1f;
             }
 
-            float tireReferenceLoad = input.FrictionCoefficient * input.NormalForce / input.LongitudinalStiffness;
-            float excess = Mathf.Abs(input.SlipRatio) - tireReferenceLoad;
+            float saturationSlip = input.FrictionCoefficient * input.NormalForce / input.LongitudinalStiffness;
+            float excess = Mathf.Abs(input.SlipRatio) - saturationSlip;
             if (excess <= 0f)
             {
                 return 1f;
