@@ -40,11 +40,11 @@ namespace MimeLin.Vehicle.Simulation.Suspension
                 return 0f;
             }
 
-            float rise = springRate * DisplacementMetres(casterDegrees, steerAngleDegrees);
+            float transferNewtons = springRate * DisplacementMetres(casterDegrees, steerAngleDegrees);
 
             // Never strip an inside tyre to bare ground however extreme the input; physically the body would already be airborne.
             float cap = staticCornerLoad * (1f - MinimumInsideLoadShare);
-            return Mathf.Clamp(rise, -cap, cap);
+            return Mathf.Clamp(transferNewtons, -cap, cap);
         }
 
         public static float NormalForce(float staticLoad, float transferNewtons, bool isLeftWheel)
