@@ -1,4 +1,5 @@
 using MimeLin.Vehicle.Simulation.Powertrain;
+using MimeLin.Vehicle.Simulation.Tire;
 using UnityEngine;
 
 namespace MimeLin.Vehicle.Config
@@ -124,7 +125,7 @@ namespace MimeLin.Vehicle.Config
         public float FrontCamberDegrees;
 
         [Tooltip("Pressao de alavanca abaixo da qual a embreagem comeca a voltar. Zero devolve o acoplamento binario de antes. Ver ClutchModel.")]
-        public float ClutchReengagementPressure = 0.33f;
+        public float ClutchReengagementPressure = ClutchModel.ReengagementPressure;
         [Tooltip("Service brake torque per wheel at full brake input (N*m), before the front/rear bias.")]
         public float MaximumBrakeTorquePerWheel;
 
@@ -158,7 +159,7 @@ namespace MimeLin.Vehicle.Config
         public float EngineInertia = 0.15f;
 
         [Tooltip("Torque converter stall speed in rpm: the engine speed a floored, stationary car settles at. Without it the engine reads idle at a standstill and no car can break traction from rest.")]
-        public float StallSpeedRpm = 2400f;
+        public float StallSpeedRpm = GearboxModel.DefaultStallSpeedRpm;
         [Tooltip("Rotational inertia of the crankshaft, flywheel and clutch, in kg*m². Reaches the wheel multiplied by the square of the gear ratio, which is what stops a launch revving the engine out instantly.")]
         public Induction Induction;
 
@@ -327,7 +328,7 @@ namespace MimeLin.Vehicle.Config
                 return "MaximumSteeringAngleDegrees must be positive.";
             }
 
-            if (MaximumSteeringAngleDegrees > 75f)
+            if (MaximumSteeringAngleDegrees > SteeringGeometry.MaximumLockDegrees)
             {
                 return "MaximumSteeringAngleDegrees is past anything a front end can be built to.";
             }
