@@ -1,5 +1,6 @@
 using MimeLin.Core;
 using MimeLin.Vehicle.Config;
+using MimeLin.Vehicle.Simulation.Tire;
 using UnityEngine;
 
 namespace MimeLin.Vehicle.Tuning
@@ -37,7 +38,7 @@ namespace MimeLin.Vehicle.Tuning
 
             // Scaled from the lock set before the experiments, capped at 75 degrees.
             definition.MaximumSteeringAngleDegrees = Mathf.Min(
-                definition.LockBeforeExperiments * HandlingFlags.SteeringLock.Value, 75f);
+                definition.LockBeforeExperiments * HandlingFlags.SteeringLock.Value, SteeringGeometry.MaximumLockDegrees);
         }
     }
 }
