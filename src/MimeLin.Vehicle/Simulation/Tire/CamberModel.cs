@@ -40,7 +40,7 @@ namespace MimeLin.Vehicle.Simulation.Tire
             float inclinationTerm = inclinationDegrees * InclinationCamberShare * (1f - Mathf.Cos(steerRadians));
             float sign = isLeftWheel ? 1f : -1f;
             float casterTerm = casterDegrees * CasterCamberShare * Mathf.Sin(steerRadians) * sign;
-            float rollTerm = 2f * lateralG * sign;
+            float rollTerm = RollCamberDegreesPerG * lateralG * sign;
             return camberDegrees + inclinationTerm - casterTerm + rollTerm;
         }
 
@@ -68,7 +68,7 @@ namespace MimeLin.Vehicle.Simulation.Tire
 
             float best = 0f;
             float bestMagnitude = float.MaxValue;
-            for (float steer = 0f; steer <= 75f; steer += 0.5f)
+            for (float steer = 0f; steer <= SteeringGeometry.MaximumLockDegrees; steer += 0.5f)
             {
                 float inclination = Mathf.Abs(
                     InclinationDegrees(camberDegrees, casterDegrees, inclinationDegrees, steer, true));
