@@ -48,7 +48,7 @@ namespace MimeLin.Simulation
                 ? MimeLin.Core.DriverAidFlags.HydraulicRamp.Value
                 : definition.HandbrakeApplyPerSecond;
             float release = MimeLin.Core.DriverAidFlags.HydraulicRamp.Value > 0f
-                ? 7.5f
+                ? HydraulicHandbrake.HypothesisReleasePerSecond
                 : definition.HandbrakeReleasePerSecond;
             float resolved = HydraulicHandbrake.Resolve(
                 input.Handbrake, apply, release, ref circuit, deltaTime);

@@ -1,3 +1,4 @@
+using MimeLin.Core;
 using UnityEngine;
 
 namespace MimeLin.Vehicle.Config
@@ -95,8 +96,8 @@ namespace MimeLin.Vehicle.Config
             definition.LongitudinalTransferShare = FleetLongitudinalTransferShare;
             definition.BrakePressSeconds = FleetBrakePressSeconds;
             definition.BrakeReleaseSeconds = FleetBrakeReleaseSeconds;
-            definition.HandbrakeApplyPerSecond = 12.5f;
-            definition.HandbrakeReleasePerSecond = 7.5f;
+            definition.HandbrakeApplyPerSecond = HydraulicHandbrake.HypothesisApplyPerSecond;
+            definition.HandbrakeReleasePerSecond = HydraulicHandbrake.HypothesisReleasePerSecond;
             definition.AntilockBrakes = FleetAntilockBrakes;
         }
 
