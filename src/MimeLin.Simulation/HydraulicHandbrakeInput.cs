@@ -4,12 +4,11 @@ using MimeLin.Vehicle.Config;
 namespace MimeLin.Simulation
 {
     /// <summary>
-    /// ADR-0089's vehicle-side resolution step. Between the binding destination (held
+    /// The vehicle-side resolution step. Between the binding destination (held
     /// amount from any device) and the vehicle's <c>CarInput.Handbrake</c> — never in
-    /// the binding vocabulary, so no rebinding flow gains a hydraulic-ramp row (R2, R5;
-    /// the <c>DirectionShadowInput</c> template).
+    /// the binding vocabulary, so no rebinding flow gains a hydraulic-ramp row.
     ///
-    /// One state-owner, two consumers (ADR-0089 §1): this runs once in
+    /// One state-owner, two consumers: this runs once in
     /// <c>VehicleController.Simulate</c>, so the observer telemetry row reads the finished
     /// circuit position <c>AfterActuation</c> reports and can never disagree with the
     /// force's own lowered angle.
@@ -35,12 +34,12 @@ namespace MimeLin.Simulation
             }
 
             // Both rates are per second — the mechanical handbrake's definition-configured
-            // engagement rate, a device constant (ADR-0089 Part 2 §2):
+            // engagement rate, a device constant:
             // - The authored rates are the flow's restriction (steady overshoot, the
             //   shadow's discipline); the snap's are its ramp, set where the snap is
             //   turned on (`DriverAidFlags.HydraulicRamp`).
             // - The release rate has no convention: its magnitude (7.5/s) is the
-            //   response ADR-0090's release observer plotted and re-based against the
+            //   response the release observer plotted and re-based against the
             //   held-amount lag — still above this authored engagement rate, so a
             //   released lever is shed faster than it is taken, the lever lifting off
             //   its stop.

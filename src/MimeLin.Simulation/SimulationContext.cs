@@ -6,9 +6,9 @@ using UnityEngine;
 namespace MimeLin.Simulation
 {
     /// <summary>
-    /// The immutable world every simulation model reads (ADR-0023 §2). A value, not a singleton:
+    /// The immutable world every simulation model reads. A value, not a singleton:
     /// physics models never reach for ambient state, so a headless test constructs the same shape
-    /// the Unity body does (ADR-0061 §3) with zero subsystems alive (ADR-0061 §4).
+    /// the Unity body does with zero subsystems alive.
     /// </summary>
     public readonly struct SimulationContext
     {
@@ -19,12 +19,12 @@ namespace MimeLin.Simulation
 
         /// <summary>
         /// Yaw-rate damping, deg/s lost per deg/s gained. The rigid chassis's stand-in for body-slip
-        /// angle; ADR-0033 promotes that to a persistent, tyre-driven state.
+        /// angle.
         /// </summary>
         public readonly float AngularDamping;
 
         /// <summary>
-        /// True while a grid-hold gate has the body's rigidbody constrained (ADR-0061 §8.3).
+        /// True while a grid-hold gate has the body's rigidbody constrained.
         /// <c>VehicleController</c> sets it from its own gate — the gate state is owned at the ASMDEF seam,
         /// this field only reports it to the simulation, where <c>AfterActuation</c>'s gravity-rest rule reads it.
         /// Unlike the other fields it is not frozen: the controller refreshes it per step.
@@ -33,7 +33,7 @@ namespace MimeLin.Simulation
 
         /// <summary>
         /// Whether the carrier applies aerodynamic drag. The prototype car does; a projectile-style
-        /// carrier that owns its own atmosphere opts out. Defaults to <c>true</c> (ADR-0072 §8.5).
+        /// carrier that owns its own atmosphere opts out. Defaults to <c>true</c>.
         /// </summary>
         public readonly bool ApplyRoadLoad;
 
@@ -67,7 +67,7 @@ namespace MimeLin.Simulation
         /// <summary>
         /// The per-step context a fixed-rate body constructs. Carries the standard gravity vector and
         /// the 0.05 angular damping every vehicle body agrees on; the length scalar the tyre solver
-        /// wants derives from <c>Gravity.magnitude</c> at the call site (ADR-0061 §7.3).
+        /// wants derives from <c>Gravity.magnitude</c> at the call site.
         /// </summary>
         public static SimulationContext Standard(
             VehicleDefinition definition, IGroundProbe groundProbe) =>

@@ -5,11 +5,11 @@ namespace MimeLin.Simulation
 {
     /// <summary>
     /// Converts pump-frame clock time into whole simulation ticks and an interpolation
-    /// factor (ADR-0058 §2, §7). The accumulator belongs to the clock, not the frame
+    /// factor. The accumulator belongs to the clock, not the frame
     /// loop's pump — one pump, one owner of the arithmetic, and the replay recorder
-    /// (ADR-0059 §1) will convert seconds directly.
+    /// will convert seconds directly.
     ///
-    /// A settled moment's state is a pure function (ADR-0048).
+    /// A settled moment's state is a pure function.
     /// </summary>
     public sealed class SimulationTickClock
     {
@@ -17,18 +17,18 @@ namespace MimeLin.Simulation
         public const int TickRate = 60;
 
         /// <summary>
-        /// <c>1 / 60</c> exactly, to the double ADR-0048's settlement fingerprints were
-        /// recorded against — never <c>Time.fixedDeltaTime</c> (the milestone fixes a
-        /// compile-time value: a mid-contest read would break ticks-are-sacred).
+        /// <c>1 / 60</c> exactly, to the double the settlement fingerprints were
+        /// recorded against — never <c>Time.fixedDeltaTime</c> (the value is fixed at
+        /// compile time: a mid-contest read would break ticks-are-sacred).
         /// </summary>
         public const float FixedDeltaTime = 1.0f / 60.0f;
 
         /// <summary>
-        /// The bounded pump's discipline (ADR-0058 §2, §7): a step count the
+        /// The bounded pump's discipline: a step count the
         /// accumulator refuses to catch up past. Carrying the backlog forward would name
         /// a real duration to chase; dropping it and continuing on the seam survives the
-        /// hitch (ADR-0048), the shortfall counted in <see cref="DroppedSteps"/> — the
-        /// realtime-trajectory signal ADR-0049 deferred to wall-seconds.
+        /// hitch, the shortfall counted in <see cref="DroppedSteps"/> — the
+        /// realtime-trajectory signal, deferred to wall-seconds.
         /// </summary>
         public const int MaximumStepsPerPump = 8;
 
@@ -40,15 +40,15 @@ namespace MimeLin.Simulation
         }
 
         /// <summary>
-        /// Where the bodies' states sit on their scheduling clock (ADR-0058 §2,
-        /// ADR-0061 §7.1) — narrowed to the modulo scheduling-substrate pair (ADR-0052
-        /// §3) those states feed, never to derive math.
+        /// Where the bodies' states sit on their scheduling clock —
+        /// narrowed to the modulo scheduling-substrate pair those states feed, never to
+        /// derive math.
         /// </summary>
         public Tick CurrentTick { get; private set; }
 
         /// <summary>
         /// The steps the pump refused since the count was last cleared
-        /// (ADR-0058 §7) — the realtime trajectory's health signal.
+        /// — the realtime trajectory's health signal.
         /// </summary>
         public int DroppedSteps { get; private set; }
 
@@ -57,7 +57,7 @@ namespace MimeLin.Simulation
         /// bounding settled states by: the seconds accumulated since the last advance,
         /// over one step. Always in <c>[0, 1)</c>. The prior tick pre-checkpoint is
         /// <c>N</c>'s settled state; the current is the latest the fixed step has
-        /// produced — interpolated visually, never read by the simulation (ADR-0048).
+        /// produced — interpolated visually, never read by the simulation.
         /// </summary>
         public float Alpha => (float)(_accumulator / FixedDeltaTime);
 
@@ -67,7 +67,7 @@ namespace MimeLin.Simulation
         /// counted (<see cref="DroppedSteps"/>), the accumulator left below one step so
         /// the next pump resumes on the seam. Non-positive seconds step nothing. The
         /// method owns the arithmetic alone — loop-heal and deferral interpretation
-        /// belong to the pump that reacts (ADR-0052).
+        /// belong to the pump that reacts.
         /// </summary>
         /// <returns>How many ticks the backlog names (0..<see cref="MaximumStepsPerPump"/>).</returns>
         public int Pump(double elapsedSeconds)
@@ -85,7 +85,7 @@ namespace MimeLin.Simulation
             }
 
             // The guard ends exactly at a budget hit (remainder < one step), so this
-            // count is precisely what the bounded buffer refused (ADR-0058 §2).
+            // count is precisely what the bounded buffer refused.
             if (_accumulator >= FixedDeltaTime)
             {
                 int dropped = Mathf.FloorToInt((float)(_accumulator / FixedDeltaTime));
@@ -99,7 +99,7 @@ namespace MimeLin.Simulation
 
         /// <summary>
         /// Re-seats the clock on a tick and empties the accumulator — the qualification
-        /// playback's re-seed (ADR-0054 §4): after it, the prior tick and current tick are
+        /// playback's re-seed: after it, the prior tick and current tick are
         /// the same checkpoint and <see cref="Alpha"/> is zero until time is pumped again.
         /// </summary>
         public void ResetTo(Tick tick)
@@ -109,9 +109,9 @@ namespace MimeLin.Simulation
         }
 
         /// <summary>
-        /// Clears <see cref="DroppedSteps"/> at the armed session's beginning
-        /// (ADR-0058 §7, §9). Deliberately absent from <see cref="ResetTo"/>: the count
-        /// is not a settled field — ADR-0048's fingerprints are untouched; only a
+        /// Clears <see cref="DroppedSteps"/> at the armed session's beginning.
+        /// Deliberately absent from <see cref="ResetTo"/>: the count
+        /// is not a settled field — the settlement fingerprints are untouched; only a
         /// session boundary zeroes.
         /// </summary>
         public void ResetDroppedSteps() => DroppedSteps = 0;

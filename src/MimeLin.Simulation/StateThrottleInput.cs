@@ -6,15 +6,15 @@ using UnityEngine;
 namespace MimeLin.Simulation
 {
     /// <summary>
-    /// Owns one body's state-indexed throttle control loop across Physics ticks (ADR-0085
-    /// state machine, Stages 1-4): observe-then-store lagged observables, intent with
+    /// Owns one body's state-indexed throttle control loop across Physics ticks:
+    /// observe-then-store lagged observables, intent with
     /// release-only smoothing, mode weights, the filtered-error loop, and drift-mode demand
     /// raises. Stores the <see cref="ThrottleDecision"/> for the telemetry presentation
     /// reader, which never recomputes it.
     ///
     /// When the model is <see cref="DriveStateModel.Off"/>, <see cref="ResolveIntent"/>
     /// publishes the gripping singleton weights (so the exposed state is the byte-for-byte
-    /// pre-slice truth) and <see cref="Apply"/> returns its input untouched (Invariant W3).
+    /// pre-slice truth) and <see cref="Apply"/> returns its input untouched.
     /// </summary>
     public static class StateThrottleInput
     {
@@ -37,13 +37,13 @@ namespace MimeLin.Simulation
             public DriveStateWeights Weights;
             /// <summary>Decision published by <see cref="Apply"/> for presentation readers.</summary>
             public ThrottleDecision Decision;
-            /// <summary>The composite state-observable bus the weights were resolved from (ADR-0086).</summary>
+            /// <summary>The composite state-observable bus the weights were resolved from.</summary>
             public DriveObservables Raw;
         }
 
         /// <summary>
-        /// Reads the lagged body observables and resolves the mode weights — observe then store
-        /// (Stage 1), then current-intent release-only rate limiting (Stage 2). Disabled: publishes
+        /// Reads the lagged body observables and resolves the mode weights — observe then store,
+        /// then current-intent release-only rate limiting. Disabled: publishes
         /// the gripping singletons without advancing any state.
         /// </summary>
         public static DriveStateWeights ResolveIntent(
@@ -68,7 +68,7 @@ namespace MimeLin.Simulation
         /// <summary>
         /// Runs the control loop after steering has resolved this tick (the replay step is
         /// earlier). Disabled model: returns the input untouched — byte-for-byte the pre-slice
-        /// throttle, no allocation (ADR-0085 Principle 8).
+        /// throttle, no allocation.
         /// </summary>
         public static CarInput Apply(
             in CarInput resolvedInput,

@@ -6,7 +6,7 @@ namespace MimeLin.Simulation
 {
     /// <summary>
     /// Resolves driver steering through the steering assist before the tyre and channel
-    /// observers read it (ADR-0051 §3, §4). The assist reads the body's motion and the
+    /// observers read it. The assist reads the body's motion and the
     /// car's geometry and grip from <see cref="VehicleDefinition"/>; without a definition
     /// the raw input passes through.
     /// </summary>

@@ -7,7 +7,7 @@ namespace MimeLin.Simulation
 {
     /// <summary>
     /// Resolves the driven wheels' slip against the vehicle's grip and runs the assist
-    /// against it, per body, per tick (ADR-0056). Reads the body state and its definition;
+    /// against it, per body, per tick. Reads the body state and its definition;
     /// holds its own per-body controller state (the one legitimate channel-internal state).
     /// </summary>
     public static class TractionControlInput
@@ -29,7 +29,7 @@ namespace MimeLin.Simulation
                 return input;
             }
 
-            // The handbrake owns the rear tyres mid-manoeuvre (ADR-0049 §6): the throttle
+            // The handbrake owns the rear tyres mid-manoeuvre: the throttle
             // passes through untouched.
             if (input.Handbrake > 0.0f)
             {
@@ -59,14 +59,14 @@ namespace MimeLin.Simulation
                     surface, forwardSpeed, definition.LowSpeedReference));
             }
 
-            // Drift is an angle between the two body axes (ADR-0001 §6.1): the arctangent
+            // Drift is an angle between the two body axes: the arctangent
             // of the lateral speed over the forward speed.
             float bodySlipDegrees = Mathf.Abs(forwardSpeed) < 2.0f
                 ? 0.0f
                 : Mathf.Atan2(lateralSpeed, Mathf.Abs(forwardSpeed)) * Mathf.Rad2Deg;
 
             // The drive force's own reach, so the controller clamps nothing the wheels still
-            // need (ADR-0056 §4).
+            // need.
             return new CarInput(
                 steer: input.Steer,
                 throttle: TractionControl.Resolve(
@@ -78,7 +78,7 @@ namespace MimeLin.Simulation
 
         /// <summary>
         /// Throttle's own reach in drive units, so the allowance never clamps below what the
-        /// wheels still need (ADR-0056 §4): the drive force at unit throttle in the current
+        /// wheels still need: the drive force at unit throttle in the current
         /// gear against half the car's grip load.
         /// </summary>
         public static float AllowanceFloor(in CarState state, VehicleDefinition definition)

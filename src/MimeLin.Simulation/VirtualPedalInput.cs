@@ -3,12 +3,12 @@ using MimeLin.Core;
 namespace MimeLin.Simulation
 {
     /// <summary>
-    /// The helper pedals (ADR-0053 §2) applied on the way to the controller: a raw-bypassing
+    /// The helper pedals applied on the way to the controller: a raw-bypassing
     /// release ramp on throttle and on brake, frame rate exposed — never a mutation of the
     /// consuming stage's settled constructor fields.
     ///
     /// The transforms compose with every downstream seam, are recorded exactly because their
-    /// inputs are, enter every replay caveat, and surface on the observer (§4, §6).
+    /// inputs are, enter every replay caveat, and surface on the observer.
     /// </summary>
     public static class VirtualPedalInput
     {
@@ -25,8 +25,7 @@ namespace MimeLin.Simulation
         }
 
         /// <summary>
-        /// The brake through a brake pedal's own channel (ADR-0064 §2:
-        /// two channels).
+        /// The brake through a brake pedal's own channel (two channels).
         /// </summary>
         public static CarInput ApplyBrake(
             in CarInput input, in VirtualPedal.Settings settings,

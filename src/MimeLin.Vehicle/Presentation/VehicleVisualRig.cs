@@ -8,7 +8,7 @@ using UnityEngine;
 namespace MimeLin.Vehicle.Presentation
 {
     /// <summary>
-    /// The rig on an authored car visual (ADR-0076). It owns four wheel pivots, direct
+    /// The rig on an authored car visual. It owns four wheel pivots, direct
     /// children named <c>WheelPivot_FL</c> .. <c>WheelPivot_RR</c> (created when the
     /// prefab has none), which it places on the definition's wheel positions, steers and
     /// rolls. It paints the body renderers and forwards smoke amounts to the car's

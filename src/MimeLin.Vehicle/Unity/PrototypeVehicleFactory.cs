@@ -14,7 +14,7 @@ namespace MimeLin.Vehicle.Unity
     /// same definition the suspension reads. No prefab is required; an authored visual is used
     /// when the style names one that is in the build.
     ///
-    /// It is the same car ADR-0001 §6.1 uses as its worked example, expressed through
+    /// The car is expressed through
     /// <see cref="VehicleDefinition"/> so the unit conversion and limits are checked rather than
     /// hard-coded. Material comes from <see cref="PrototypeMaterials"/>.
     ///
@@ -63,7 +63,7 @@ namespace MimeLin.Vehicle.Unity
 
             // Gravity acts on the whole prototype, not only the driven wheels: the controller owns the
             // wheel ground response and what it applies to the body is the remainder, so gravity stays one
-            // uniform centre-of-mass application (ADR-0068 §4.2, "wheel only" is out).
+            // uniform centre-of-mass application ("wheel only" is out).
             body.useGravity = true;
 
             VehicleController controller = root.AddComponent<VehicleController>();
@@ -91,13 +91,13 @@ namespace MimeLin.Vehicle.Unity
             VehicleController controller,
             VehicleVisualStyle style)
         {
-            // Content swap — ADR-0076. A configured style with no authored prefab
+            // Content swap. A configured style with no authored prefab
             // degrades to the prototype without disturbing the car's build.
             string resource = style == VehicleVisualStyle.Prototype
                 ? null
                 : VehicleVisualStyles.PathFor(definition.Id);
 
-            // A per-car visual (ADR-0066 §2) rides the rig path regardless of the
+            // A per-car visual rides the rig path regardless of the
             // manifest mapping: it IS the car's rendered content, not a cabin variant.
             GameObject authored = resource == null
                 ? null
@@ -212,7 +212,7 @@ namespace MimeLin.Vehicle.Unity
                 renderer.transform.localPosition = Vector3.zero;
 
                 // Scale the unit cylinder to the tyre's own dimensions, measured in its own local
-                // space (ADR-0031 §1.9). Cylinder primitives are Y-aligned by definition.
+                // space. Cylinder primitives are Y-aligned by definition.
                 Vector3 meshSize = renderer.GetComponent<MeshFilter>()
                     .sharedMesh.bounds.size;
                 renderer.transform.localScale =

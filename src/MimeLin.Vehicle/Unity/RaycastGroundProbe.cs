@@ -8,7 +8,7 @@ namespace MimeLin.Vehicle.Unity
     /// <c>Physics.Raycast</c>. Everything that filters or selects what the raycast hit beyond the
     /// layer mask and trigger handling configured here lives in testable code, not in this adapter.
     ///
-    /// Grounding uses ordinary single-hit raycasts (ADR-0001 §6.1.7), not capsule sweeps.
+    /// Grounding uses ordinary single-hit raycasts, not capsule sweeps.
     /// By default the query uses the default raycast layers and ignores triggers.
     /// </summary>
     public sealed class RaycastGroundProbe : IGroundProbe
