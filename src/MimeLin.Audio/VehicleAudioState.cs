@@ -76,7 +76,7 @@ namespace MimeLin.Audio
             // tyres' power. Their ratio is the fraction of engine power that became road LOAD —
             // idle in gear, wheels unloaded in the air, free-rolling are all zero; full
             // throttle into pavement is high.
-            var shaftWatts = EngineModel.Torque(rpm, definition.PeakEngineTorque, definition.IdleRpm, definition.PeakTorqueRpm, definition.RedlineRpm, /*curvaLarga*/1.1f, default(Induction)) * rpm * Mathf.PI / 30f;
+            var shaftWatts = EngineModel.Torque(rpm, definition.PeakEngineTorque, definition.IdleRpm, definition.PeakTorqueRpm, definition.RedlineRpm, EngineModel.DefaultCurveFalloff, default(Induction)) * rpm * Mathf.PI / 30f;
             if (shaftWatts <= 1f) return 0f;
             var tyreWatts = Mathf.Abs((front.LongitudinalForce + rear.LongitudinalForce) * forwardSpeed);
             return Mathf.Clamp01(tyreWatts / shaftWatts);
