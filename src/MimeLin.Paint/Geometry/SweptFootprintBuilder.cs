@@ -15,12 +15,12 @@ namespace MimeLin.Paint.Geometry
         public static Path64 BuildSegment(in FootprintPose from, in FootprintPose to, float length, float width)
         {
             var points = new Point64[FootprintGeometry.CornerCount * 2];
-            Vector2Buffer(in from, length, width, points, 0);
-            Vector2Buffer(in to, length, width, points, FootprintGeometry.CornerCount);
+            WriteCorners(in from, length, width, points, 0);
+            WriteCorners(in to, length, width, points, FootprintGeometry.CornerCount);
             return ConvexHull2D.Compute(points);
         }
 
-        private static void Vector2Buffer(in FootprintPose pose, float length, float width, Point64[] target, int offset)
+        private static void WriteCorners(in FootprintPose pose, float length, float width, Point64[] target, int offset)
         {
             var corners = FootprintGeometry.ComputeCorners(in pose, length, width);
             for (int index = 0; index < FootprintGeometry.CornerCount; index++) target[offset + index] = GeometryScale.ToClipper(corners[index]);
