@@ -220,10 +220,10 @@ namespace MimeLin.Input
                 return new CarInput(_lastSteer, decoded.Throttle, decoded.Brake, decoded.Handbrake);
             }
 
-            var virtual_ = VirtualControls.CombineWith(in keyboard);
+            var pedals = VirtualControls.CombineWith(in keyboard);
             var target = Steer(in keyboard, step);
             _lastSteer = SteeringRateLimit.Apply(_lastSteer, target, step);
-            return new CarInput(_lastSteer, virtual_.Throttle, virtual_.Brake, virtual_.Handbrake);
+            return new CarInput(_lastSteer, pedals.Throttle, pedals.Brake, pedals.Handbrake);
         }
 
         private float Steer(in CarInput keyboard, float step)
