@@ -85,7 +85,7 @@ namespace MimeLin.Networking.Protocol
             {
                 if (grid.RevisionOf(index) <= state.AcknowledgedRevision) continue;   // client already has it
 
-                if (count >= 16) { finishedSweep = false; break; }
+                if (count >= PaintDeltaPacket.MaxChunks) { finishedSweep = false; break; }
 
                 grid.CopyChunk(index, scratch);
                 int runs = CountRuns(scratch);
