@@ -220,10 +220,9 @@ namespace MimeLin.Simulation
                 }
             }
 
-            float transmittedEngineTorque = clutchTorque;
-            if (transmittedEngineTorque > 0f)
+            if (clutchTorque > 0f)
             {
-                DrivetrainModel.AddAxleTorque(definition, hasContact, selectedGear, transmittedEngineTorque, wheelDrive, wheelSpinBefore);
+                DrivetrainModel.AddAxleTorque(definition, hasContact, selectedGear, clutchTorque, wheelDrive, wheelSpinBefore);
             }
 
             float bodyGroundForwardSpeed = Vector3.Dot(state.LinearVelocity, forward);
