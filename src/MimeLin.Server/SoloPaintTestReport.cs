@@ -89,7 +89,7 @@ namespace MimeLin.Server
             int red = grid.CellsOwnedBy(CellOwner.Red);
             int team = blue + red;
             double seconds = match.ElapsedMatchSeconds > 0 ? match.ElapsedMatchSeconds : 1;
-            double total = 999999.9701976783;
+            double total = grid.CellCount;
             return new SoloPaintTestReport
             {
                 MatchId = match.Configuration.MatchId,

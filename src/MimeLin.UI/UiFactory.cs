@@ -74,6 +74,7 @@ namespace MimeLin.UI
         {
             Text label = Create(parent, name, x, y, width, height).AddComponent<Text>();
             label.text = text;
+            label.font = HudTheme.Font;
             label.fontSize = fontSize;
             label.alignment = alignment;
             label.color = HudTheme.TextPrimary;

@@ -70,6 +70,7 @@ namespace MimeLin.Tests
             Assert.Equal(0d, _scene.Director.Scoreboard.TeamBArea);
             Text teamA = _scene.Canvas.GetComponentsInChildren<Text>().First(t => t.name == "TeamA");
             Assert.StartsWith($"TEAM A  {_scene.Director.Scoreboard.TeamAArea:F1} m²", teamA.text);
+            Assert.NotNull(teamA.font);
             Assert.NotNull(Car.GetComponent<VehicleAudioSynth>().Engine);
 
             Keyboard.current.SetKey("space", true);

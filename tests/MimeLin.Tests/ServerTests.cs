@@ -7,6 +7,7 @@ using MimeLin.Networking.Protocol;
 using MimeLin.Networking.Transport;
 using MimeLin.Server;
 using MimeLin.Shared;
+using MimeLin.Simulation.Paint;
 using MimeLin.Vehicle.Config;
 using UnityEngine;
 using Xunit;
@@ -124,6 +125,9 @@ namespace MimeLin.Tests
             Assert.True(Vector3.Distance(match.SpawnPosition(1, TeamId.Red), match.Simulation.GetState(1).Position) > 5f);
             Assert.Equal(MatchState.ResultCommitted, match.Lifecycle.State);
             Assert.True(resultReceived);
+            PaintGrid grid = match.Paint.Grid;
+            int team = grid.CellsOwnedBy(CellOwner.Blue) + grid.CellsOwnedBy(CellOwner.Red);
+            Assert.Equal((float)(team * 100d / grid.CellCount), SoloPaintTestReport.From(match, "p1", team, 0).TeamCoveragePercent);
         }
 
         [Fact]
